@@ -35,7 +35,7 @@ namespace mitebex {
 	[ClassInterface(ClassInterfaceType.None)]
 	[ComVisible(true)]
 	[Guid("E080B09B-5D96-4588-9E50-0CE1DD7F3ABE")]
-	public class GoogleDriveService : ReferenceCountedObject, mydaodriveservice.IElriNiaDriveService {
+	public class GoogleDriveService : ReferenceCountedObject, mydaodriveservice.IMyDaoDriveService {
 
 		internal const string ClassId = "E080B09B-5D96-4588-9E50-0CE1DD7F3ABE";
 
