@@ -163,12 +163,12 @@ namespace cyvavo {
         private global::System.Windows.Forms.CheckBox showCharacters;
         private global::System.Windows.Forms.Button cancelButton;
         private global::System.Windows.Forms.Button okbutton;
-        private global::System.Windows.Forms.TextBox cautionText;
+        protected global::System.Windows.Forms.TextBox cautionText;
         private global::System.Windows.Forms.TextBox fileName;
         private global::System.Windows.Forms.GroupBox operationText;
         private global::System.Windows.Forms.CheckBox applyToFurther;
         private global::System.Windows.Forms.LinkLabel linkLabel1;
-        private global::System.Windows.Forms.LinkLabel linkLabel2;
+        protected global::System.Windows.Forms.LinkLabel linkLabel2;
         private global::System.Windows.Forms.ToolTip toolTip;
     }
 }

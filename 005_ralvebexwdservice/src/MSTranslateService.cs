@@ -13,7 +13,7 @@ using ralvebexwdservice.ServiceTranslate;
 using System.Web;
 using cyvavo;
 
-namespace ralvebexwdservice
+namespace cyvavo
 {
     /// <summary>
     /// Static wrappers over the translation service. Errors raised inside their try blocks are not

@@ -1,7 +1,7 @@
 using System;
 using System.Web;
 
-namespace ralvebexwdservice
+namespace cyvavo
 {
     class MimeHelper
     {

@@ -16,7 +16,7 @@ struct POINT
     }
 
 }
-namespace ralvebexwdservice
+namespace cyvavo
 {
     /// <summary>
     /// Drives a WinProgressDialog that polls step. Cancelling only sets userState.isCancelled; the

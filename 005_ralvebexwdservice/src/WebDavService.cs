@@ -20,8 +20,6 @@ using System.Web;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Timers;
-using Microsoft.WindowsAPICodePack.Shell;
-using Microsoft.WindowsAPICodePack.Shell.PropertySystem;
 using Microsoft.Win32;
 
 using mydaodriveservice;

@@ -1,5 +1,6 @@
 using System;
 using dravavel.Resources;
+using cyvavo;
 using Microsoft.Win32;
 using System.ComponentModel;
 using System.Collections.Generic;

@@ -1,0 +1,31 @@
+#!/usr/bin/env bash
+# Starts the replacements of the hosts this machine lacks (see README) on 127.0.0.1, runs the
+# given command with the settings pointing at them, then stops them again.
+set -u
+here=$(cd "$(dirname "$0")" && pwd)
+run="$here/.run"
+mkdir -p "$run"
+export MONO_IOMAP=all
+export AppData="${AppData:-$run/AppData}"
+export LocalAppData="${LocalAppData:-$run/LocalAppData}"
+mkdir -p "$AppData/RalveBex Drive" "$LocalAppData/RalveBex Drive"
+pids=()
+trap 'kill "${pids[@]}" 2>/dev/null; wait 2>/dev/null' EXIT
+wait_port() {
+    for _ in $(seq 150); do
+        (echo > "/dev/tcp/127.0.0.1/$1") 2>/dev/null && return 0
+        sleep 0.2
+    done
+    echo "hosts.sh: nothing answers on port $1" >&2
+    return 1
+}
+
+# -- translator stand-in (port 18051)
+
+# -- Google Drive stand-in (port 18052)
+
+# -- S3: moto server (port 18053)
+
+# -- WebDAV: rclone (port 18054)
+
+"$@"
