@@ -1,0 +1,34 @@
+// Service reference to the translator's SOAP LanguageService: the contract with the one call the
+// code makes (Translate) and its basic-HTTP client. The default constructor needs no config file;
+// the env var MST_SOAP_URL points the SOAP address elsewhere.
+using System;
+using System.ServiceModel;
+
+namespace ralvebexwdservice.ServiceTranslate
+{
+    [ServiceContract(Namespace = "http://api.microsofttranslator.com/V2", ConfigurationName = "ServiceTranslate.LanguageService")]
+    public interface LanguageService
+    {
+        [OperationContract(Action = "http://api.microsofttranslator.com/V2/LanguageService/Translate", ReplyAction = "http://api.microsofttranslator.com/V2/LanguageService/TranslateResponse")]
+        string Translate(string appId, string text, string from, string to, string contentType, string category);
+    }
+
+    public interface LanguageServiceChannel : LanguageService, IClientChannel
+    {
+    }
+
+    public partial class LanguageServiceClient : ClientBase<LanguageService>, LanguageService
+    {
+        public static readonly string DefaultAddress = "http://api.microsofttranslator.com/V2/soap.svc";
+
+        public LanguageServiceClient()
+            : base(new BasicHttpBinding(), new EndpointAddress(Environment.GetEnvironmentVariable("MST_SOAP_URL") ?? DefaultAddress))
+        {
+        }
+
+        public string Translate(string appId, string text, string from, string to, string contentType, string category)
+        {
+            return base.Channel.Translate(appId, text, from, to, contentType, category);
+        }
+    }
+}
