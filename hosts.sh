@@ -27,5 +27,12 @@ wait_port() {
 # -- S3: moto server (port 18053)
 
 # -- WebDAV: rclone (port 18054)
+export WEBDAV_URL="http://127.0.0.1:18054/" WEBDAV_USER="${WEBDAV_USER:-davuser}" WEBDAV_PASS="${WEBDAV_PASS:-davpass}"
+export WEBDAV_DIR="$run/webdav"
+mkdir -p "$WEBDAV_DIR"
+rclone serve webdav "$WEBDAV_DIR" --addr 127.0.0.1:18054 --user "$WEBDAV_USER" --pass "$WEBDAV_PASS" \
+    --dir-cache-time 0s >"$run/rclone.log" 2>&1 &
+pids+=($!)
+wait_port 18054
 
 "$@"
