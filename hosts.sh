@@ -30,6 +30,7 @@ wait_port() {
 export WEBDAV_URL="http://127.0.0.1:18054/" WEBDAV_USER="${WEBDAV_USER:-davuser}" WEBDAV_PASS="${WEBDAV_PASS:-davpass}"
 export WEBDAV_DIR="$run/webdav"
 mkdir -p "$WEBDAV_DIR"
+touch "$LocalAppData/RalveBex Drive/\$\$\$.txt"   # the empty template CreateFile uploads (an installer's file)
 rclone serve webdav "$WEBDAV_DIR" --addr 127.0.0.1:18054 --user "$WEBDAV_USER" --pass "$WEBDAV_PASS" \
     --dir-cache-time 0s >"$run/rclone.log" 2>&1 &
 pids+=($!)
