@@ -21,6 +21,12 @@ wait_port() {
 }
 
 # -- translator stand-in (port 18051)
+python3 "$here/stubs/translator/server.py" 18051 2>"$run/translator.log" &
+pids+=($!)
+wait_port 18051
+export MST_TOKEN_URL=http://127.0.0.1:18051/v2/OAuth2-13
+export MST_SOAP_URL=http://127.0.0.1:18051/V2/soap.svc
+export MST_HTTP_BASE=http://127.0.0.1:18051/v2/Http.svc/
 
 # -- Google Drive stand-in (port 18052)
 
