@@ -871,7 +871,7 @@ namespace ralvebexwdservice{
 
                     string fileName = GetDocumentTitle(status);
                     string tempPath = Environment.ExpandEnvironmentVariables(APP_TEMP_DIR);
-                    string idstr = DateTime.Now.ToString().Replace(":", "");
+                    string idstr = DateTime.Now.ToString().Replace(":", "").Replace("/", "");
                     string filename = tempPath+fileName + "_" + idstr + ".txt~";
                     string translation_file = tempPath + Guid.NewGuid().ToString() + "_" + idstr;
                     string sourceText;
@@ -898,7 +898,7 @@ namespace ralvebexwdservice{
 
                             sourceText = buffer.ToString();
 
-                            if (sourceText.StartsWith("\0"))
+                            if (sourceText.StartsWith("\0", StringComparison.Ordinal))
                             {
                                 //EMPTY FILE...
                                 break;
@@ -1044,7 +1044,7 @@ namespace ralvebexwdservice{
                     }
 
                     var tempPath = Environment.ExpandEnvironmentVariables(APP_TEMP_DIR);
-                    string idstr = DateTime.Now.ToString().Replace(":", "");
+                    string idstr = DateTime.Now.ToString().Replace(":", "").Replace("/", "");
 
                     var tmpFile = tempPath + docinfo.Name +"__"+idstr+"__.txt";
                     string voice_translation_file = tempPath + docinfo.Name + "_" + idstr;
@@ -1104,7 +1104,7 @@ namespace ralvebexwdservice{
 
                             sourceText = buffer.ToString();
 
-                            if (sourceText.StartsWith("\0"))
+                            if (sourceText.StartsWith("\0", StringComparison.Ordinal))
                             {
                                 //EMPTY FILE...
                                 break;
