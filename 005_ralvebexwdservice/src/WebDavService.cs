@@ -1971,6 +1971,7 @@ namespace ralvebexwdservice{
                     file = davService.UploadFile( tmpEncryptzedFile, file.Parent, file.Name );
 					string printWastePaper = "";
                     entryToPasswordMap.TryRemove(entryId, out printWastePaper); 
+                    encrptedFiles.Remove(entryId);
 
 					result += "encr=\"0\"/>"; 
            		}
