@@ -1058,8 +1058,8 @@ namespace ralvebexwdservice{
                         while (reader.Peek() >= 0)
                         {
                             charCache = new char[1024];
-                            reader.Read(charCache, 0, charCache.Length);                      
-                            buffered = new string(charCache);
+                            int read = reader.Read(charCache, 0, charCache.Length);
+                            buffered = new string(charCache, 0, read);
 
                             buffered = Regex.Replace(buffered, @"\r\n+", " ");
                             buffered = Regex.Replace(buffered, @"\s+", " ");

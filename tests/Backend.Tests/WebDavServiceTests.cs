@@ -7,7 +7,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using cyvavo;
-using NAudio.Wave;
 using ralvebexwdservice;
 using Xunit;
 
@@ -291,10 +290,8 @@ namespace Backend.Tests
             Assert.Matches(@"^\[\w*>de\] one$", File.ReadAllText(Local("one_de.txt")));
 
             service.ExtractVoiceFromDocument("/one.txt", local, "de", ref result);
-            int frames = 0;
-            using (var reader = new Mp3FileReader(Local("one.txt.mp3")))
-                while (reader.ReadNextFrame() != null) frames++;
-            Assert.True(frames > 10);
+            MSTranslateService.MSTGenerateSpeechFile(MSTranslateService.MSTLogon(ref result), "one", "de", Local("direct.mp3"), ref result);
+            Assert.Equal(File.ReadAllBytes(Local("direct.mp3")), File.ReadAllBytes(Local("one.txt.mp3")));
         }
 
         [Fact]
