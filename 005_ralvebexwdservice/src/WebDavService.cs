@@ -266,8 +266,8 @@ namespace ralvebexwdservice{
                 if (about != STATUS_CANCELLED)
                 {
                     if (useCacheRefresh) ReadCache();
-                    GetRootFolder(ref folder);
                     ReadEncryptedFileList();
+                    GetRootFolder(ref folder);
                 }
                 status = about;
             }catch (Exception ex)

@@ -186,8 +186,10 @@ namespace Backend.Tests
             Assert.Matches("t=\"plain.txt\"[^>]* encr=\"1\"", Root(service));
             service.Shutdown();
 
+            service = Login();
+            Assert.Matches("t=\"plain.txt\"[^>]* encr=\"1\"", Root(service));
             TypePassword<FormGetPassword>("secret1");
-            Login().CopyDocumentToLocal(Local("back.txt"), "/plain.txt", ref result);
+            service.CopyDocumentToLocal(Local("back.txt"), "/plain.txt", ref result);
             Assert.Equal("<fi id=\"/plain.txt\" t=\"plain.txt\" encr=\"1\" pencr=\"0\"></fi>", result);
             Assert.Equal("the plain text", File.ReadAllText(Local("back.txt")));
         }
