@@ -32,14 +32,15 @@ export MST_HTTP_BASE=http://127.0.0.1:18051/v2/Http.svc/
 
 # -- S3: moto server (port 18053)
 
-# -- WebDAV: rclone (port 18054)
-export WEBDAV_URL="http://127.0.0.1:18054/" WEBDAV_USER="${WEBDAV_USER:-davuser}" WEBDAV_PASS="${WEBDAV_PASS:-davpass}"
+# -- WebDAV: rclone (port 18054; WEBDAV_PORT picks another where that one is taken)
+webdav_port="${WEBDAV_PORT:-18054}"
+export WEBDAV_URL="http://127.0.0.1:$webdav_port/" WEBDAV_USER="${WEBDAV_USER:-davuser}" WEBDAV_PASS="${WEBDAV_PASS:-davpass}"
 export WEBDAV_DIR="$run/webdav"
 mkdir -p "$WEBDAV_DIR"
 touch "$LocalAppData/RalveBex Drive/\$\$\$.txt"   # the empty template CreateFile uploads (an installer's file)
-rclone serve webdav "$WEBDAV_DIR" --addr 127.0.0.1:18054 --user "$WEBDAV_USER" --pass "$WEBDAV_PASS" \
+rclone serve webdav "$WEBDAV_DIR" --addr "127.0.0.1:$webdav_port" --user "$WEBDAV_USER" --pass "$WEBDAV_PASS" \
     --dir-cache-time 0s >"$run/rclone.log" 2>&1 &
 pids+=($!)
-wait_port 18054
+wait_port "$webdav_port" && sleep 0.3 && kill -0 $! 2>/dev/null || { echo "hosts.sh: rclone did not start (see .run/rclone.log)" >&2; exit 1; }
 
 "$@"
