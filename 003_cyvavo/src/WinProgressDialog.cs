@@ -54,7 +54,6 @@ namespace cyvavo
         private readonly object sync = new object();
         private Form form = null;
         private bool stopped = false;
-        private readonly System.Threading.ManualResetEvent closed = new System.Threading.ManualResetEvent(false);
         private DateTime started;
 
         public WinProgressDialog(IntPtr parentHandle)
@@ -137,13 +136,10 @@ namespace cyvavo
                 form = dialog;
             }
             Application.Run(dialog);
-            closed.Set();
         }
 
         /// <summary>
-        /// Closes the dialog; it may be called from any thread, also before Start has shown it. It
-        /// waits (at most 5 s) until Start has returned, so callers may then abort Start's thread
-        /// without hitting it inside the window system (that crashes Mono).
+        /// Closes the dialog; it may be called from any thread, also before Start has shown it.
         /// </summary>
         public void Stop()
         {
@@ -157,7 +153,6 @@ namespace cyvavo
                 form.BeginInvoke(new MethodInvoker(form.Close));
             else
                 form.Shown += (s, e) => form.Close();
-            closed.WaitOne(5000);
         }
     }
 }

@@ -37,6 +37,8 @@ namespace cyvavo
         private bool marquee = false;
         private log4net.ILog logger = null;
         private long maxLength = 0;
+        private volatile bool stopRequested = false;
+        private readonly ManualResetEvent finished = new ManualResetEvent(false);
 
         public ProgressPlayer(UserState userState, string title, string line1, string line2, string line3, bool marquee, long maxLength, log4net.ILog logger)
         {
@@ -100,7 +102,7 @@ namespace cyvavo
                 WinProgressDialog.ProgressOperationCallback stepCallback = DoProgressStep;
 
                 progress.OnUserCancelled += OnCancelled;
-                progress.Start(stepCallback);
+                if (!stopRequested) progress.Start(stepCallback);
             }
             catch (ThreadAbortException)
             {
@@ -109,6 +111,10 @@ namespace cyvavo
             catch (Exception)
             {
 
+            }
+            finally
+            {
+                finished.Set();
             }
         }
 
@@ -119,12 +125,16 @@ namespace cyvavo
                 // step is set to 100 before Stop so a last poll shows completion. Errors are
                 // ignored, including progress still being null after CreateProgress failed.
                 step = 100;
+                stopRequested = true;
                 progress.Stop();
             }
             catch (Exception)
             {
                 // Nothing to do
             }
+            // Waits (at most 5 s) until CreateProgress has returned, so a caller that then aborts
+            // its thread does not hit it inside the window system (that crashes Mono).
+            finished.WaitOne(5000);
         }
     }
 }
