@@ -192,7 +192,9 @@ namespace ralvebexs3service
 
             s3Client = null;
             s3ClientCache = null;
-            S3Config = new AmazonS3Config() { ServiceURL = "http://s3.amazonaws.com", };
+            // RALVEBEX_S3_URL points the service at another S3 server (path-style addressing).
+            string serviceUrl = Environment.GetEnvironmentVariable("RALVEBEX_S3_URL");
+            S3Config = new AmazonS3Config() { ServiceURL = serviceUrl ?? "http://s3.amazonaws.com", ForcePathStyle = serviceUrl != null };
 
             log4net.Config.XmlConfigurator.Configure();
             logger.Debug("Amazon S3 Service started...");
@@ -290,7 +292,7 @@ namespace ralvebexs3service
 
                 UserState state = new UserState();
 
-                s3Client = Amazon.AWSClientFactory.CreateAmazonS3Client(loginUser, loginPassword, S3Config);
+                s3Client = new AmazonS3Client(loginUser, loginPassword, S3Config);
                 GetAbout(ref status);
                 if (useCacheRefresh)
                     ReadCache();
@@ -304,7 +306,7 @@ namespace ralvebexs3service
                 }
                 if (useCacheRefresh && result.StartsWith("<d>"))
                 {
-                    s3ClientCache = Amazon.AWSClientFactory.CreateAmazonS3Client(loginUser, loginPassword, S3Config);
+                    s3ClientCache = new AmazonS3Client(loginUser, loginPassword, S3Config);
                     TaskFactory factory = new TaskFactory(cacheRefresherCancelToken.Token);
                     cacheRefresherTask = factory.StartNew(f =>
                     {

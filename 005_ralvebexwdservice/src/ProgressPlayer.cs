@@ -58,6 +58,10 @@ namespace cyvavo
             this.step = step;
         }
 
+        // Amazon S3 transfer events (TransferUtility upload and download).
+        public void UploadProgressChanged(object sender, Amazon.S3.Transfer.UploadProgressArgs e) { SetStep(e.PercentDone); }
+        public void DownloadProgressChanged(object sender, Amazon.S3.Model.WriteObjectProgressArgs e) { SetStep(e.PercentDone); }
+
         /// <summary>
         /// Polled by the dialog. The 25 ms sleep limits how often it asks, and step is truncated to
         /// uint.
