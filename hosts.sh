@@ -25,6 +25,10 @@ wait_port() {
 # -- Google Drive stand-in (port 18052)
 
 # -- S3: moto server (port 18053)
+python3 -m moto.server -H 127.0.0.1 -p 18053 >"$run/moto.log" 2>&1 &
+pids+=($!)
+wait_port 18053
+export RALVEBEX_S3_URL=http://127.0.0.1:18053
 
 # -- WebDAV: rclone (port 18054)
 

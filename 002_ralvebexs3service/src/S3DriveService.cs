@@ -2022,6 +2022,7 @@ namespace ralvebexs3service
 
                     ExtractParentId(destFolderId, ref destFolderIdParent);
                     RemoveCacheEntry(destFolderIdParent);
+                    RemoveCacheEntry(destFolderId);
 
                     ExtractBucketAndKey(destFolderId, ref destBucketName, ref destKeyPath);
                     S3DirectoryInfo destS3Dir = new S3DirectoryInfo(s3Client, destBucketName, destKeyPath);
@@ -2559,7 +2560,8 @@ namespace ralvebexs3service
                 {
                     BucketName = bucket,
                     Key = key,
-                    Expires = System.DateTime.Now.AddMinutes(4320)
+                    Expires = System.DateTime.Now.AddMinutes(4320),
+                    Protocol = S3Config.ServiceURL.StartsWith("https") ? Protocol.HTTPS : Protocol.HTTP   // the URL takes the ServiceURL's scheme
                 });
                 if (showInBrowser)
                     System.Diagnostics.Process.Start(url);
