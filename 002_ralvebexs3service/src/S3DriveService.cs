@@ -1121,7 +1121,7 @@ namespace ralvebexs3service
 
                     string title = GetDocumentTitle(status);
                     string tempDir = Environment.ExpandEnvironmentVariables(APP_TEMP_DIR);
-                    string timestamp = System.DateTime.Now.ToString().Replace(":", "");
+                    string timestamp = System.DateTime.Now.ToString().Replace(":", "").Replace("/", "");   // no path separators of a date format
 
                     string trgtFilePath = tempDir + title + "_" + timestamp + ".txt~";
                     string multipastempfilename = tempDir + System.Guid.NewGuid().ToString() + "_" + timestamp;
@@ -1154,7 +1154,7 @@ namespace ralvebexs3service
 
                             linetrans = sb.ToString();
 
-                            if (linetrans.StartsWith("\0"))
+                            if (linetrans.StartsWith("\0", StringComparison.Ordinal))   // ordinal: Mono ignores "\0" in culture comparisons
                             {
                                 // We are finished
                                 break;
@@ -1293,7 +1293,7 @@ namespace ralvebexs3service
                         }
                     }
                     string tempDir = Environment.ExpandEnvironmentVariables(APP_TEMP_DIR);
-                    string timestamp = System.DateTime.Now.ToString().Replace(":", "");
+                    string timestamp = System.DateTime.Now.ToString().Replace(":", "").Replace("/", "");   // no path separators of a date format
 
                     string docFilePath = tempDir + s3FileInfo.Name + "__" + timestamp + "__.txt";
                     string multipastempfilename = tempDir + s3FileInfo.Name + "_" + timestamp;
@@ -1353,7 +1353,7 @@ namespace ralvebexs3service
                             totalpos += size;
 
                             string extracted_voice = sb.ToString();
-                            if (extracted_voice.StartsWith("\0"))
+                            if (extracted_voice.StartsWith("\0", StringComparison.Ordinal))
                             {
                                 // We are finished
                                 break;
