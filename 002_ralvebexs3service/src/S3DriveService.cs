@@ -643,7 +643,7 @@ namespace ralvebexs3service
                     }
                     else
                     {
-                        if(VerifyEncryption(fileId, folderName, bucketName))
+                        if(VerifyEncryption(keyName, folderName, bucketName))   // the key, as HasFileEa wants
                         {
                             if (passwordForAllEncryption.Length > 0)
                             {

@@ -238,6 +238,7 @@ namespace Backend.Tests
             // now really encrypted content, then decrypt it back through the dialogs
             Password<cyvavo.FormSetPassword>("tg");
             s.UpdateDocument(Local("t2.txt", "toggle me"), b + "t.txt", true, 0, ref r);
+            Assert.Contains("encr=\"1\"", r);
             var other = Login();
             AnswerMessageBox(DialogResult.Yes);
             Password<cyvavo.FormGetPassword>("tg");
