@@ -1306,8 +1306,8 @@ namespace ralvebexs3service
                             while (!sr.EndOfStream)
                             {
                                 blockbuffer = new char[1024];
-                                sr.Read(blockbuffer, 0, blockbuffer.Length);
-                                string block = new string(blockbuffer);
+                                int read = sr.Read(blockbuffer, 0, blockbuffer.Length);
+                                string block = new string(blockbuffer, 0, read);   // the chars read, without the buffer's \0 padding
                                 block = Regex.Replace(block, @"\r\n+", " ");
                                 block = Regex.Replace(block, @"\s+", " ");
                                 block = Regex.Replace(block, @"-+", "-");
