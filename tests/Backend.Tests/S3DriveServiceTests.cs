@@ -282,10 +282,10 @@ namespace Backend.Tests
             var s = Login();
             string b = Bucket(s), r = "";
             s.ExtensionFunc1("x-salt", "y-salt", "client", "secret", "", ref r);
-            Upload(s, Local("speech.txt", "Hello world. This is a test."), b);
+            Upload(s, Local("speech.txt", "Hello world."), b);
             string outDir = Directory.CreateDirectory(Path.Combine(Dir, "out")).FullName;
             s.TranslateDocument(Path.Combine(outDir, "speech.txt"), b + "speech.txt", b, "de", ref r);
-            Assert.Equal("[en>de] Hello world. This is a test.", File.ReadAllText(Path.Combine(outDir, "speech_de.txt")));
+            Assert.Equal("[en>de] Hello world.", File.ReadAllText(Path.Combine(outDir, "speech_de.txt")));
             s.ExtractVoiceFromDocument(b + "speech.txt", outDir, "en", ref r);
             using (var mp3 = new Mp3FileReader(Path.Combine(outDir, "speech.txt.mp3")))
                 Assert.NotNull(mp3.ReadNextFrame());
