@@ -31,6 +31,10 @@ export MST_HTTP_BASE=http://127.0.0.1:18051/v2/Http.svc/
 # -- Google Drive stand-in (port 18052)
 
 # -- S3: moto server (port 18053)
+python3 -m moto.server -H 127.0.0.1 -p 18053 >"$run/moto.log" 2>&1 &
+pids+=($!)
+wait_port 18053
+export RALVEBEX_S3_URL=http://127.0.0.1:18053
 
 # -- WebDAV: rclone (port 18054; WEBDAV_PORT picks another where that one is taken)
 webdav_port="${WEBDAV_PORT:-18054}"
