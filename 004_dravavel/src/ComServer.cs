@@ -93,11 +93,16 @@ internal static class ComServer
         }
         CoResumeClassObjects();
 
-        MSG msg;
-        while (GetMessage(out msg, IntPtr.Zero, 0, 0))
+        // Objects unlock the server in their finalizers: collect now and then, else an idle server
+        // would never see its last released object go.
+        using (new Timer(_ => GC.Collect(), null, 5000, 5000))
         {
-            TranslateMessage(ref msg);
-            DispatchMessage(ref msg);
+            MSG msg;
+            while (GetMessage(out msg, IntPtr.Zero, 0, 0))
+            {
+                TranslateMessage(ref msg);
+                DispatchMessage(ref msg);
+            }
         }
 
         foreach (uint cookie in cookies)
