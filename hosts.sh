@@ -21,11 +21,25 @@ wait_port() {
 }
 
 # -- translator stand-in (port 18051)
+python3 "$here/stubs/translator/server.py" 18051 2>"$run/translator.log" &
+pids+=($!)
+wait_port 18051
+export MST_TOKEN_URL=http://127.0.0.1:18051/v2/OAuth2-13
+export MST_SOAP_URL=http://127.0.0.1:18051/V2/soap.svc
+export MST_HTTP_BASE=http://127.0.0.1:18051/v2/Http.svc/
 
 # -- Google Drive stand-in (port 18052)
 
 # -- S3: moto server (port 18053)
 
 # -- WebDAV: rclone (port 18054)
+export WEBDAV_URL="http://127.0.0.1:18054/" WEBDAV_USER="${WEBDAV_USER:-davuser}" WEBDAV_PASS="${WEBDAV_PASS:-davpass}"
+export WEBDAV_DIR="$run/webdav"
+mkdir -p "$WEBDAV_DIR"
+touch "$LocalAppData/RalveBex Drive/\$\$\$.txt"   # the empty template CreateFile uploads (an installer's file)
+rclone serve webdav "$WEBDAV_DIR" --addr 127.0.0.1:18054 --user "$WEBDAV_USER" --pass "$WEBDAV_PASS" \
+    --dir-cache-time 0s >"$run/rclone.log" 2>&1 &
+pids+=($!)
+wait_port 18054
 
 "$@"
