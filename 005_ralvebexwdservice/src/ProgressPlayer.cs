@@ -3,6 +3,8 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Runtime.InteropServices;
 using cyvavo;
+using Google.Apis.Download;
+using Google.Apis.Upload;
 
 struct POINT
 {
@@ -56,6 +58,23 @@ namespace cyvavo
         public void SetStep(long step)
         {
             this.step = step;
+        }
+
+        // Google.Apis' upload and download events: the bytes done so far, against maxLength, on
+        // the 0 to 100 scale; a received response body ends the upload.
+        public void UploadProgressChanged(IUploadProgress uploadProgress)
+        {
+            if (maxLength > 0) SetStep(uploadProgress.BytesSent * 100 / maxLength);
+        }
+
+        public void DownloadProgressChanged(IDownloadProgress downloadProgress)
+        {
+            if (maxLength > 0) SetStep(downloadProgress.BytesDownloaded * 100 / maxLength);
+        }
+
+        public void ResponseReceived(Google.Apis.Drive.v2.Data.File file)
+        {
+            SetStep(100);
         }
 
         /// <summary>
