@@ -29,6 +29,10 @@ export MST_SOAP_URL=http://127.0.0.1:18051/V2/soap.svc
 export MST_HTTP_BASE=http://127.0.0.1:18051/v2/Http.svc/
 
 # -- Google Drive stand-in (port 18052)
+python3 "$here/stubs/GoogleDrive/drive_server.py" 18052 "$run/gdrive" 2>"$run/gdrive.log" &
+pids+=($!)
+wait_port 18052
+export DRIVE_BASE_URI=http://127.0.0.1:18052/
 
 # -- S3: moto server (port 18053)
 
