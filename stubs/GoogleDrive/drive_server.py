@@ -15,6 +15,7 @@ API calls need an "Authorization: Bearer" header, the links do not.
 Usage: drive_server.py PORT FOLDER [USER_NAME]
 """
 import datetime
+import gzip
 import html.parser
 import json
 import os
@@ -266,7 +267,8 @@ class Handler(BaseHTTPRequestHandler):
 
     def body(self):
         length = int(self.headers.get("Content-Length") or 0)
-        return self.rfile.read(length) if length else b""
+        data = self.rfile.read(length) if length else b""
+        return gzip.decompress(data) if self.headers.get("Content-Encoding") == "gzip" else data
 
     def json_body(self):
         data = self.body()
