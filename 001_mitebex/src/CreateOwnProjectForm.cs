@@ -11,6 +11,8 @@ namespace mitebex
     /// </summary>
     public class CreateOwnProjectForm : Form
     {
+        // Built before the base form: waits while a progress dialog starts on another thread.
+        private bool gated = cyvavo.WinProgressDialog.StartGate.Wait(3000);
         private readonly string folder = Environment.ExpandEnvironmentVariables("%AppData%\\RalveBex Drive\\");
 
         public CreateOwnProjectForm()
@@ -28,6 +30,16 @@ namespace mitebex
             StartPosition = FormStartPosition.CenterScreen;
             ShowInTaskbar = false;
             CancelButton = close;
+        }
+
+        protected override void SetVisibleCore(bool value)
+        {
+            base.SetVisibleCore(value);
+            if (gated)
+            {
+                gated = false;
+                cyvavo.WinProgressDialog.StartGate.Release();
+            }
         }
     }
 }

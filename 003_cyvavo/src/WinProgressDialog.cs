@@ -72,10 +72,20 @@ namespace cyvavo
         private readonly bool[] compacted = new bool[3];
 
         /// <summary>
+        /// libgdiplus on Mono crashes when two threads build forms at once (seen: a form built on
+        /// the caller's thread while this dialog starts on its own). A dialog holds this gate from
+        /// Start until its first tick; a form built beside a starting dialog waits for it. Waits
+        /// are bounded, as a dialog's thread may be aborted before it lets go.
+        /// </summary>
+        internal static readonly System.Threading.SemaphoreSlim StartGate = new System.Threading.SemaphoreSlim(1, 1);
+
+        /// <summary>
         /// Shows the dialog and returns when Stop closes it.
         /// </summary>
         public void Start(ProgressOperationCallback callback)
         {
+            bool gated = StartGate.Wait(3000);
+            Action ungate = () => { if (gated) { gated = false; StartGate.Release(); } };
             started = DateTime.Now;
             Label[] labels = new Label[3];
             var bar = new ProgressBar { Left = 12, Top = 84, Width = 396, Height = 18, Maximum = (int)Math.Max(Total, 1) };
@@ -115,6 +125,7 @@ namespace cyvavo
             };
             timer.Tick += (s, e) =>
             {
+                ungate();
                 if (callback != null)
                     Complete = Math.Min(callback(), Total);
                 if (bar.Style != ProgressBarStyle.Marquee)
@@ -127,12 +138,15 @@ namespace cyvavo
                 }
             };
             dialog.Shown += (s, e) => timer.Start();
-            dialog.FormClosed += (s, e) => timer.Stop();
+            dialog.FormClosed += (s, e) => { timer.Stop(); ungate(); };
 
             lock (sync)
             {
                 if (stopped)
+                {
+                    ungate();
                     return;
+                }
                 form = dialog;
             }
             Application.Run(dialog);
