@@ -1730,7 +1730,7 @@ namespace mitebex {
 						}
 						else status += "pencr=\"0\"";
 					} else status += "pencr=\"0\"";
-					status += "</fi>";
+					status += "></fi>";
 					return;
 				} else {
 					logger.Error("Failed to get document with Id=" + fileId );

@@ -106,7 +106,7 @@ namespace Google.Apis.Drive.v2
 
     public class FilesResource
     {
-        private const string UploadPath = "upload/drive/v2/files";
+        private const string UploadPath = "/upload/drive/v2/files";
         private readonly IClientService service;
 
         public FilesResource(IClientService service)

@@ -266,6 +266,9 @@ class Handler(BaseHTTPRequestHandler):
         return "http://%s/" % (self.headers.get("Host") or "127.0.0.1:%d" % self.server.server_port)
 
     def body(self):
+        return self.data
+
+    def read_body(self):
         length = int(self.headers.get("Content-Length") or 0)
         data = self.rfile.read(length) if length else b""
         return gzip.decompress(data) if self.headers.get("Content-Encoding") == "gzip" else data
@@ -291,6 +294,7 @@ class Handler(BaseHTTPRequestHandler):
             self.wfile.write(data)
 
     def handle_any(self):
+        self.data = self.read_body()
         url = urllib.parse.urlsplit(self.path)
         self.query = dict(urllib.parse.parse_qsl(url.query, keep_blank_values=True))
         parts = [urllib.parse.unquote(p) for p in url.path.strip("/").split("/")]
