@@ -1014,9 +1014,9 @@ namespace mitebex {
 				File file = GetEntryById(entryId, ref encryptFileId);
 				if(file != null) {
 					string pathBase = System.Environment.ExpandEnvironmentVariables(APP_TEMP_DIR);
-					// Colons are removed because the timestamp string becomes part of a Windows
+					// Colons and slashes are removed because the timestamp string becomes part of a Windows
 					// file name.
-					string uniqueKey = DateTime.Now.ToString().Replace(":", "");
+					string uniqueKey = DateTime.Now.ToString().Replace(":", "").Replace("/", "");
 					string titleName = Path.GetFileName(file.Title);
 					string cachedContentFile = pathBase + titleName + "__" + uniqueKey + "__.txt";
 					string translatedFileBase = pathBase + titleName + "_" + uniqueKey;
@@ -1025,7 +1025,7 @@ namespace mitebex {
 					Stream stream = null;
 					// Documents that cannot be exported as text are rejected before any password
 					// prompt.
-					if(!GetDocumentContent(file, cachedContentFile, "plain/text", ref encryptFileId)) {
+					if(!GetDocumentContent(file, cachedContentFile, "text/plain", ref encryptFileId)) {
 						result = "<err>Only documents can be used supporting text export, please try to extract the text first in a separate text file</err>";
 						lastServerErrorMessage = "Only documents can be used supporting text export, please try to extract the text first in a separate text file";
 						return;
@@ -1104,7 +1104,7 @@ namespace mitebex {
 							ts = sb.ToString();
 							// Text that begins with NUL is treated as binary data, and reading
 							// stops there.
-							if(ts.StartsWith("\0")) {
+							if(ts.StartsWith("\0", StringComparison.Ordinal)) {
 								break;
 							}
 							if(ts == "" || ts.Trim() == "") continue;
@@ -1389,7 +1389,7 @@ namespace mitebex {
 				File file = GetEntryById(entryId, ref encryptFileId);
 				if(file != null) {
 					string pathBase = System.Environment.ExpandEnvironmentVariables(APP_TEMP_DIR);
-					string uniqueKey = DateTime.Now.ToString().Replace(":", "");
+					string uniqueKey = DateTime.Now.ToString().Replace(":", "").Replace("/", "");
 					string titleName = Path.GetFileName(file.Title);
 					string cleanedContentFile = pathBase + titleName + "_" + uniqueKey + ".txt";
 					string cachedContentFile = pathBase + titleName + "_" + uniqueKey + ".txt~";
@@ -1535,7 +1535,7 @@ namespace mitebex {
 							sb.Append(buffer, 0, numRead);
 							total += numRead;
 							ts = sb.ToString();
-							if(ts.StartsWith("\0")) {
+							if(ts.StartsWith("\0", StringComparison.Ordinal)) {
 								break;
 							}
 							if(ts == "" || ts.Trim() == "") continue;
