@@ -2231,7 +2231,7 @@ namespace mitebex {
 
 						String encryptFileId = "";
 						string encryptedFile = Path.GetTempFileName();
-						Stream stream = null;
+						Stream stream = GetDocumentContent_old(src, encryptedFile, ref encryptFileId);
 						if(stream == null) {
 							result = encryptFileId;
 							return;
@@ -2258,7 +2258,8 @@ namespace mitebex {
 						string res = "";
 
 							entryToPasswordMap.TryRemove(entryId, out res);
-						result += "encr=\"0\"/>";
+						// GetEntryById above has set result to "<okay/>", so the element is written whole.
+						result = "<okay encr=\"0\"/>";
 					} else {
 						MessageBox.Show(ST.FILE_ENCRYPT_CANCELLED, ST.FILE_ENCRYPTION, MessageBoxButtons.OK, MessageBoxIcon.Information);
 						result = STATUS_CANCELLED;

@@ -149,7 +149,14 @@ namespace cyvavo
                 }
                 form = dialog;
             }
-            Application.Run(dialog);
+            try
+            {
+                Application.Run(dialog);
+            }
+            finally
+            {
+                ungate();
+            }
         }
 
         /// <summary>
