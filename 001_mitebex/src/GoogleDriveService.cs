@@ -1498,8 +1498,8 @@ namespace mitebex {
 						string sstring;
 						while(sr.Peek() >=0) {
 							foo = new char[1024];
-							sr.Read(foo, 0, foo.Length);
-							sstring = new string(foo);
+							int read = sr.Read(foo, 0, foo.Length);
+							sstring = new string(foo, 0, read);
 							sstring = Regex.Replace(sstring, @"\r\n+", " ");
 							sstring = Regex.Replace(sstring, @"\s+", " ");
 							sstring = Regex.Replace(sstring, @"-+", @"-");

@@ -16,10 +16,12 @@ namespace Backend.Tests
     // GoogleDriveService through its COM interface against the Drive stand-in server that hosts.sh
     // starts (DRIVE_BASE_URI); dialogs are answered from another thread as a user would.
     [Collection("MSTranslateService")]
-    public class GoogleDriveServiceTests
+    public class GoogleDriveServiceTests : IDisposable
     {
         static readonly string AppDir = Environment.ExpandEnvironmentVariables("%AppData%/RalveBex Drive/");
         readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "gd" + Guid.NewGuid().ToString("N"))).FullName;
+
+        public void Dispose() { Directory.Delete(dir, true); }
 
         static mydaodriveservice.IMyDaoDriveService Login(bool caching = false, string user = "me@example.org")
         {
@@ -40,20 +42,9 @@ namespace Backend.Tests
             return Id(r);
         }
 
-        static string List(mydaodriveservice.IMyDaoDriveService s, string folder)
-        {
-            Thread.Sleep(20);
-            string r = "";
-            s.GetFolder(folder, "", ref r);
-            return r;
-        }
+        static string List(mydaodriveservice.IMyDaoDriveService s, string folder) { string r = ""; s.GetFolder(folder, "", ref r); return r; }
 
-        string Local(string name, byte[] data)
-        {
-            string path = Path.Combine(dir, name);
-            File.WriteAllBytes(path, data);
-            return path;
-        }
+        string Local(string name, byte[] data) { string path = Path.Combine(dir, name); File.WriteAllBytes(path, data); return path; }
 
         static string Upload(mydaodriveservice.IMyDaoDriveService s, string path, string folder, bool encrypted = false, int reduction = 0)
         {
@@ -70,7 +61,7 @@ namespace Backend.Tests
         {
             new Thread(() =>
             {
-                for (int i = 0; i < 1500; i++, Thread.Sleep(20))
+                for (int i = 0; i < 3000; i++, Thread.Sleep(10))
                 {
                     Form f = null;
                     try { f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Visible && x.IsHandleCreated && match(x)); } catch (InvalidOperationException) { }
@@ -81,17 +72,10 @@ namespace Backend.Tests
 
         static void AnswerPassword(string password)
         {
-            Answer(f => f is FormSetPassword, f =>
-            {
-                Control(f, "password").Text = password;
-                ((Button)Control(f, "okbutton")).PerformClick();
-            });
+            Answer(f => f is FormSetPassword, f => { Control(f, "password").Text = password; ((Button)Control(f, "okbutton")).PerformClick(); });
         }
 
-        static Control Control(Form f, string name)
-        {
-            return (Control)typeof(FormSetPassword).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
-        }
+        static Control Control(Form f, string name) { return (Control)typeof(FormSetPassword).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f); }
 
         [Fact]
         public void Login_WithAndWithoutOwnClientSecrets()
@@ -151,7 +135,7 @@ namespace Backend.Tests
         public void CopyDocument_LargeFileWithProgressDialog_RoundTrip()
         {
             var s = Login();
-            byte[] data = Random(1500000);
+            byte[] data = Random(4000000);
             bool dialog = false;
             Answer(f => f.Text == "Uploading" && (dialog = true), f => { });
             string id = Upload(s, Local("big.bin", data), Folder(s));
@@ -330,10 +314,17 @@ namespace Backend.Tests
             Assert.Equal("secret", MSTranslateService.CLIENT_SECRET);
             string path = Local("story.txt", System.Text.Encoding.UTF8.GetBytes("Hello world"));
             string id = Upload(s, path, "");
-            s.TranslateDocument(path, id, "", "de", ref r);
-            // Mono cannot hand an existing document to its program, so the last step reports that
+            // On a thread without forms: Mono's WCF call times out now and then on a thread that
+            // has shown one (seen). Mono cannot hand an existing document to its program, so the
+            // last step of both reports "Access denied"; the files are what they write.
+            var worker = new Thread(() =>
+            {
+                s.TranslateDocument(path, id, "", "de", ref r);
+                s.ExtractVoiceFromDocument(id, dir, "en", ref r);
+            });
+            worker.Start();
+            worker.Join();
             Assert.Equal("[en>de] Hello world", File.ReadAllText(Path.Combine(dir, "story_de.txt")));
-            s.ExtractVoiceFromDocument(id, dir, "en", ref r);
             Assert.True(new FileInfo(Path.Combine(dir, "story.mp3")).Length > 1000);
         }
     }
