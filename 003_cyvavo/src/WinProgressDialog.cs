@@ -54,6 +54,7 @@ namespace cyvavo
         private readonly object sync = new object();
         private Form form = null;
         private bool stopped = false;
+        private readonly System.Threading.ManualResetEvent closed = new System.Threading.ManualResetEvent(false);
         private DateTime started;
 
         public WinProgressDialog(IntPtr parentHandle)
@@ -156,11 +157,13 @@ namespace cyvavo
             finally
             {
                 ungate();
+                closed.Set();
             }
         }
 
         /// <summary>
-        /// Closes the dialog; it may be called from any thread, also before Start has shown it.
+        /// Closes the dialog and waits (up to 2 s) until it is closed; it may be called from any
+        /// thread but the dialog's own, also before Start has shown it.
         /// </summary>
         public void Stop()
         {
@@ -174,6 +177,9 @@ namespace cyvavo
                 form.BeginInvoke(new MethodInvoker(form.Close));
             else
                 form.Shown += (s, e) => form.Close();
+            // Callers abort the dialog's thread right after Stop; by then that thread has left the
+            // message loop (on Mono an abort inside the loop printed its trace, seen).
+            closed.WaitOne(2000);
         }
     }
 }
