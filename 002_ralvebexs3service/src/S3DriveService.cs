@@ -192,7 +192,9 @@ namespace ralvebexs3service
 
             s3Client = null;
             s3ClientCache = null;
-            S3Config = new AmazonS3Config() { ServiceURL = "http://s3.amazonaws.com", };
+            // RALVEBEX_S3_URL points the service at another S3 server (path-style addressing).
+            string serviceUrl = Environment.GetEnvironmentVariable("RALVEBEX_S3_URL");
+            S3Config = new AmazonS3Config() { ServiceURL = serviceUrl ?? "http://s3.amazonaws.com", ForcePathStyle = serviceUrl != null };
 
             log4net.Config.XmlConfigurator.Configure();
             logger.Debug("Amazon S3 Service started...");
@@ -290,7 +292,7 @@ namespace ralvebexs3service
 
                 UserState state = new UserState();
 
-                s3Client = Amazon.AWSClientFactory.CreateAmazonS3Client(loginUser, loginPassword, S3Config);
+                s3Client = new AmazonS3Client(loginUser, loginPassword, S3Config);
                 GetAbout(ref status);
                 if (useCacheRefresh)
                     ReadCache();
@@ -304,7 +306,7 @@ namespace ralvebexs3service
                 }
                 if (useCacheRefresh && result.StartsWith("<d>"))
                 {
-                    s3ClientCache = Amazon.AWSClientFactory.CreateAmazonS3Client(loginUser, loginPassword, S3Config);
+                    s3ClientCache = new AmazonS3Client(loginUser, loginPassword, S3Config);
                     TaskFactory factory = new TaskFactory(cacheRefresherCancelToken.Token);
                     cacheRefresherTask = factory.StartNew(f =>
                     {
@@ -641,7 +643,7 @@ namespace ralvebexs3service
                     }
                     else
                     {
-                        if(VerifyEncryption(fileId, folderName, bucketName))
+                        if(VerifyEncryption(keyName, folderName, bucketName))   // the key, as HasFileEa wants
                         {
                             if (passwordForAllEncryption.Length > 0)
                             {
@@ -1119,7 +1121,7 @@ namespace ralvebexs3service
 
                     string title = GetDocumentTitle(status);
                     string tempDir = Environment.ExpandEnvironmentVariables(APP_TEMP_DIR);
-                    string timestamp = System.DateTime.Now.ToString().Replace(":", "");
+                    string timestamp = System.DateTime.Now.ToString().Replace(":", "").Replace("/", "");   // no path separators of a date format
 
                     string trgtFilePath = tempDir + title + "_" + timestamp + ".txt~";
                     string multipastempfilename = tempDir + System.Guid.NewGuid().ToString() + "_" + timestamp;
@@ -1152,7 +1154,7 @@ namespace ralvebexs3service
 
                             linetrans = sb.ToString();
 
-                            if (linetrans.StartsWith("\0"))
+                            if (linetrans.StartsWith("\0", StringComparison.Ordinal))   // ordinal: Mono ignores "\0" in culture comparisons
                             {
                                 // We are finished
                                 break;
@@ -1291,7 +1293,7 @@ namespace ralvebexs3service
                         }
                     }
                     string tempDir = Environment.ExpandEnvironmentVariables(APP_TEMP_DIR);
-                    string timestamp = System.DateTime.Now.ToString().Replace(":", "");
+                    string timestamp = System.DateTime.Now.ToString().Replace(":", "").Replace("/", "");   // no path separators of a date format
 
                     string docFilePath = tempDir + s3FileInfo.Name + "__" + timestamp + "__.txt";
                     string multipastempfilename = tempDir + s3FileInfo.Name + "_" + timestamp;
@@ -1304,8 +1306,8 @@ namespace ralvebexs3service
                             while (!sr.EndOfStream)
                             {
                                 blockbuffer = new char[1024];
-                                sr.Read(blockbuffer, 0, blockbuffer.Length);
-                                string block = new string(blockbuffer);
+                                int read = sr.Read(blockbuffer, 0, blockbuffer.Length);
+                                string block = new string(blockbuffer, 0, read);   // the chars read, without the buffer's \0 padding
                                 block = Regex.Replace(block, @"\r\n+", " ");
                                 block = Regex.Replace(block, @"\s+", " ");
                                 block = Regex.Replace(block, @"-+", "-");
@@ -1351,7 +1353,7 @@ namespace ralvebexs3service
                             totalpos += size;
 
                             string extracted_voice = sb.ToString();
-                            if (extracted_voice.StartsWith("\0"))
+                            if (extracted_voice.StartsWith("\0", StringComparison.Ordinal))
                             {
                                 // We are finished
                                 break;
@@ -2020,6 +2022,7 @@ namespace ralvebexs3service
 
                     ExtractParentId(destFolderId, ref destFolderIdParent);
                     RemoveCacheEntry(destFolderIdParent);
+                    RemoveCacheEntry(destFolderId);
 
                     ExtractBucketAndKey(destFolderId, ref destBucketName, ref destKeyPath);
                     S3DirectoryInfo destS3Dir = new S3DirectoryInfo(s3Client, destBucketName, destKeyPath);
@@ -2557,7 +2560,8 @@ namespace ralvebexs3service
                 {
                     BucketName = bucket,
                     Key = key,
-                    Expires = System.DateTime.Now.AddMinutes(4320)
+                    Expires = System.DateTime.Now.AddMinutes(4320),
+                    Protocol = S3Config.ServiceURL.StartsWith("https") ? Protocol.HTTPS : Protocol.HTTP   // the URL takes the ServiceURL's scheme
                 });
                 if (showInBrowser)
                     System.Diagnostics.Process.Start(url);
