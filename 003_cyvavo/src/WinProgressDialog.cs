@@ -54,6 +54,7 @@ namespace cyvavo
         private readonly object sync = new object();
         private Form form = null;
         private bool stopped = false;
+        private readonly System.Threading.ManualResetEvent closed = new System.Threading.ManualResetEvent(false);
         private DateTime started;
 
         public WinProgressDialog(IntPtr parentHandle)
@@ -72,10 +73,20 @@ namespace cyvavo
         private readonly bool[] compacted = new bool[3];
 
         /// <summary>
+        /// libgdiplus on Mono crashes when two threads build forms at once (seen: a form built on
+        /// the caller's thread while this dialog starts on its own). A dialog holds this gate from
+        /// Start until its first tick; a form built beside a starting dialog waits for it. Waits
+        /// are bounded, as a dialog's thread may be aborted before it lets go.
+        /// </summary>
+        internal static readonly System.Threading.SemaphoreSlim StartGate = new System.Threading.SemaphoreSlim(1, 1);
+
+        /// <summary>
         /// Shows the dialog and returns when Stop closes it.
         /// </summary>
         public void Start(ProgressOperationCallback callback)
         {
+            bool gated = StartGate.Wait(3000);
+            Action ungate = () => { if (gated) { gated = false; StartGate.Release(); } };
             started = DateTime.Now;
             Label[] labels = new Label[3];
             var bar = new ProgressBar { Left = 12, Top = 84, Width = 396, Height = 18, Maximum = (int)Math.Max(Total, 1) };
@@ -115,6 +126,7 @@ namespace cyvavo
             };
             timer.Tick += (s, e) =>
             {
+                ungate();
                 if (callback != null)
                     Complete = Math.Min(callback(), Total);
                 if (bar.Style != ProgressBarStyle.Marquee)
@@ -127,19 +139,31 @@ namespace cyvavo
                 }
             };
             dialog.Shown += (s, e) => timer.Start();
-            dialog.FormClosed += (s, e) => timer.Stop();
+            dialog.FormClosed += (s, e) => { timer.Stop(); ungate(); };
 
             lock (sync)
             {
                 if (stopped)
+                {
+                    ungate();
                     return;
+                }
                 form = dialog;
             }
-            Application.Run(dialog);
+            try
+            {
+                Application.Run(dialog);
+            }
+            finally
+            {
+                ungate();
+                closed.Set();
+            }
         }
 
         /// <summary>
-        /// Closes the dialog; it may be called from any thread, also before Start has shown it.
+        /// Closes the dialog and waits (up to 2 s) until it is closed; it may be called from any
+        /// thread but the dialog's own, also before Start has shown it.
         /// </summary>
         public void Stop()
         {
@@ -153,6 +177,9 @@ namespace cyvavo
                 form.BeginInvoke(new MethodInvoker(form.Close));
             else
                 form.Shown += (s, e) => form.Close();
+            // Callers abort the dialog's thread right after Stop; by then that thread has left the
+            // message loop (on Mono an abort inside the loop printed its trace, seen).
+            closed.WaitOne(2000);
         }
     }
 }
