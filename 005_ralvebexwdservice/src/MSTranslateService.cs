@@ -146,7 +146,7 @@ namespace cyvavo
                 response = request.GetResponse();
                 // File.Create overwrites any existing file at filePath. If copying fails midway,
                 // the partial file stays.
-                using (Stream stream = response.GetResponseStream())
+                using (Stream stream = new BufferedStream(response.GetResponseStream()))   // buffered: Mono reads a network stream byte by byte very slowly
                 using (Stream output = File.Create(filePath))
                 {
                     Write(stream, output);
