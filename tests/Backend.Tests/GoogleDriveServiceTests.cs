@@ -59,9 +59,10 @@ namespace Backend.Tests
         // Waits for a visible form that matches and acts on it on its own thread.
         static void Answer(Func<Form, bool> match, Action<Form> act)
         {
+            int test = TestRunsAttribute.Started;
             new Thread(() =>
             {
-                for (int i = 0; i < 3000; i++, Thread.Sleep(10))
+                for (int i = 0; i < 3000 && test == TestRunsAttribute.Started; i++, Thread.Sleep(10))
                 {
                     Form f = null;
                     try { f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Visible && x.IsHandleCreated && match(x)); } catch (InvalidOperationException) { }

@@ -56,9 +56,10 @@ namespace Backend.Tests
         // Runs act on the UI thread of the first shown form of type T (exact type).
         static void Answer<T>(Action<T> act) where T : Form
         {
+            int test = TestRunsAttribute.Started;
             new Thread(() =>
             {
-                for (int i = 0; i < 300; i++)
+                for (int i = 0; i < 300 && test == TestRunsAttribute.Started; i++)
                 {
                     Thread.Sleep(100);
                     T form = null;
@@ -73,9 +74,12 @@ namespace Backend.Tests
 
         static Control Find(Form f, string name) => f.Controls.Find(name, true)[0];
         static void Password<T>(string password) where T : Form => Answer<T>(f => { Find(f, "password").Text = password; ((Button)Find(f, "okbutton")).PerformClick(); });
-        static void AnswerMessageBox(DialogResult answer) => new Thread(() =>
+        static void AnswerMessageBox(DialogResult answer)
         {
-            for (int i = 0; i < 300; i++)
+            int test = TestRunsAttribute.Started;
+            new Thread(() =>
+        {
+            for (int i = 0; i < 300 && test == TestRunsAttribute.Started; i++)
             {
                 Thread.Sleep(100);
                 Form box = null;
@@ -83,6 +87,7 @@ namespace Backend.Tests
                 if (box != null) { Thread.Sleep(300); box.BeginInvoke((MethodInvoker)(() => box.DialogResult = answer)); return; }
             }
         }) { IsBackground = true }.Start();
+        }
 
         [Fact]
         public void LoginDialogShowsValuesAndCancels()

@@ -67,9 +67,10 @@ namespace Backend.Tests
         // Acts, on its own thread, on the first shown form that matches; a dialog the code runs blocks until then.
         static void When(Func<Form, bool> match, Action<Form> act)
         {
+            int test = TestRunsAttribute.Started;
             new Thread(() =>
             {
-                for (int i = 0; i < 300; i++)
+                for (int i = 0; i < 300 && test == TestRunsAttribute.Started; i++)
                 {
                     Thread.Sleep(100);
                     Form form = null;
