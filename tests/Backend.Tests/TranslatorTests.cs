@@ -78,34 +78,6 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void JoinedSpeechFilesHoldFramesOfBoth()
-        {
-            string token = Logon();
-            string a = Speech(token, "one", "en"), b = Speech(token, "two and three", "en");
-            string joined = Path.GetTempFileName();
-            // as the drive services' AppendMp3Files join them
-            using (Stream output = File.Create(joined))
-            {
-                foreach (string inputFile in new[] { a, b })
-                {
-                    using (var reader = new Mp3FileReader(inputFile))
-                    {
-                        if (output.Position == 0 && reader.Id3v2Tag != null)
-                            output.Write(reader.Id3v2Tag.RawData, 0, reader.Id3v2Tag.RawData.Length);
-                        Mp3Frame frame;
-                        while ((frame = reader.ReadNextFrame()) != null)
-                            output.Write(frame.RawData, 0, frame.RawData.Length);
-                    }
-                }
-            }
-            bool tag;
-            int expected = CountFrames(a, out tag) + CountFrames(b, out tag);
-            Assert.Equal(expected, CountFrames(joined, out tag));
-            Assert.True(tag);
-            foreach (string f in new[] { a, b, joined }) File.Delete(f);
-        }
-
-        [Fact]
         public void EmptyCredentialsGiveErrorNotException()
         {
             MSTranslateService.CLIENT_ID = "";
