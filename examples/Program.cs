@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using System.Windows.Forms;
 
 /// <summary>
 /// Plays the COM client here, where there is no COM runtime: creates a COM class of Backend.exe
@@ -34,7 +36,7 @@ internal static class Example
         object instance = Activator.CreateInstance(comClass);
 
         string line;
-        while ((line = Console.ReadLine()) != null)
+        while ((line = ReadLine()) != null)
         {
             List<string> words = new List<string>();
             foreach (Match m in Regex.Matches(line, "\"([^\"]*)\"|(\\S+)"))
@@ -71,5 +73,17 @@ internal static class Example
             }
         }
         return 0;
+    }
+
+    /// <summary>
+    /// Reads the next line while this thread's messages flow, as the COM server's message loop
+    /// (ComServer.Main) runs between calls: a form a call showed non-modally is drawn and answers.
+    /// </summary>
+    private static string ReadLine()
+    {
+        Task<string> read = Task.Run(() => Console.ReadLine());
+        while (!read.Wait(20))
+            Application.DoEvents();
+        return read.Result;
     }
 }
