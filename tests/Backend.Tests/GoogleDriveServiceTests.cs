@@ -315,16 +315,11 @@ namespace Backend.Tests
             Assert.Equal("secret", MSTranslateService.CLIENT_SECRET);
             string path = Local("story.txt", System.Text.Encoding.UTF8.GetBytes("Hello world"));
             string id = Upload(s, path, "");
-            // On a thread without forms: Mono's WCF call times out now and then on a thread that
-            // has shown one (seen). Mono cannot hand an existing document to its program, so the
-            // last step of both reports "Access denied"; the files are what they write.
-            var worker = new Thread(() =>
-            {
-                s.TranslateDocument(path, id, "", "de", ref r);
-                s.ExtractVoiceFromDocument(id, dir, "en", ref r);
-            });
-            worker.Start();
-            worker.Join();
+            // On the thread that Login showed its note on, as the program calls. Mono cannot hand
+            // an existing document to its program, so the last step of both reports "Access
+            // denied"; the files are what they write.
+            s.TranslateDocument(path, id, "", "de", ref r);
+            s.ExtractVoiceFromDocument(id, dir, "en", ref r);
             Assert.Equal("[en>de] Hello world", File.ReadAllText(Path.Combine(dir, "story_de.txt")));
             Assert.True(new FileInfo(Path.Combine(dir, "story.mp3")).Length > 1000);
         }

@@ -3,6 +3,7 @@
 // the env var MST_SOAP_URL points the SOAP address elsewhere.
 using System;
 using System.ServiceModel;
+using System.Threading;
 
 namespace ralvebexwdservice.ServiceTranslate
 {
@@ -28,7 +29,18 @@ namespace ralvebexwdservice.ServiceTranslate
 
         public string Translate(string appId, string text, string from, string to, string contentType, string category)
         {
-            return base.Channel.Translate(appId, text, from, to, contentType, category);
+            // Mono's WCF call times out now and then on a thread that holds a Windows Forms
+            // synchronization context (seen): the call runs without it.
+            SynchronizationContext context = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(null);
+            try
+            {
+                return base.Channel.Translate(appId, text, from, to, contentType, category);
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(context);
+            }
         }
     }
 }
