@@ -10,6 +10,9 @@ namespace ralvebexwdservice
     /// </summary>
     public class FormWDUserData : Form
     {
+        // Built before the base form: waits while a progress dialog starts on another thread.
+        private bool gated = cyvavo.WinProgressDialog.StartGate.Wait(3000);
+
         public string User { get; set; }
         public string Password { get; set; }
         public string DisplayName { get; set; }
@@ -56,6 +59,16 @@ namespace ralvebexwdservice
             var box = new TextBox { Text = value ?? "", Location = new Point(115, top), Size = new Size(295, 22) };
             Controls.Add(box);
             return box;
+        }
+
+        protected override void SetVisibleCore(bool value)
+        {
+            base.SetVisibleCore(value);
+            if (gated)
+            {
+                gated = false;
+                cyvavo.WinProgressDialog.StartGate.Release();
+            }
         }
 
         private void okButton_Click(object sender, EventArgs e)
