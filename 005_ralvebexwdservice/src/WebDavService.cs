@@ -1334,7 +1334,7 @@ namespace ralvebexwdservice{
                 {
                     if (!doDecrpytion)
                     {
-                        using (var localFile = new FileStream(localPath, FileMode.OpenOrCreate, FileAccess.Write))
+                        using (var localFile = new FileStream(localPath, FileMode.Create, FileAccess.Write))
                         {
                             davService.DownloadFile(fname, parent, localFile);
                         }
@@ -1347,7 +1347,7 @@ namespace ralvebexwdservice{
                         {
                             davService.DownloadFile( fname, parent, tmpFile);
                         }
-                        using (var localFile = new FileStream(localPath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read))
+                        using (var localFile = new FileStream(localPath, FileMode.Create, FileAccess.Write, FileShare.Read))
                         {
                             using (var tmpFile = new FileStream(tmpEncryptzedFile, FileMode.Open, FileAccess.Read, FileShare.Read))
                             {

@@ -190,7 +190,7 @@ namespace Backend.Tests
             service = Login();
             Assert.Matches("t=\"plain.txt\"[^>]* encr=\"1\"", Root(service));
             TypePassword<FormGetPassword>("secret1");
-            service.CopyDocumentToLocal(Local("back.txt"), "/plain.txt", ref result);
+            service.CopyDocumentToLocal(Local("back.txt", new string('x', 3000)), "/plain.txt", ref result);
             Assert.Equal("<fi id=\"/plain.txt\" t=\"plain.txt\" encr=\"1\" pencr=\"0\"></fi>", result);
             Assert.Equal("the plain text", File.ReadAllText(Local("back.txt")));
         }
@@ -265,8 +265,9 @@ namespace Backend.Tests
 
             bool asked = false;
             When(f => f is FormGetPassword, f => { asked = true; f.Close(); });
-            service.CopyDocumentToLocal(Local("enc2.txt"), "/enc.txt", ref result);
+            service.CopyDocumentToLocal(Local("enc2.txt", new string('x', 3000)), "/enc.txt", ref result);
             Assert.Contains("encr=\"0\"", result);
+            Assert.Equal("encrypted words", File.ReadAllText(Local("enc2.txt")));
             Assert.False(asked);
         }
 
