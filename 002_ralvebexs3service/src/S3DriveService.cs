@@ -1645,7 +1645,7 @@ namespace ralvebexs3service
                 else
                     status += "pencr=\"0\"";
 
-                status += "</fi>";
+                status += "></fi>";
 
             }
             catch (Exception e)
@@ -1750,7 +1750,7 @@ namespace ralvebexs3service
                 else
                     status += "pencr=\"0\"";
 
-                status += "</fi>";
+                status += "></fi>";
 
             }
             catch (Exception e)

@@ -50,7 +50,7 @@ namespace Backend.Tests
         { string r = ""; s.CopyDocumentToRemote(local, folder, enc, red, ref r); Assert.StartsWith("<fi id=", r); return r; }
         static string Folder(mydaodriveservice.IMyDaoDriveService s, string id) { string r = ""; s.GetFolder(id, id, ref r); return r; }
         static string Download(mydaodriveservice.IMyDaoDriveService s, string id)
-        { string path = Path.Combine(Dir, Guid.NewGuid() + ".dl"), r = ""; s.CopyDocumentToLocal(path, id, ref r); Assert.StartsWith("<fi id=", r); return File.ReadAllText(path); }
+        { string path = Path.Combine(Dir, Guid.NewGuid() + ".dl"), r = ""; s.CopyDocumentToLocal(path, id, ref r); Assert.Matches("^<fi id=[^<>]*></fi>$", r); return File.ReadAllText(path); }
         static string Size(string listing, string id) => Regex.Match(listing, Regex.Escape("id=\"" + id + "\"") + "[^>]*sz=\"(\\d+)\"").Groups[1].Value;
 
         // Runs act on the UI thread of the first shown form of type T (exact type).
