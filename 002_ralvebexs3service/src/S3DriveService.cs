@@ -2373,33 +2373,34 @@ namespace ralvebexs3service
                                     passwordForAllDecryption = pwForm.Password;
                                 }
                                 decryptPassword = pwForm.Password;
-                                S3FileInfo info = new S3FileInfo(s3Client, bucket, keyPath);
-                                string encFile = Path.GetTempFileName();
-                                info.CopyToLocal(encFile, true);
-                                string needTemp = Path.GetTempFileName();
-                                FileStream fs = File.Create(needTemp);
-                                string entry = "";
-                                using (FileStream es = new FileStream(encFile, FileMode.Open, FileAccess.Read, FileShare.Read))
-                                {
-                                    Cryptography.DecryptStream<RijndaelManaged>(es, fs, decryptPassword, ref entry);
-                                }
-                                Stream s3Stream = info.OpenWrite();
-                                FileStream temp = File.Open(needTemp, FileMode.Open);
-                                temp.CopyTo(s3Stream);
-                                s3Stream.Flush();
-                                s3Stream.Close();
-
-                                SetEncryption(entryId, false, ref entry);
-                                string x = "";
-                                entryToPasswordMap.TryRemove(entryId, out x);
-                                result += "encr=\"0\"/>";
                             }
                             else
                             {
                                 MessageBox.Show(ST.FILE_DECRYPT_CANCELLED, ST.FILE_DECRYPTION, MessageBoxButtons.OK, MessageBoxIcon.Information);
                                 result = STATUS_CANCELLED;
+                                return;
                             }
                         }
+                        S3FileInfo info = new S3FileInfo(s3Client, bucket, keyPath);
+                        string encFile = Path.GetTempFileName();
+                        info.CopyToLocal(encFile, true);
+                        string needTemp = Path.GetTempFileName();
+                        FileStream fs = File.Create(needTemp);
+                        string entry = "";
+                        using (FileStream es = new FileStream(encFile, FileMode.Open, FileAccess.Read, FileShare.Read))
+                        {
+                            Cryptography.DecryptStream<RijndaelManaged>(es, fs, decryptPassword, ref entry);
+                        }
+                        Stream s3Stream = info.OpenWrite();
+                        FileStream temp = File.Open(needTemp, FileMode.Open);
+                        temp.CopyTo(s3Stream);
+                        s3Stream.Flush();
+                        s3Stream.Close();
+
+                        SetEncryption(entryId, false, ref entry);
+                        string x = "";
+                        entryToPasswordMap.TryRemove(entryId, out x);
+                        result += "encr=\"0\"/>";
                     }
                     else
                     {

@@ -252,6 +252,12 @@ namespace Backend.Tests
             Assert.True(((S3DriveService)other).HasFileEa("t.txt", b.TrimEnd(':', '\\'), "encrypt", ref meta));
             Assert.Equal("False", meta);
             Assert.Equal("toggle me", Download(Login(), b + "t.txt"));
+            // encrypted again with the password this session knows: no dialog asks for it
+            s.UpdateDocument(Local("t3.txt", "toggle me"), b + "t.txt", true, 0, ref r);
+            AnswerMessageBox(DialogResult.Yes);
+            s.ToggleEncryption(b + "t.txt", true, ref r);
+            Assert.Equal("<okay encr=\"0\"/>", r);
+            Assert.Equal("toggle me", Download(Login(), b + "t.txt"));
         }
 
         [Fact]
