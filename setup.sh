@@ -4,7 +4,7 @@
 set -eu
 cd "$(dirname "$0")"
 need=()
-for p in mono-complete xvfb xauth rclone tesseract-ocr xdg-utils gcc; do
+for p in mono-complete xvfb xauth rclone tesseract-ocr xdg-utils gcc tzdata; do
     dpkg -s "$p" >/dev/null 2>&1 || need+=("$p")
 done
 if [ ${#need[@]} -gt 0 ]; then

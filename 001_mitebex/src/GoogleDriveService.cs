@@ -966,7 +966,7 @@ namespace mitebex {
 				fileId = fileCreated.Id;
 				result += "id=\"" + fileCreated.Id + "\" ";
 				result += "uri=\"" + PrepareUrl(fileCreated.AlternateLink) + "\" ";
-				DateTime updateTime = fileCreated.ModifiedDate.Value;
+				DateTime updateTime = fileCreated.ModifiedDate.Value.ToLocalTime();
 				result += "up=\"" + updateTime.ToString("yyyyMMddHHmmss") + "\" ";
 				result += "encr=\"" + (encrypted==true?"1":"0") + "\" ";
 				result += "for=\"" + fileCreated.MimeType + "\">";

@@ -102,7 +102,8 @@ namespace Backend.Tests
         {
             var s = Login();
             string folder = Folder(s), sub = Folder(s, folder);
-            Upload(s, Local("pic.png", Png(40, 30)), folder);
+            string pic = "";
+            s.CopyDocumentToRemote(Local("pic.png", Png(40, 30)), folder, false, 0, ref pic);
             string doc = "";
             s.CreateFile(Path.Combine(dir, "notes.txt"), folder, false, ref doc);
             string r = "";
@@ -110,6 +111,8 @@ namespace Backend.Tests
             string list = List(s, folder);
             Assert.Matches("<fo id=\"" + sub + "\" t=\"f\\w+\" ro=\"True\" for=\"application/vnd.google-apps.folder\" sz=\"\" cr=\"\\d{14}\" uri=\"http[^\"]+\" up=\"\\d{14}\"></fo>", list);
             Assert.Matches("<fi id=\"\\w+\" t=\"pic.png\" th=\"true\" ro=\"True\" for=\"image/png\" sz=\"\\d+\" cr=\"\\d{14}\"", list);
+            // the upload gives its time as the listing does, in local time
+            Assert.Matches("t=\"pic.png\"[^>]* " + Regex.Match(pic, "up=\"\\d{14}\"").Value, list);
             Assert.Contains("t=\"Report.docx\" ro=\"True\" for=\"application/vnd.google-apps.document\"", list);
             s.GetRootFolder(ref r);
             Assert.Contains("<fo id=\"" + folder + "\"", r);
