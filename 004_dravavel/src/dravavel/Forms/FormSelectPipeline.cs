@@ -135,6 +135,7 @@ namespace dravavel.Forms
             t.IsBackground = true;
             t.SetApartmentState(ApartmentState.STA);
             t.Start();
+            t.Join(); // Mono's Windows Forms cannot draw from two threads at once: the form waits for the dialog
         }
         // Displays the dialog box in the worker thread.
         private void SelectSourceFolder()
@@ -172,6 +173,7 @@ namespace dravavel.Forms
             t.IsBackground = true;
             t.SetApartmentState(ApartmentState.STA);
             t.Start();
+            t.Join();
         }
         // Displays the dialog box in the worker thread.
         private void SelectTargetFolder()
