@@ -9,10 +9,8 @@ namespace mitebex
     /// A small non-modal note shown at sign-in: a client_secrets.json of the user's own Google API
     /// project, put in the app data folder, is used for the sign-in. The button opens that folder.
     /// </summary>
-    public class CreateOwnProjectForm : Form
+    public class CreateOwnProjectForm : cyvavo.GatedForm
     {
-        // Built before the base form: waits while a progress dialog starts on another thread.
-        private bool gated = cyvavo.WinProgressDialog.StartGate.Wait(3000);
         private readonly string folder = Environment.ExpandEnvironmentVariables("%AppData%\\RalveBex Drive\\");
 
         public CreateOwnProjectForm()
@@ -30,16 +28,6 @@ namespace mitebex
             StartPosition = FormStartPosition.CenterScreen;
             ShowInTaskbar = false;
             CancelButton = close;
-        }
-
-        protected override void SetVisibleCore(bool value)
-        {
-            base.SetVisibleCore(value);
-            if (gated)
-            {
-                gated = false;
-                cyvavo.WinProgressDialog.StartGate.Release();
-            }
         }
     }
 }

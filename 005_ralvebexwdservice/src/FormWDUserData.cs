@@ -8,11 +8,8 @@ namespace ralvebexwdservice
     /// Asks for the WebDAV account: display name, server URL, user and password, filled with the
     /// values passed in. OK hands the fields on; Cancel or closing the window sets Cancelled.
     /// </summary>
-    public class FormWDUserData : Form
+    public class FormWDUserData : cyvavo.GatedForm
     {
-        // Built before the base form: waits while a progress dialog starts on another thread.
-        private bool gated = cyvavo.WinProgressDialog.StartGate.Wait(3000);
-
         public string User { get; set; }
         public string Password { get; set; }
         public string DisplayName { get; set; }
@@ -59,16 +56,6 @@ namespace ralvebexwdservice
             var box = new TextBox { Text = value ?? "", Location = new Point(115, top), Size = new Size(295, 22) };
             Controls.Add(box);
             return box;
-        }
-
-        protected override void SetVisibleCore(bool value)
-        {
-            base.SetVisibleCore(value);
-            if (gated)
-            {
-                gated = false;
-                cyvavo.WinProgressDialog.StartGate.Release();
-            }
         }
 
         private void okButton_Click(object sender, EventArgs e)
