@@ -78,15 +78,15 @@ namespace Backend.Tests
         {
             int test = TestRunsAttribute.Started;
             new Thread(() =>
-        {
-            for (int i = 0; i < 300 && test == TestRunsAttribute.Started; i++)
             {
-                Thread.Sleep(100);
-                Form box = null;
-                try { box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.Visible); } catch (InvalidOperationException) { }
-                if (box != null) { Thread.Sleep(300); box.BeginInvoke((MethodInvoker)(() => box.DialogResult = answer)); return; }
-            }
-        }) { IsBackground = true }.Start();
+                for (int i = 0; i < 300 && test == TestRunsAttribute.Started; i++)
+                {
+                    Thread.Sleep(100);
+                    Form box = null;
+                    try { box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.Visible); } catch (InvalidOperationException) { }
+                    if (box != null) { Thread.Sleep(300); box.BeginInvoke((MethodInvoker)(() => box.DialogResult = answer)); return; }
+                }
+            }) { IsBackground = true }.Start();
         }
 
         [Fact]
