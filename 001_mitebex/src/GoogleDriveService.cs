@@ -1708,9 +1708,8 @@ namespace mitebex {
 							status = copyStatus;
 							return;
 						}
-						// OpenOrCreate does not truncate: when an existing file is longer than the
-						// decrypted output, its trailing bytes remain.
-						using(FileStream output = new System.IO.FileStream(localPath, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.Write, System.IO.FileShare.Read)) {
+						// Create truncates an existing local file, so none of its old bytes remain.
+						using(FileStream output = new System.IO.FileStream(localPath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.Read)) {
 							using(FileStream input = new System.IO.FileStream(tempPath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read)) {
 								Cryptography.DecryptStream<RijndaelManaged>(input, output, password, ref ofileId);
 							}
@@ -2795,7 +2794,7 @@ namespace mitebex {
 				File doc = GetEntryById(entryId, ref encryptFileId);
 				if(doc != null && doc.ThumbnailLink.Length>0) {
 					var downloader = new MediaDownloader(driveService);
-					using(var fileStream = new FileStream(localPath, FileMode.OpenOrCreate, FileAccess.Write)) {
+					using(var fileStream = new FileStream(localPath, FileMode.Create, FileAccess.Write)) {
 						var progress = downloader.Download(doc.ThumbnailLink, fileStream);
 					}
 				}

@@ -167,6 +167,8 @@ namespace Backend.Tests
             Assert.StartsWith("<err>", r);
             t = Login();
             AnswerPassword("pass1");
+            // over a longer local file, which the download replaces whole
+            File.WriteAllBytes(back, Random(8000));
             t.CopyDocumentToLocal(back, id, ref r);
             Assert.Equal("<fi id=\"" + id + "\" encr=\"1\" pencr=\"0\"></fi>", r);
             Assert.Equal(data, File.ReadAllBytes(back));
@@ -300,9 +302,13 @@ namespace Backend.Tests
         public void GetThumbnail_WritesScaledImage()
         {
             var s = Login();
-            string id = Upload(s, Local("wide.png", Png(880, 440)), ""), thumb = Path.Combine(dir, "th.png"), r = "";
+            string id = Upload(s, Local("wide.png", Png(880, 440)), ""), thumb = Local("th.png", Random(100000)), r = "";
+            // over a longer file, which the thumbnail replaces whole
             s.GetThumbnail(id, thumb, ref r);
             Assert.Equal("<okay/>", r);
+            string fresh = Path.Combine(dir, "fresh.png");
+            s.GetThumbnail(id, fresh, ref r);
+            Assert.Equal(File.ReadAllBytes(fresh), File.ReadAllBytes(thumb));
             using (var img = Image.FromFile(thumb)) Assert.Equal(new Size(220, 110), img.Size);
             s.GetThumbnail(Upload(s, Local("n.txt", new byte[] { 65 }), ""), thumb, ref r);
             Assert.StartsWith("<err>", r);
