@@ -711,6 +711,7 @@ namespace mitebex {
 					r.Convert = false;
 					body = r.Execute();
 					fileId = body.Id;
+					AddFileEa(fileId, META_DATA_ENCRYPT, true.ToString());
 					body = GetEntryById(fileId, ref encVal);
 				} else if(body.MimeType != createFormat && !isEncrypted) {
 					// save as original Format

@@ -210,6 +210,28 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void UpdateDocument_EncryptedGoogleDocument_NewFileStaysEncrypted()
+        {
+            var s = Login();
+            string path = Path.Combine(dir, "n.txt"), r = "";
+            s.CreateFile(path, "", false, ref r);
+            Assert.Contains("for=\"application/vnd.google-apps.document\"", r);
+            string id = Id(r);
+            s.ToggleEncryption(id, false, ref r);
+            // the local text differs from the remote type: the document is replaced by a new file
+            File.WriteAllText(path, "secret notes");
+            AnswerPassword("pass4");
+            s.UpdateDocument(path, id, false, 0, ref r);
+            Assert.Contains("encr=\"1\"", r);
+            string back = Path.Combine(dir, "back.txt");
+            var t = Login();
+            AnswerPassword("pass4");
+            t.CopyDocumentToLocal(back, Id(r), ref r);
+            Assert.Contains("encr=\"1\"", r);
+            Assert.Equal("secret notes", File.ReadAllText(back));
+        }
+
+        [Fact]
         public void CreateRenameMoveDelete()
         {
             var s = Login();
