@@ -1022,7 +1022,7 @@ namespace mitebex {
 					string cachedContentFile = pathBase + titleName + "__" + uniqueKey + "__.txt";
 					string translatedFileBase = pathBase + titleName + "_" + uniqueKey;
 					fi = new FileInfo(file.Title);
-					string fileNameBase = fi.Name.Replace(fi.Extension, "");
+					string fileNameBase = Path.GetFileNameWithoutExtension(fi.Name);
 					Stream stream = null;
 					// Documents that cannot be exported as text are rejected before any password
 					// prompt.
@@ -1189,7 +1189,7 @@ namespace mitebex {
 					string cachedContentFile = pathBase + titleName + "__" + uniqueKey + "__.txt";
 					string translatedFileBase = pathBase + titleName + "_" + uniqueKey;
 					fi = new FileInfo(file.Title);
-					string fileNameBase = fi.Name.Replace(fi.Extension, "");
+					string fileNameBase = Path.GetFileNameWithoutExtension(fi.Name);
 					Stream stream = null;
 					string downloadUrl = file.DownloadUrl;
 						if(String.IsNullOrEmpty(downloadUrl)) {
@@ -1396,13 +1396,13 @@ namespace mitebex {
 					string cachedContentFile = pathBase + titleName + "_" + uniqueKey + ".txt~";
 					string translatedFileName = pathBase + titleName + "_" + uniqueKey;
 					fi = new FileInfo(file.Title);
-					string fileNameBase = fi.Name.Replace(fi.Extension, "");
+					string fileNameBase = Path.GetFileNameWithoutExtension(fi.Name);
 
 					// With no language given, it is taken from a two-letter suffix after an
 					// underscore in the title. For example, "Notes_de.txt" gives "de".
 					if(language == "") {
 						FileInfo fiLang = new FileInfo(file.Title);
-						string fileNameLang = fiLang.Name.Replace(fiLang.Extension, "");
+						string fileNameLang = Path.GetFileNameWithoutExtension(fiLang.Name);
 						if(fileNameLang.Length > 3) {
 							fileNameLang = fileNameLang.Substring(fileNameLang.Length - 3);
 							if(fileNameLang.StartsWith("_")) {

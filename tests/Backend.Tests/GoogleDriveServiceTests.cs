@@ -354,5 +354,23 @@ namespace Backend.Tests
             Assert.Equal("[en>de] Hello world", File.ReadAllText(Path.Combine(dir, "story_de.txt")));
             Assert.True(new FileInfo(Path.Combine(dir, "story.mp3")).Length > 1000);
         }
+
+        [Fact]
+        public void TranslateDocument_And_ExtractVoice_GoogleDocumentTitleWithoutExtension()
+        {
+            var s = Login();
+            string path = Path.Combine(dir, "notes.txt"), r = "";
+            s.ExtensionFunc1("x", "y", "client", "secret", "", ref r);
+            s.CreateFile(path, "", false, ref r);
+            string id = Id(r);
+            File.WriteAllText(path, "Hello world");
+            s.UpdateDocument(path, id, false, 0, ref r);
+            s.RenameEntry("Report", id, "", "", ref r);
+            // see above for the thread and the "Access denied" of the last step
+            s.TranslateDocument(path, id, "", "de", ref r);
+            Assert.Equal("[en>de] Hello world", File.ReadAllText(Path.Combine(dir, "Report_de.txt")));
+            s.ExtractVoiceFromDocument(id, dir, "", ref r);
+            Assert.True(new FileInfo(Path.Combine(dir, "Report.mp3")).Length > 1000);
+        }
     }
 }
