@@ -330,7 +330,7 @@ namespace mitebex {
 						CancellationToken ct = (factory as TaskFactory).CancellationToken;
 						// Used as a cancellable 2500 ms pause before the first pass. It throws
 						// OperationCanceledException when the token fires.
-						cacheRefresherTask.Wait(CACHE_REFRESH_DELAY, ct);
+						Task.Delay(CACHE_REFRESH_DELAY).Wait(ct);
 						// Walks the folder tree from the root again and again until cancellation.
 						while(true) {
 							if(ct.IsCancellationRequested) return;
