@@ -459,8 +459,8 @@ namespace mitebex {
 			}
 
 			DateTime start = DateTime.Now;
-			if(folderMap.ContainsKey(folderId)) {
-				CacheItem c = folderMap[folderId];
+			CacheItem c;
+			if(folderMap.TryGetValue(folderId, out c)) {
 				TimeSpan ts = DateTime.Now - c.Modified;
 				if(ts.TotalSeconds < FOLDER_DELAY) {
 					result = c.Content;
@@ -2152,8 +2152,7 @@ namespace mitebex {
 			if(folderId == "") folderId = DOCS_ROOT;
 			CacheItem removedItem = null;
 			CacheItem c = null;
-			if(folderMap.ContainsKey(folderId)) {
-				c = folderMap[folderId];
+			if(folderMap.TryGetValue(folderId, out c)) {
 				bool lockTaken = false;
 				try {
 					Monitor.Enter(c, ref lockTaken);
