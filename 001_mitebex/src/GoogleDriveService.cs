@@ -685,6 +685,7 @@ namespace mitebex {
 				}
 				// An empty upload stream is replaced by a single space byte.
 				if(myfileStream.Length == 0) {
+					myfileStream.Close();
 					string txt = " ";
 					byte[] bt = System.Text.Encoding.ASCII.GetBytes(txt);
 					myfileStream = new System.IO.MemoryStream(bt); ;
