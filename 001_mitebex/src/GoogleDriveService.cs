@@ -996,6 +996,9 @@ namespace mitebex {
 				result = "<err>" + e.Message + "</err>";
 			} finally {
 				if(myfileStream != null) myfileStream.Close();
+				if(encryptedFile.Length > 0) {
+					System.IO.File.Delete(encryptedFile);
+				}
 				if(reducedFile != null) {
 					System.IO.File.Delete(reducedFile);
 				}
