@@ -1509,7 +1509,7 @@ namespace mitebex {
 							sstring = Regex.Replace(sstring, @"\s+", " ");
 							sstring = Regex.Replace(sstring, @"-+", @"-");
 							ts = sstring.Replace("_", "");
-							ts = ts.TrimEnd();
+							if(sr.Peek() < 0) ts = ts.TrimEnd();
 							if(ts.Length>0) {
 								sw.Write(ts);
 							}
