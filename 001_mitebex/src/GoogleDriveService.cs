@@ -1643,13 +1643,14 @@ namespace mitebex {
 			foreach(string inputFile in inputFiles) {
 				FileInfo fi = new FileInfo(inputFile);
 				if(fi.Length == 0) continue;
-				var mp3 = new Mp3FileReader(inputFile);
-				if(output.Position == 0 && mp3.Id3v2Tag != null) {
-					output.Write(mp3.Id3v2Tag.RawData, 0, mp3.Id3v2Tag.RawData.Length);
-				}
-				Mp3Frame rawFrame;
-				while((rawFrame = mp3.ReadNextFrame()) != null) {
-					output.Write(rawFrame.RawData, 0, rawFrame.RawData.Length);
+				using(var mp3 = new Mp3FileReader(inputFile)) {
+					if(output.Position == 0 && mp3.Id3v2Tag != null) {
+						output.Write(mp3.Id3v2Tag.RawData, 0, mp3.Id3v2Tag.RawData.Length);
+					}
+					Mp3Frame rawFrame;
+					while((rawFrame = mp3.ReadNextFrame()) != null) {
+						output.Write(rawFrame.RawData, 0, rawFrame.RawData.Length);
+					}
 				}
 			}
 		}
