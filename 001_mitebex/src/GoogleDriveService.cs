@@ -2849,10 +2849,10 @@ namespace mitebex {
 			}
 		}
 		/// <summary>
-		/// Finds a codec by MIME type among the decoders the system has installed.
+		/// Finds a codec by MIME type among the encoders the system has installed.
 		/// </summary>
 		private static ImageCodecInfo GetEncoder(string mimeType) {
-			ImageCodecInfo[] codecs = ImageCodecInfo.GetImageDecoders();
+			ImageCodecInfo[] codecs = ImageCodecInfo.GetImageEncoders();
 			foreach(ImageCodecInfo codec in codecs) {
 				if(codec.MimeType == mimeType) {
 					return codec;
