@@ -330,7 +330,7 @@ namespace mitebex {
 						CancellationToken ct = (factory as TaskFactory).CancellationToken;
 						// Used as a cancellable 2500 ms pause before the first pass. It throws
 						// OperationCanceledException when the token fires.
-						cacheRefresherTask.Wait(CACHE_REFRESH_DELAY, ct);
+						Task.Delay(CACHE_REFRESH_DELAY).Wait(ct);
 						// Walks the folder tree from the root again and again until cancellation.
 						while(true) {
 							if(ct.IsCancellationRequested) return;
@@ -459,8 +459,8 @@ namespace mitebex {
 			}
 
 			DateTime start = DateTime.Now;
-			if(folderMap.ContainsKey(folderId)) {
-				CacheItem c = folderMap[folderId];
+			CacheItem c;
+			if(folderMap.TryGetValue(folderId, out c)) {
 				TimeSpan ts = DateTime.Now - c.Modified;
 				if(ts.TotalSeconds < FOLDER_DELAY) {
 					result = c.Content;
@@ -685,6 +685,7 @@ namespace mitebex {
 				}
 				// An empty upload stream is replaced by a single space byte.
 				if(myfileStream.Length == 0) {
+					myfileStream.Close();
 					string txt = " ";
 					byte[] bt = System.Text.Encoding.ASCII.GetBytes(txt);
 					myfileStream = new System.IO.MemoryStream(bt); ;
@@ -711,6 +712,7 @@ namespace mitebex {
 					r.Convert = false;
 					body = r.Execute();
 					fileId = body.Id;
+					AddFileEa(fileId, META_DATA_ENCRYPT, true.ToString());
 					body = GetEntryById(fileId, ref encVal);
 				} else if(body.MimeType != createFormat && !isEncrypted) {
 					// save as original Format
@@ -994,6 +996,9 @@ namespace mitebex {
 				result = "<err>" + e.Message + "</err>";
 			} finally {
 				if(myfileStream != null) myfileStream.Close();
+				if(encryptedFile.Length > 0) {
+					System.IO.File.Delete(encryptedFile);
+				}
 				if(reducedFile != null) {
 					System.IO.File.Delete(reducedFile);
 				}
@@ -1021,7 +1026,7 @@ namespace mitebex {
 					string cachedContentFile = pathBase + titleName + "__" + uniqueKey + "__.txt";
 					string translatedFileBase = pathBase + titleName + "_" + uniqueKey;
 					fi = new FileInfo(file.Title);
-					string fileNameBase = fi.Name.Replace(fi.Extension, "");
+					string fileNameBase = Path.GetFileNameWithoutExtension(fi.Name);
 					Stream stream = null;
 					// Documents that cannot be exported as text are rejected before any password
 					// prompt.
@@ -1188,7 +1193,7 @@ namespace mitebex {
 					string cachedContentFile = pathBase + titleName + "__" + uniqueKey + "__.txt";
 					string translatedFileBase = pathBase + titleName + "_" + uniqueKey;
 					fi = new FileInfo(file.Title);
-					string fileNameBase = fi.Name.Replace(fi.Extension, "");
+					string fileNameBase = Path.GetFileNameWithoutExtension(fi.Name);
 					Stream stream = null;
 					string downloadUrl = file.DownloadUrl;
 						if(String.IsNullOrEmpty(downloadUrl)) {
@@ -1395,13 +1400,13 @@ namespace mitebex {
 					string cachedContentFile = pathBase + titleName + "_" + uniqueKey + ".txt~";
 					string translatedFileName = pathBase + titleName + "_" + uniqueKey;
 					fi = new FileInfo(file.Title);
-					string fileNameBase = fi.Name.Replace(fi.Extension, "");
+					string fileNameBase = Path.GetFileNameWithoutExtension(fi.Name);
 
 					// With no language given, it is taken from a two-letter suffix after an
 					// underscore in the title. For example, "Notes_de.txt" gives "de".
 					if(language == "") {
 						FileInfo fiLang = new FileInfo(file.Title);
-						string fileNameLang = fiLang.Name.Replace(fiLang.Extension, "");
+						string fileNameLang = Path.GetFileNameWithoutExtension(fiLang.Name);
 						if(fileNameLang.Length > 3) {
 							fileNameLang = fileNameLang.Substring(fileNameLang.Length - 3);
 							if(fileNameLang.StartsWith("_")) {
@@ -1504,7 +1509,7 @@ namespace mitebex {
 							sstring = Regex.Replace(sstring, @"\s+", " ");
 							sstring = Regex.Replace(sstring, @"-+", @"-");
 							ts = sstring.Replace("_", "");
-							ts = ts.TrimEnd();
+							if(sr.Peek() < 0) ts = ts.TrimEnd();
 							if(ts.Length>0) {
 								sw.Write(ts);
 							}
@@ -1638,13 +1643,14 @@ namespace mitebex {
 			foreach(string inputFile in inputFiles) {
 				FileInfo fi = new FileInfo(inputFile);
 				if(fi.Length == 0) continue;
-				var mp3 = new Mp3FileReader(inputFile);
-				if(output.Position == 0 && mp3.Id3v2Tag != null) {
-					output.Write(mp3.Id3v2Tag.RawData, 0, mp3.Id3v2Tag.RawData.Length);
-				}
-				Mp3Frame rawFrame;
-				while((rawFrame = mp3.ReadNextFrame()) != null) {
-					output.Write(rawFrame.RawData, 0, rawFrame.RawData.Length);
+				using(var mp3 = new Mp3FileReader(inputFile)) {
+					if(output.Position == 0 && mp3.Id3v2Tag != null) {
+						output.Write(mp3.Id3v2Tag.RawData, 0, mp3.Id3v2Tag.RawData.Length);
+					}
+					Mp3Frame rawFrame;
+					while((rawFrame = mp3.ReadNextFrame()) != null) {
+						output.Write(rawFrame.RawData, 0, rawFrame.RawData.Length);
+					}
 				}
 			}
 		}
@@ -1708,9 +1714,8 @@ namespace mitebex {
 							status = copyStatus;
 							return;
 						}
-						// OpenOrCreate does not truncate: when an existing file is longer than the
-						// decrypted output, its trailing bytes remain.
-						using(FileStream output = new System.IO.FileStream(localPath, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.Write, System.IO.FileShare.Read)) {
+						// Create truncates an existing local file, so none of its old bytes remain.
+						using(FileStream output = new System.IO.FileStream(localPath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.Read)) {
 							using(FileStream input = new System.IO.FileStream(tempPath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read)) {
 								Cryptography.DecryptStream<RijndaelManaged>(input, output, password, ref ofileId);
 							}
@@ -2152,8 +2157,7 @@ namespace mitebex {
 			if(folderId == "") folderId = DOCS_ROOT;
 			CacheItem removedItem = null;
 			CacheItem c = null;
-			if(folderMap.ContainsKey(folderId)) {
-				c = folderMap[folderId];
+			if(folderMap.TryGetValue(folderId, out c)) {
 				bool lockTaken = false;
 				try {
 					Monitor.Enter(c, ref lockTaken);
@@ -2795,7 +2799,7 @@ namespace mitebex {
 				File doc = GetEntryById(entryId, ref encryptFileId);
 				if(doc != null && doc.ThumbnailLink.Length>0) {
 					var downloader = new MediaDownloader(driveService);
-					using(var fileStream = new FileStream(localPath, FileMode.OpenOrCreate, FileAccess.Write)) {
+					using(var fileStream = new FileStream(localPath, FileMode.Create, FileAccess.Write)) {
 						var progress = downloader.Download(doc.ThumbnailLink, fileStream);
 					}
 				}
@@ -2845,10 +2849,10 @@ namespace mitebex {
 			}
 		}
 		/// <summary>
-		/// Finds a codec by MIME type among the decoders the system has installed.
+		/// Finds a codec by MIME type among the encoders the system has installed.
 		/// </summary>
 		private static ImageCodecInfo GetEncoder(string mimeType) {
-			ImageCodecInfo[] codecs = ImageCodecInfo.GetImageDecoders();
+			ImageCodecInfo[] codecs = ImageCodecInfo.GetImageEncoders();
 			foreach(ImageCodecInfo codec in codecs) {
 				if(codec.MimeType == mimeType) {
 					return codec;

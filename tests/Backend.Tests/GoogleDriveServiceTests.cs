@@ -167,6 +167,8 @@ namespace Backend.Tests
             Assert.StartsWith("<err>", r);
             t = Login();
             AnswerPassword("pass1");
+            // over a longer local file, which the download replaces whole
+            File.WriteAllBytes(back, Random(8000));
             t.CopyDocumentToLocal(back, id, ref r);
             Assert.Equal("<fi id=\"" + id + "\" encr=\"1\" pencr=\"0\"></fi>", r);
             Assert.Equal(data, File.ReadAllBytes(back));
@@ -205,6 +207,28 @@ namespace Backend.Tests
             string back = Path.Combine(dir, "back.txt");
             s.CopyDocumentToLocal(back, id, ref r);
             Assert.Equal("second version", File.ReadAllText(back));
+        }
+
+        [Fact]
+        public void UpdateDocument_EncryptedGoogleDocument_NewFileStaysEncrypted()
+        {
+            var s = Login();
+            string path = Path.Combine(dir, "n.txt"), r = "";
+            s.CreateFile(path, "", false, ref r);
+            Assert.Contains("for=\"application/vnd.google-apps.document\"", r);
+            string id = Id(r);
+            s.ToggleEncryption(id, false, ref r);
+            // the local text differs from the remote type: the document is replaced by a new file
+            File.WriteAllText(path, "secret notes");
+            AnswerPassword("pass4");
+            s.UpdateDocument(path, id, false, 0, ref r);
+            Assert.Contains("encr=\"1\"", r);
+            string back = Path.Combine(dir, "back.txt");
+            var t = Login();
+            AnswerPassword("pass4");
+            t.CopyDocumentToLocal(back, Id(r), ref r);
+            Assert.Contains("encr=\"1\"", r);
+            Assert.Equal("secret notes", File.ReadAllText(back));
         }
 
         [Fact]
@@ -300,9 +324,13 @@ namespace Backend.Tests
         public void GetThumbnail_WritesScaledImage()
         {
             var s = Login();
-            string id = Upload(s, Local("wide.png", Png(880, 440)), ""), thumb = Path.Combine(dir, "th.png"), r = "";
+            string id = Upload(s, Local("wide.png", Png(880, 440)), ""), thumb = Local("th.png", Random(100000)), r = "";
+            // over a longer file, which the thumbnail replaces whole
             s.GetThumbnail(id, thumb, ref r);
             Assert.Equal("<okay/>", r);
+            string fresh = Path.Combine(dir, "fresh.png");
+            s.GetThumbnail(id, fresh, ref r);
+            Assert.Equal(File.ReadAllBytes(fresh), File.ReadAllBytes(thumb));
             using (var img = Image.FromFile(thumb)) Assert.Equal(new Size(220, 110), img.Size);
             s.GetThumbnail(Upload(s, Local("n.txt", new byte[] { 65 }), ""), thumb, ref r);
             Assert.StartsWith("<err>", r);
@@ -325,6 +353,24 @@ namespace Backend.Tests
             s.ExtractVoiceFromDocument(id, dir, "en", ref r);
             Assert.Equal("[en>de] Hello world", File.ReadAllText(Path.Combine(dir, "story_de.txt")));
             Assert.True(new FileInfo(Path.Combine(dir, "story.mp3")).Length > 1000);
+        }
+
+        [Fact]
+        public void TranslateDocument_And_ExtractVoice_GoogleDocumentTitleWithoutExtension()
+        {
+            var s = Login();
+            string path = Path.Combine(dir, "notes.txt"), r = "";
+            s.ExtensionFunc1("x", "y", "client", "secret", "", ref r);
+            s.CreateFile(path, "", false, ref r);
+            string id = Id(r);
+            File.WriteAllText(path, "Hello world");
+            s.UpdateDocument(path, id, false, 0, ref r);
+            s.RenameEntry("Report", id, "", "", ref r);
+            // see above for the thread and the "Access denied" of the last step
+            s.TranslateDocument(path, id, "", "de", ref r);
+            Assert.Equal("[en>de] Hello world", File.ReadAllText(Path.Combine(dir, "Report_de.txt")));
+            s.ExtractVoiceFromDocument(id, dir, "", ref r);
+            Assert.True(new FileInfo(Path.Combine(dir, "Report.mp3")).Length > 1000);
         }
     }
 }
