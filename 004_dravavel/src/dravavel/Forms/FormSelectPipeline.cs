@@ -149,8 +149,11 @@ namespace dravavel.Forms
             if (result == DialogResult.OK)
             {
                 string folderName = FolderBrowserDialog1.SelectedPath;
-                toolTip.SetToolTip(newSourcePath, folderName);
-                newSourcePath.Text = FileUtil.TruncateFileName(folderName, newSourcePath);
+                BeginInvoke((MethodInvoker)delegate // on the form's thread once the click has joined this one (Invoke would wait for it: deadlock)
+                {
+                    toolTip.SetToolTip(newSourcePath, folderName);
+                    newSourcePath.Text = FileUtil.TruncateFileName(folderName, newSourcePath);
+                });
             }
         }
 
@@ -187,8 +190,11 @@ namespace dravavel.Forms
             if (result == DialogResult.OK)
             {
                 string folderName = FolderBrowserDialog1.SelectedPath;
-                toolTip.SetToolTip(newTargetPath, folderName);
-                newTargetPath.Text = FileUtil.TruncateFileName(folderName, newTargetPath);
+                BeginInvoke((MethodInvoker)delegate
+                {
+                    toolTip.SetToolTip(newTargetPath, folderName);
+                    newTargetPath.Text = FileUtil.TruncateFileName(folderName, newTargetPath);
+                });
             }
         }
 
