@@ -142,6 +142,67 @@ public class SharedTests
         File.Delete(SyncFile);
     }
 
+    // Answers Mono's folder dialog: opens My Computer, then the folders of path one by one, selects the last, OK.
+    static void PickFolder(string path)
+    {
+        Form dialog = null;
+        for (int i = 0; i < 200 && dialog == null; i++)
+        {
+            Thread.Sleep(50);
+            try { dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Visible && x.IsHandleCreated && x.Controls.OfType<TreeView>().Any()); } catch (InvalidOperationException) { }
+        }
+        Assert.NotNull(dialog);
+        On(dialog, () =>
+        {
+            var tree = dialog.Controls.OfType<TreeView>().Single();
+            TreeNode computer = tree.Nodes[0].Nodes.Cast<TreeNode>().Single(n => n.Text == "My Computer");
+            computer.Expand();
+            string[] names = path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+            TreeNode node = computer.Nodes.Cast<TreeNode>().First(drive => { drive.Expand(); return drive.Nodes.Cast<TreeNode>().Any(n => n.Text == names[0]); });
+            foreach (string name in names)
+            {
+                node.Expand();
+                node = node.Nodes.Cast<TreeNode>().Single(n => n.Text == name);
+            }
+            tree.SelectedNode = node;
+            dialog.Controls.OfType<Button>().Single(b => b.Text == "OK").PerformClick();
+        });
+    }
+
+    [Fact]
+    public void LaunchConfigSavesTheFullPathsOfLongFoldersPickedInTheDialog()
+    {
+        File.Delete(SyncFile);
+        string root = Dir(Path.GetTempPath(), "sync" + Guid.NewGuid().ToString("N"));
+        string src = Dir(root, "source " + new string('s', 150)), dst = Dir(root, "target " + new string('t', 150));
+        Write(Path.Combine(src, "a.txt"), "a", 0);
+        string result = "";
+        bool offThread = false;
+        Dialog<Form>(() => new DriveSyncService().LaunchConfig(ref result), f =>
+        {
+            foreach (var pick in new[] { ("newSourcePath", "btSourceFolder", src), ("newTargetPath", "btTargetFolder", dst) })
+            {
+                On(f, () => { var box = C<TextBox>(f, pick.Item1); box.TextChanged += (s, e) => offThread |= box.InvokeRequired; });
+                IAsyncResult click = f.BeginInvoke((Action)(() => C<Button>(f, pick.Item2).PerformClick()));
+                PickFolder(pick.Item3);
+                Assert.True(click.AsyncWaitHandle.WaitOne(10000), "the folder dialog did not close");
+                Assert.NotEqual(pick.Item3, On(f, () => C<TextBox>(f, pick.Item1).Text));
+            }
+            On(f, () =>
+            {
+                C<Button>(f, "addEntry").PerformClick();
+                C<Button>(f, "saveButton").PerformClick();
+                C<Button>(f, "cancelButton").PerformClick();
+            });
+        });
+        Assert.False(offThread, "the text boxes were changed off the form's thread");
+        new DriveSyncService().Start(ref result);
+        Assert.Equal("<okay/>", result);
+        Assert.Equal("a", File.ReadAllText(Path.Combine(dst, "a.txt")));
+        File.Delete(SyncFile);
+        Directory.Delete(root, true);
+    }
+
     [Fact]
     public void PasswordDialogsGivePasswordOnEnterAndCancelOnEscape()
     {

@@ -100,16 +100,23 @@ namespace dravavel.Forms
             return false;
         }
 
+        // The folder a path box stands for: the full path its tooltip keeps where the box shows it shortened.
+        private string FolderIn(TextBox box)
+        {
+            string folderName = toolTip.GetToolTip(box);
+            return folderName != "" && FileUtil.TruncateFileName(folderName, box) == box.Text ? folderName : box.Text;
+        }
+
         private void addEntry_Click(object sender, EventArgs e)
         {
             if (newSourcePath.Text != "" && newTargetPath.Text != "")
             {
-                if(!ContainsFolders(newSourcePath.Text, newTargetPath.Text))
+                if(!ContainsFolders(FolderIn(newSourcePath), FolderIn(newTargetPath)))
                 {ListViewItem item;
                     item = new ListViewItem("", 0);
                     item.Checked = true;
-                    item.SubItems.Add(newSourcePath.Text);
-                    item.SubItems.Add(newTargetPath.Text);
+                    item.SubItems.Add(FolderIn(newSourcePath));
+                    item.SubItems.Add(FolderIn(newTargetPath));
                     syncFolderList.Items.Add(item);
                 }
             }
@@ -123,7 +130,7 @@ namespace dravavel.Forms
                 return;
             }
         
-            if (!ContainsFolders(newSourcePath.Text, newTargetPath.Text))
+            if (!ContainsFolders(FolderIn(newSourcePath), FolderIn(newTargetPath)))
             {
                 addEntry.Enabled = true;
             }
@@ -164,7 +171,7 @@ namespace dravavel.Forms
                 addEntry.Enabled = false;
                 return;
             }
-            if (!ContainsFolders(newSourcePath.Text, newTargetPath.Text))
+            if (!ContainsFolders(FolderIn(newSourcePath), FolderIn(newTargetPath)))
             {
                 addEntry.Enabled = true;
             }
