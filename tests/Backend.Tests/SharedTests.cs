@@ -204,6 +204,23 @@ public class SharedTests
     }
 
     [Fact]
+    public void LaunchConfigRemovesEverySelectedFolderPair()
+    {
+        SavePairs(("/a/src", "/a/dst", true), ("/b/src", "/b/dst", true), ("/c/src", "/c/dst", true));
+        string result = "";
+        Dialog<Form>(() => new DriveSyncService().LaunchConfig(ref result), f => On(f, () =>
+        {
+            var list = C<ListView>(f, "syncFolderList");
+            list.Items[0].Selected = true;
+            list.Items[1].Selected = true;
+            C<Button>(f, "removeEntry").PerformClick();
+            Assert.Equal(new[] { "/c/src" }, list.Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text));
+            C<Button>(f, "cancelButton").PerformClick();
+        }));
+        File.Delete(SyncFile);
+    }
+
+    [Fact]
     public void PasswordDialogsGivePasswordOnEnterAndCancelOnEscape()
     {
         FormSetPassword set = null;

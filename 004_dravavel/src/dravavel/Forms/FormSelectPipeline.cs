@@ -225,7 +225,7 @@ namespace dravavel.Forms
 
         private void removeEntry_Click(object sender, EventArgs e)
         {
-            foreach (ListViewItem item in syncFolderList.Items)
+            foreach (ListViewItem item in new System.Collections.ArrayList(syncFolderList.Items)) // a copy: Mono's enumerator of the items skips the one after a removed one
             {
                 if (item.Selected)
                     syncFolderList.Items.Remove(item);                 
