@@ -100,16 +100,23 @@ namespace dravavel.Forms
             return false;
         }
 
+        // The folder a path box stands for: the full path its tooltip keeps where the box shows it shortened.
+        private string FolderIn(TextBox box)
+        {
+            string folderName = toolTip.GetToolTip(box);
+            return folderName != "" && FileUtil.TruncateFileName(folderName, box) == box.Text ? folderName : box.Text;
+        }
+
         private void addEntry_Click(object sender, EventArgs e)
         {
             if (newSourcePath.Text != "" && newTargetPath.Text != "")
             {
-                if(!ContainsFolders(newSourcePath.Text, newTargetPath.Text))
+                if(!ContainsFolders(FolderIn(newSourcePath), FolderIn(newTargetPath)))
                 {ListViewItem item;
                     item = new ListViewItem("", 0);
                     item.Checked = true;
-                    item.SubItems.Add(newSourcePath.Text);
-                    item.SubItems.Add(newTargetPath.Text);
+                    item.SubItems.Add(FolderIn(newSourcePath));
+                    item.SubItems.Add(FolderIn(newTargetPath));
                     syncFolderList.Items.Add(item);
                 }
             }
@@ -123,7 +130,7 @@ namespace dravavel.Forms
                 return;
             }
         
-            if (!ContainsFolders(newSourcePath.Text, newTargetPath.Text))
+            if (!ContainsFolders(FolderIn(newSourcePath), FolderIn(newTargetPath)))
             {
                 addEntry.Enabled = true;
             }
@@ -149,8 +156,11 @@ namespace dravavel.Forms
             if (result == DialogResult.OK)
             {
                 string folderName = FolderBrowserDialog1.SelectedPath;
-                toolTip.SetToolTip(newSourcePath, folderName);
-                newSourcePath.Text = FileUtil.TruncateFileName(folderName, newSourcePath);
+                BeginInvoke((MethodInvoker)delegate // on the form's thread once the click has joined this one (Invoke would wait for it: deadlock)
+                {
+                    toolTip.SetToolTip(newSourcePath, folderName);
+                    newSourcePath.Text = FileUtil.TruncateFileName(folderName, newSourcePath);
+                });
             }
         }
 
@@ -161,7 +171,7 @@ namespace dravavel.Forms
                 addEntry.Enabled = false;
                 return;
             }
-            if (!ContainsFolders(newSourcePath.Text, newTargetPath.Text))
+            if (!ContainsFolders(FolderIn(newSourcePath), FolderIn(newTargetPath)))
             {
                 addEntry.Enabled = true;
             }
@@ -187,8 +197,11 @@ namespace dravavel.Forms
             if (result == DialogResult.OK)
             {
                 string folderName = FolderBrowserDialog1.SelectedPath;
-                toolTip.SetToolTip(newTargetPath, folderName);
-                newTargetPath.Text = FileUtil.TruncateFileName(folderName, newTargetPath);
+                BeginInvoke((MethodInvoker)delegate
+                {
+                    toolTip.SetToolTip(newTargetPath, folderName);
+                    newTargetPath.Text = FileUtil.TruncateFileName(folderName, newTargetPath);
+                });
             }
         }
 
@@ -212,7 +225,7 @@ namespace dravavel.Forms
 
         private void removeEntry_Click(object sender, EventArgs e)
         {
-            foreach (ListViewItem item in syncFolderList.Items)
+            foreach (ListViewItem item in new System.Collections.ArrayList(syncFolderList.Items)) // a copy: Mono's enumerator of the items skips the one after a removed one
             {
                 if (item.Selected)
                     syncFolderList.Items.Remove(item);                 
