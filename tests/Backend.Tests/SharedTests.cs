@@ -119,14 +119,15 @@ public class SharedTests
             Assert.Equal(new[] { "", "Source folder", "Target folder" }, list.Columns.Cast<ColumnHeader>().Select(c => c.Text));
             var tips = (ToolTip)f.GetType().GetField("toolTip", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(f);
             Assert.Equal("Select the folder whose files are copied", tips.GetToolTip(C<Button>(f, "btSourceFolder")));
-            foreach (var pair in new[] { ("/a/src", "/a/dst"), ("/b/src", "/b/dst") })
+            foreach (var pair in new[] { ("/a/src", "/a/dst"), ("/b/src", "/b/dst"), ("/c/src", "/c/dst") })
             {
                 C<TextBox>(f, "newSourcePath").Text = pair.Item1;
                 C<TextBox>(f, "newTargetPath").Text = pair.Item2;
                 C<Button>(f, "addEntry").PerformClick();
             }
-            Assert.Equal(2, list.Items.Count);
+            Assert.Equal(3, list.Items.Count);
             list.Items[0].Selected = true;
+            list.Items[1].Selected = true;
             C<Button>(f, "removeEntry").PerformClick();
             C<Button>(f, "saveButton").PerformClick();
             C<Button>(f, "cancelButton").PerformClick();
@@ -137,7 +138,7 @@ public class SharedTests
         {
             var items = On(f, () => C<ListView>(f, "syncFolderList").Items.Cast<ListViewItem>().Select(i => (i.SubItems[1].Text, i.SubItems[2].Text, i.Checked)).ToList());
             On(f, () => C<Button>(f, "cancelButton").PerformClick());
-            Assert.Equal(new[] { ("/b/src", "/b/dst", true) }, items);
+            Assert.Equal(new[] { ("/c/src", "/c/dst", true) }, items);
         });
         File.Delete(SyncFile);
     }
@@ -201,23 +202,6 @@ public class SharedTests
         Assert.Equal("a", File.ReadAllText(Path.Combine(dst, "a.txt")));
         File.Delete(SyncFile);
         Directory.Delete(root, true);
-    }
-
-    [Fact]
-    public void LaunchConfigRemovesEverySelectedFolderPair()
-    {
-        SavePairs(("/a/src", "/a/dst", true), ("/b/src", "/b/dst", true), ("/c/src", "/c/dst", true));
-        string result = "";
-        Dialog<Form>(() => new DriveSyncService().LaunchConfig(ref result), f => On(f, () =>
-        {
-            var list = C<ListView>(f, "syncFolderList");
-            list.Items[0].Selected = true;
-            list.Items[1].Selected = true;
-            C<Button>(f, "removeEntry").PerformClick();
-            Assert.Equal(new[] { "/c/src" }, list.Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text));
-            C<Button>(f, "cancelButton").PerformClick();
-        }));
-        File.Delete(SyncFile);
     }
 
     [Fact]
