@@ -486,9 +486,9 @@ namespace ralvebexs3service
                 foreach (S3DirectoryInfo dirInfo in info.EnumerateDirectories())
                 {
                     result += "<fo ";
-                    result += "id=\"" + dirInfo.FullName + "\" ";
+                    result += "id=\"" + XMLEncode(dirInfo.FullName) + "\" ";
                     cacheFolders.Add(dirInfo.FullName);
-                    result += "t=\"" + dirInfo.Name + "\" ";
+                    result += "t=\"" + XMLEncode(dirInfo.Name) + "\" ";
                     result += "up=\"" + dirInfo.LastWriteTime.ToLocalTime().ToString("yyyyMMddHHmmss") + "\" ";
                     result += ">";
                     result += dirEndTag;
@@ -506,8 +506,8 @@ namespace ralvebexs3service
                     if (fileInfo.Type == FileSystemType.Directory)
                         continue;
                     result += "<fi ";
-                    result += "id=\"" + fileInfo.FullName + "\" ";
-                    result += "t=\"" + fileInfo.Name + "\" ";
+                    result += "id=\"" + XMLEncode(fileInfo.FullName) + "\" ";
+                    result += "t=\"" + XMLEncode(fileInfo.Name) + "\" ";
                     result += "sz=\"" + fileInfo.Length.ToString() + "\" ";
                     result += "up=\"" + fileInfo.LastWriteTime.ToLocalTime().ToString("yyyyMMddHHmmss") + "\" ";
                     result += ">";
@@ -714,9 +714,9 @@ namespace ralvebexs3service
                     fileName = fileName.Substring(nIndex + 1);
                     string fullName = s3FileInfo.FullName.Replace("/", "\\");
 
-                    result += "id=\"" + fullName + "\" ";
+                    result += "id=\"" + XMLEncode(fullName) + "\" ";
                     entry = result;
-                    result += "t=\"" + fileName + "\" ";
+                    result += "t=\"" + XMLEncode(fileName) + "\" ";
                     result += "encr=\"" + (doEncrpytion ? "1" : "0") + "\" ";
                     result += "up=\"" + lastModified.ToLocalTime().ToString("yyyyMMddHHmmss") + "\">";
                     result += "</fi>";
@@ -915,8 +915,8 @@ namespace ralvebexs3service
                     fileName = fileName.Substring(nIndex + 1);
                     string fullName = s3FileInfo.FullName.Replace("/", "\\");
 
-                    result += "id=\"" +  fullName + "\" ";
-                    result += "t=\"" + fileName + "\" ";
+                    result += "id=\"" + XMLEncode(fullName) + "\" ";
+                    result += "t=\"" + XMLEncode(fileName) + "\" ";
                     result += "encr=\"" + (doEncrpytion ? "1" : "0") + "\" ";
                     result += "up=\"" + lastModified.ToLocalTime().ToString("yyyyMMddHHmmss") + "\">";
                     result += "</fi>";
@@ -1076,8 +1076,8 @@ namespace ralvebexs3service
                     fileName = fileName.Substring(nIndex + 1);
                     string fullName = s3FileInfo.FullName.Replace("/", "\\");
 
-                    result += "id=\"" + fullName + "\" ";
-                    result += "t=\"" + fileName + "\" ";
+                    result += "id=\"" + XMLEncode(fullName) + "\" ";
+                    result += "t=\"" + XMLEncode(fileName) + "\" ";
                     result += "encr=\"" + (encrypted ? "1" : "0") + "\" ";
                     result += "up=\"" + s3FileInfo.LastWriteTime.ToLocalTime().ToString("yyyyMMddHHmmss") + "\">";
                     result += "</fi>";
@@ -1628,8 +1628,8 @@ namespace ralvebexs3service
                     File.Delete(s3FileName);
                 }
 
-                status += "id=\"" + fileId + "\" ";
-                status += "t=\"" + s3FileInfo.Name + "\" ";
+                status += "id=\"" + XMLEncode(fileId) + "\" ";
+                status += "t=\"" + XMLEncode(s3FileInfo.Name) + "\" ";
                 status += "encr=\"" + (doEncrypted ? "1" : "0") + "\" ";  
                 string folderId = "";
                 ExtractParentId(fileId, ref folderId);
@@ -1733,8 +1733,8 @@ namespace ralvebexs3service
                     s3FileInfo.CopyToLocal(localPath, true);
                 }
 
-                status += "id=\"" + fileId + "\" ";
-                status += "t=\"" + s3FileInfo.Name + "\" ";
+                status += "id=\"" + XMLEncode(fileId) + "\" ";
+                status += "t=\"" + XMLEncode(s3FileInfo.Name) + "\" ";
                 status += "encr=\"" + (doEncrypted ? "1" : "0") + "\" ";  
                 string folderId = "";
                 ExtractParentId(fileId, ref folderId);
@@ -1813,8 +1813,8 @@ namespace ralvebexs3service
                     S3DirectoryInfo directoryInfo = new S3DirectoryInfo(s3Client, bucketName, keyName);
                     directoryInfo.Create();
 
-                    result += "id=\"" + directoryInfo.FullName + "\" ";
-                    result += "t=\"" + directoryInfo.Name + "\" ";
+                    result += "id=\"" + XMLEncode(directoryInfo.FullName) + "\" ";
+                    result += "t=\"" + XMLEncode(directoryInfo.Name) + "\" ";
                     result += "encr=\"" + (encryptMode ? "1" : "0") + "\" ";
                     result += "up=\"" + directoryInfo.LastWriteTime.ToLocalTime().ToString("yyyyMMddHHmmss") + "\">";
                     result += "</fo>";
@@ -1895,8 +1895,8 @@ namespace ralvebexs3service
 
                 string fullName = s3FinalFileInfo.FullName.Replace("/", "\\");
 
-                result += "id=\"" + fullName + "\" ";
-                result += "t=\"" + fileName + "\" ";
+                result += "id=\"" + XMLEncode(fullName) + "\" ";
+                result += "t=\"" + XMLEncode(fileName) + "\" ";
                 result += "encr=\"" + (encrypted ? "1" : "0") + "\" ";
                 result += "up=\"" + s3FinalFileInfo.LastWriteTime.ToLocalTime().ToString("yyyyMMddHHmmss") + "\">";
                 result += "</fi>";
@@ -2135,7 +2135,7 @@ namespace ralvebexs3service
                     if (alias.Length == 0)
                         result += "t=\"" + bucket.BucketName + "\" ";
                     else
-                        result += "t=\"" + alias + "\" ";
+                        result += "t=\"" + XMLEncode(alias) + "\" ";
                     DateTime myDateTime = bucket.CreationDate.ToLocalTime();
                     result += "cr=\"" + myDateTime.ToString("yyyyMMddHHmmss") + "\" ";
                     result += "up=\"" + myDateTime.ToString("yyyyMMddHHmmss") + "\">";
@@ -2179,8 +2179,8 @@ namespace ralvebexs3service
                     entryToPasswordMap.AddOrUpdate(destFileInfo.FullName, removedPassword, delegate (string key, string oldValue) { return removedPassword; });
                 }
 
-                newEntryId = "<fi id=\"" + destFileInfo.FullName + "\" ";
-                newEntryId += "t=\"" + destFileInfo.Name + "\" ";
+                newEntryId = "<fi id=\"" + XMLEncode(destFileInfo.FullName) + "\" ";
+                newEntryId += "t=\"" + XMLEncode(destFileInfo.Name) + "\" ";
                 newEntryId += "encr=\"" + (isEncrypted ? "1" : "0") + "\" ";   
                 newEntryId += "up=\"" + destFileInfo.LastWriteTime.ToLocalTime().ToString("yyyyMMddHHmmss") + "\">";
                 newEntryId += "</fi>";
@@ -2280,8 +2280,8 @@ namespace ralvebexs3service
 
                 RemoveCacheEntry(parentId);
 
-                newEntryId = "<fo id=\"" + destDirInfo.FullName + "\" ";
-                newEntryId += "t=\"" + destDirInfo.Name + "\" ";
+                newEntryId = "<fo id=\"" + XMLEncode(destDirInfo.FullName) + "\" ";
+                newEntryId += "t=\"" + XMLEncode(destDirInfo.Name) + "\" ";
                 newEntryId += "up=\"" + destDirInfo.LastWriteTime.ToLocalTime().ToString("yyyyMMddHHmmss") + "\">";
                 newEntryId += "</fo>";
 

@@ -7,6 +7,7 @@ using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
+using System.Xml.Linq;
 using DiscUtils.Iso9660;
 using NAudio.Wave;
 using ralvebexs3service;
@@ -258,6 +259,20 @@ namespace Backend.Tests
             s.ToggleEncryption(b + "t.txt", true, ref r);
             Assert.Equal("<okay encr=\"0\"/>", r);
             Assert.Equal("toggle me", Download(Login(), b + "t.txt"));
+        }
+
+        [Fact]
+        public void NamesWithAmpersandListAsXml()
+        {
+            var s = Login();
+            string b = Bucket(s), r = "";
+            s.CreateFolder("R&D", b, ref r);
+            Assert.Equal("R&D", XElement.Parse(r).Attribute("t").Value);
+            string fi = Upload(s, Local("Tom & Jerry's.txt", "cartoon"), b);
+            Assert.Equal(b + "Tom & Jerry's.txt", XElement.Parse(fi).Attribute("id").Value);
+            var listing = XElement.Parse(Folder(s, b));
+            Assert.Equal(new[] { "R&D", "Tom & Jerry's.txt" }, listing.Elements().Select(e => e.Attribute("t").Value));
+            Assert.Equal("cartoon", Download(s, listing.Element("fi").Attribute("id").Value));
         }
 
         [Fact]
