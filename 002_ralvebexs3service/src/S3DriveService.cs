@@ -2202,6 +2202,13 @@ namespace ralvebexs3service
             try
             {
                 PutBucketResponse response = s3Client.PutBucket(new PutBucketRequest { BucketName = newName });
+                // S3 renames no bucket: the content moves to the new one, then the old one goes
+                S3DirectoryInfo oldBucket = new S3DirectoryInfo(s3Client, bucket), newBucket = new S3DirectoryInfo(s3Client, newName);
+                foreach (S3DirectoryInfo dirInfo in oldBucket.EnumerateDirectories())
+                    dirInfo.MoveTo(newBucket);
+                foreach (S3FileInfo fileInfo in oldBucket.EnumerateFiles())
+                    fileInfo.MoveTo(newBucket);
+                s3Client.DeleteBucket(new DeleteBucketRequest { BucketName = bucket });
                 result = CollectBucketDetail(newName, "", result);
                 RemoveCacheEntry(S3_ROOT);
             }

@@ -222,8 +222,15 @@ namespace Backend.Tests
             Assert.Equal("<okay/>", r);
             Assert.Equal("<d></d>", Folder(s, b + "moved\\"));
             string bucket = b.TrimEnd(':', '\\'), renamed = bucket + "r";
-            s.RenameEntry(renamed, b, "root", "", ref r);   // a bucket "rename" makes the new bucket
+            Upload(s, Local("kept.txt", "kept"), b);
+            s.RenameEntry(renamed, b, "root", "", ref r);   // S3 renames no bucket: a new bucket takes the content, the old one goes
             Assert.StartsWith("<fo id=\"" + renamed + "\"", r);
+            s.GetRootFolder(ref r);
+            Assert.DoesNotContain("\"" + b + "\"", r);
+            Assert.Equal("kept", Download(s, renamed + ":\\kept.txt"));
+            Assert.Contains("id=\"" + renamed + ":\\moved\\\"", Folder(s, renamed + ":\\"));
+            s.DeleteEntry(renamed + ":\\kept.txt", ref r);
+            s.DeleteEntry(renamed + ":\\moved\\", ref r);
             s.DeleteEntry(renamed, ref r);
             Assert.Equal("<okay/>", r);
             s.GetRootFolder(ref r);
