@@ -2423,7 +2423,7 @@ namespace ralvebexs3service
                     }
                     else
                     {
-                        result += "encr=\"1\"/>";
+                        EncryptMarkedContent(entryId, bucket, keyPath, ref result);
                     }
                 }
             }
@@ -2435,10 +2435,30 @@ namespace ralvebexs3service
                 }
                 else
                 {
-                    result += "encr=\"1\"/>";
+                    EncryptMarkedContent(entryId, bucket, keyPath, ref result);
                 }
 
             }
+        }
+
+        // The content of a file just marked encrypted is still plain: UpdateDocument encrypts it
+        // (asking the password) as the mark asks, or uploads it plain again if the dialog is cancelled.
+        // A folder keeps only the mark.
+        private void EncryptMarkedContent(string entryId, string bucket, string keyPath, ref string result)
+        {
+            if (entryId.EndsWith("\\"))
+            {
+                result += "encr=\"1\"/>";
+                return;
+            }
+            string plainFile = Path.GetTempFileName(), entry = "";
+            new S3FileInfo(s3Client, bucket, keyPath).CopyToLocal(plainFile, true);
+            UpdateDocument(plainFile, entryId, true, 0, ref entry);
+            File.Delete(plainFile);
+            if (entry.Contains("encr=\"1\""))
+                result += "encr=\"1\"/>";
+            else
+                result = entry.StartsWith("<fi") ? STATUS_CANCELLED : entry;
         }
 
         private bool VerifyEncryption(string fileId, string parentId, string bucketId)

@@ -243,11 +243,14 @@ namespace Backend.Tests
             var s = Login();
             string b = Bucket(s), r = "";
             Upload(s, Local("t.txt", "toggle me"), b);
+            Password<cyvavo.FormSetPassword>("tg");
             s.ToggleEncryption(b + "t.txt", false, ref r);
             Assert.Equal("<okay encr=\"1\"/>", r);
             string meta = "";
             Assert.True(((S3DriveService)s).HasFileEa("t.txt", b.TrimEnd(':', '\\'), "encrypt", ref meta));
             Assert.Equal("True", meta);
+            Password<cyvavo.FormGetPassword>("tg");
+            Assert.Equal("toggle me", Download(Login(), b + "t.txt"));   // the content itself is encrypted with that password
             // now really encrypted content, then decrypt it back through the dialogs
             Password<cyvavo.FormSetPassword>("tg");
             s.UpdateDocument(Local("t2.txt", "toggle me"), b + "t.txt", true, 0, ref r);
