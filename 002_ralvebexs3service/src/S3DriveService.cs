@@ -311,7 +311,7 @@ namespace ralvebexs3service
                     cacheRefresherTask = factory.StartNew(f =>
                     {
                         CancellationToken ct = (f as TaskFactory).CancellationToken;
-                        cacheRefresherTask.Wait(CACHE_REFRESH_DELAY, ct);
+                        ct.WaitHandle.WaitOne(CACHE_REFRESH_DELAY);   // cacheRefresherTask may not be assigned yet
                         while (true)
                         {
                             if (ct.IsCancellationRequested)
@@ -332,8 +332,8 @@ namespace ralvebexs3service
         {
             if (ct.IsCancellationRequested)
                 return;
-            CacheItem cacheItem = folderMap[folderId];
-            List<string> folders = cacheItem.Folders;
+            CacheItem cacheItem = null;
+            List<string> folders = folderMap.TryGetValue(folderId, out cacheItem) ? cacheItem.Folders : null;   // an entry removed meanwhile waits for its next read
             if (folders == null)
             {
                 cacheRefresherTask.Wait(CACHE_REFRESH_DELAY, ct);
@@ -2399,10 +2399,12 @@ namespace ralvebexs3service
                             Cryptography.DecryptStream<RijndaelManaged>(es, fs, decryptPassword, ref entry);
                         }
                         Stream s3Stream = info.OpenWrite();
-                        FileStream temp = File.Open(needTemp, FileMode.Open);
-                        temp.CopyTo(s3Stream);
+                        using (FileStream temp = File.Open(needTemp, FileMode.Open))
+                            temp.CopyTo(s3Stream);
                         s3Stream.Flush();
                         s3Stream.Close();
+                        File.Delete(encFile);
+                        File.Delete(needTemp);
 
                         SetEncryption(entryId, false, ref entry);
                         string x = "";
@@ -2527,7 +2529,7 @@ namespace ralvebexs3service
                 value = data;
                 return true;
             }
-            catch (Exception)
+            catch (AmazonS3Exception e) when (e.StatusCode == System.Net.HttpStatusCode.NotFound)   // other errors tell nothing of the mark
             {
                 logger.Info("Found no extended attribute, file=" + fileId);
             }
@@ -2651,7 +2653,7 @@ namespace ralvebexs3service
 
 		private static ImageCodecInfo GetEncoder(string mimeType)
 		{
-			ImageCodecInfo[] encoders = ImageCodecInfo.GetImageDecoders();
+			ImageCodecInfo[] encoders = ImageCodecInfo.GetImageEncoders();
 			foreach( ImageCodecInfo e in encoders)
 			{
 				if( e.MimeType == mimeType)
