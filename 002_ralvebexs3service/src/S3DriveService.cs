@@ -311,7 +311,7 @@ namespace ralvebexs3service
                     cacheRefresherTask = factory.StartNew(f =>
                     {
                         CancellationToken ct = (f as TaskFactory).CancellationToken;
-                        cacheRefresherTask.Wait(CACHE_REFRESH_DELAY, ct);
+                        ct.WaitHandle.WaitOne(CACHE_REFRESH_DELAY);   // cacheRefresherTask may not be assigned yet
                         while (true)
                         {
                             if (ct.IsCancellationRequested)
@@ -332,8 +332,8 @@ namespace ralvebexs3service
         {
             if (ct.IsCancellationRequested)
                 return;
-            CacheItem cacheItem = folderMap[folderId];
-            List<string> folders = cacheItem.Folders;
+            CacheItem cacheItem = null;
+            List<string> folders = folderMap.TryGetValue(folderId, out cacheItem) ? cacheItem.Folders : null;   // an entry removed meanwhile waits for its next read
             if (folders == null)
             {
                 cacheRefresherTask.Wait(CACHE_REFRESH_DELAY, ct);
@@ -486,9 +486,9 @@ namespace ralvebexs3service
                 foreach (S3DirectoryInfo dirInfo in info.EnumerateDirectories())
                 {
                     result += "<fo ";
-                    result += "id=\"" + dirInfo.FullName + "\" ";
+                    result += "id=\"" + XMLEncode(dirInfo.FullName) + "\" ";
                     cacheFolders.Add(dirInfo.FullName);
-                    result += "t=\"" + dirInfo.Name + "\" ";
+                    result += "t=\"" + XMLEncode(dirInfo.Name) + "\" ";
                     result += "up=\"" + dirInfo.LastWriteTime.ToLocalTime().ToString("yyyyMMddHHmmss") + "\" ";
                     result += ">";
                     result += dirEndTag;
@@ -506,8 +506,8 @@ namespace ralvebexs3service
                     if (fileInfo.Type == FileSystemType.Directory)
                         continue;
                     result += "<fi ";
-                    result += "id=\"" + fileInfo.FullName + "\" ";
-                    result += "t=\"" + fileInfo.Name + "\" ";
+                    result += "id=\"" + XMLEncode(fileInfo.FullName) + "\" ";
+                    result += "t=\"" + XMLEncode(fileInfo.Name) + "\" ";
                     result += "sz=\"" + fileInfo.Length.ToString() + "\" ";
                     result += "up=\"" + fileInfo.LastWriteTime.ToLocalTime().ToString("yyyyMMddHHmmss") + "\" ";
                     result += ">";
@@ -714,9 +714,9 @@ namespace ralvebexs3service
                     fileName = fileName.Substring(nIndex + 1);
                     string fullName = s3FileInfo.FullName.Replace("/", "\\");
 
-                    result += "id=\"" + fullName + "\" ";
+                    result += "id=\"" + XMLEncode(fullName) + "\" ";
                     entry = result;
-                    result += "t=\"" + fileName + "\" ";
+                    result += "t=\"" + XMLEncode(fileName) + "\" ";
                     result += "encr=\"" + (doEncrpytion ? "1" : "0") + "\" ";
                     result += "up=\"" + lastModified.ToLocalTime().ToString("yyyyMMddHHmmss") + "\">";
                     result += "</fi>";
@@ -915,8 +915,8 @@ namespace ralvebexs3service
                     fileName = fileName.Substring(nIndex + 1);
                     string fullName = s3FileInfo.FullName.Replace("/", "\\");
 
-                    result += "id=\"" +  fullName + "\" ";
-                    result += "t=\"" + fileName + "\" ";
+                    result += "id=\"" + XMLEncode(fullName) + "\" ";
+                    result += "t=\"" + XMLEncode(fileName) + "\" ";
                     result += "encr=\"" + (doEncrpytion ? "1" : "0") + "\" ";
                     result += "up=\"" + lastModified.ToLocalTime().ToString("yyyyMMddHHmmss") + "\">";
                     result += "</fi>";
@@ -1076,8 +1076,8 @@ namespace ralvebexs3service
                     fileName = fileName.Substring(nIndex + 1);
                     string fullName = s3FileInfo.FullName.Replace("/", "\\");
 
-                    result += "id=\"" + fullName + "\" ";
-                    result += "t=\"" + fileName + "\" ";
+                    result += "id=\"" + XMLEncode(fullName) + "\" ";
+                    result += "t=\"" + XMLEncode(fileName) + "\" ";
                     result += "encr=\"" + (encrypted ? "1" : "0") + "\" ";
                     result += "up=\"" + s3FileInfo.LastWriteTime.ToLocalTime().ToString("yyyyMMddHHmmss") + "\">";
                     result += "</fi>";
@@ -1628,8 +1628,8 @@ namespace ralvebexs3service
                     File.Delete(s3FileName);
                 }
 
-                status += "id=\"" + fileId + "\" ";
-                status += "t=\"" + s3FileInfo.Name + "\" ";
+                status += "id=\"" + XMLEncode(fileId) + "\" ";
+                status += "t=\"" + XMLEncode(s3FileInfo.Name) + "\" ";
                 status += "encr=\"" + (doEncrypted ? "1" : "0") + "\" ";  
                 string folderId = "";
                 ExtractParentId(fileId, ref folderId);
@@ -1733,8 +1733,8 @@ namespace ralvebexs3service
                     s3FileInfo.CopyToLocal(localPath, true);
                 }
 
-                status += "id=\"" + fileId + "\" ";
-                status += "t=\"" + s3FileInfo.Name + "\" ";
+                status += "id=\"" + XMLEncode(fileId) + "\" ";
+                status += "t=\"" + XMLEncode(s3FileInfo.Name) + "\" ";
                 status += "encr=\"" + (doEncrypted ? "1" : "0") + "\" ";  
                 string folderId = "";
                 ExtractParentId(fileId, ref folderId);
@@ -1813,8 +1813,8 @@ namespace ralvebexs3service
                     S3DirectoryInfo directoryInfo = new S3DirectoryInfo(s3Client, bucketName, keyName);
                     directoryInfo.Create();
 
-                    result += "id=\"" + directoryInfo.FullName + "\" ";
-                    result += "t=\"" + directoryInfo.Name + "\" ";
+                    result += "id=\"" + XMLEncode(directoryInfo.FullName) + "\" ";
+                    result += "t=\"" + XMLEncode(directoryInfo.Name) + "\" ";
                     result += "encr=\"" + (encryptMode ? "1" : "0") + "\" ";
                     result += "up=\"" + directoryInfo.LastWriteTime.ToLocalTime().ToString("yyyyMMddHHmmss") + "\">";
                     result += "</fo>";
@@ -1895,8 +1895,8 @@ namespace ralvebexs3service
 
                 string fullName = s3FinalFileInfo.FullName.Replace("/", "\\");
 
-                result += "id=\"" + fullName + "\" ";
-                result += "t=\"" + fileName + "\" ";
+                result += "id=\"" + XMLEncode(fullName) + "\" ";
+                result += "t=\"" + XMLEncode(fileName) + "\" ";
                 result += "encr=\"" + (encrypted ? "1" : "0") + "\" ";
                 result += "up=\"" + s3FinalFileInfo.LastWriteTime.ToLocalTime().ToString("yyyyMMddHHmmss") + "\">";
                 result += "</fi>";
@@ -2135,7 +2135,7 @@ namespace ralvebexs3service
                     if (alias.Length == 0)
                         result += "t=\"" + bucket.BucketName + "\" ";
                     else
-                        result += "t=\"" + alias + "\" ";
+                        result += "t=\"" + XMLEncode(alias) + "\" ";
                     DateTime myDateTime = bucket.CreationDate.ToLocalTime();
                     result += "cr=\"" + myDateTime.ToString("yyyyMMddHHmmss") + "\" ";
                     result += "up=\"" + myDateTime.ToString("yyyyMMddHHmmss") + "\">";
@@ -2179,8 +2179,8 @@ namespace ralvebexs3service
                     entryToPasswordMap.AddOrUpdate(destFileInfo.FullName, removedPassword, delegate (string key, string oldValue) { return removedPassword; });
                 }
 
-                newEntryId = "<fi id=\"" + destFileInfo.FullName + "\" ";
-                newEntryId += "t=\"" + destFileInfo.Name + "\" ";
+                newEntryId = "<fi id=\"" + XMLEncode(destFileInfo.FullName) + "\" ";
+                newEntryId += "t=\"" + XMLEncode(destFileInfo.Name) + "\" ";
                 newEntryId += "encr=\"" + (isEncrypted ? "1" : "0") + "\" ";   
                 newEntryId += "up=\"" + destFileInfo.LastWriteTime.ToLocalTime().ToString("yyyyMMddHHmmss") + "\">";
                 newEntryId += "</fi>";
@@ -2202,6 +2202,13 @@ namespace ralvebexs3service
             try
             {
                 PutBucketResponse response = s3Client.PutBucket(new PutBucketRequest { BucketName = newName });
+                // S3 renames no bucket: the content moves to the new one, then the old one goes
+                S3DirectoryInfo oldBucket = new S3DirectoryInfo(s3Client, bucket), newBucket = new S3DirectoryInfo(s3Client, newName);
+                foreach (S3DirectoryInfo dirInfo in oldBucket.EnumerateDirectories())
+                    dirInfo.MoveTo(newBucket);
+                foreach (S3FileInfo fileInfo in oldBucket.EnumerateFiles())
+                    fileInfo.MoveTo(newBucket);
+                s3Client.DeleteBucket(new DeleteBucketRequest { BucketName = bucket });
                 result = CollectBucketDetail(newName, "", result);
                 RemoveCacheEntry(S3_ROOT);
             }
@@ -2280,8 +2287,8 @@ namespace ralvebexs3service
 
                 RemoveCacheEntry(parentId);
 
-                newEntryId = "<fo id=\"" + destDirInfo.FullName + "\" ";
-                newEntryId += "t=\"" + destDirInfo.Name + "\" ";
+                newEntryId = "<fo id=\"" + XMLEncode(destDirInfo.FullName) + "\" ";
+                newEntryId += "t=\"" + XMLEncode(destDirInfo.Name) + "\" ";
                 newEntryId += "up=\"" + destDirInfo.LastWriteTime.ToLocalTime().ToString("yyyyMMddHHmmss") + "\">";
                 newEntryId += "</fo>";
 
@@ -2392,10 +2399,12 @@ namespace ralvebexs3service
                             Cryptography.DecryptStream<RijndaelManaged>(es, fs, decryptPassword, ref entry);
                         }
                         Stream s3Stream = info.OpenWrite();
-                        FileStream temp = File.Open(needTemp, FileMode.Open);
-                        temp.CopyTo(s3Stream);
+                        using (FileStream temp = File.Open(needTemp, FileMode.Open))
+                            temp.CopyTo(s3Stream);
                         s3Stream.Flush();
                         s3Stream.Close();
+                        File.Delete(encFile);
+                        File.Delete(needTemp);
 
                         SetEncryption(entryId, false, ref entry);
                         string x = "";
@@ -2416,7 +2425,7 @@ namespace ralvebexs3service
                     }
                     else
                     {
-                        result += "encr=\"1\"/>";
+                        EncryptMarkedContent(entryId, bucket, keyPath, ref result);
                     }
                 }
             }
@@ -2428,10 +2437,30 @@ namespace ralvebexs3service
                 }
                 else
                 {
-                    result += "encr=\"1\"/>";
+                    EncryptMarkedContent(entryId, bucket, keyPath, ref result);
                 }
 
             }
+        }
+
+        // The content of a file just marked encrypted is still plain: UpdateDocument encrypts it
+        // (asking the password) as the mark asks, or uploads it plain again if the dialog is cancelled.
+        // A folder keeps only the mark.
+        private void EncryptMarkedContent(string entryId, string bucket, string keyPath, ref string result)
+        {
+            if (entryId.EndsWith("\\"))
+            {
+                result += "encr=\"1\"/>";
+                return;
+            }
+            string plainFile = Path.GetTempFileName(), entry = "";
+            new S3FileInfo(s3Client, bucket, keyPath).CopyToLocal(plainFile, true);
+            UpdateDocument(plainFile, entryId, true, 0, ref entry);
+            File.Delete(plainFile);
+            if (entry.Contains("encr=\"1\""))
+                result += "encr=\"1\"/>";
+            else
+                result = entry.StartsWith("<fi") ? STATUS_CANCELLED : entry;
         }
 
         private bool VerifyEncryption(string fileId, string parentId, string bucketId)
@@ -2500,7 +2529,7 @@ namespace ralvebexs3service
                 value = data;
                 return true;
             }
-            catch (Exception)
+            catch (AmazonS3Exception e) when (e.StatusCode == System.Net.HttpStatusCode.NotFound)   // other errors tell nothing of the mark
             {
                 logger.Info("Found no extended attribute, file=" + fileId);
             }
@@ -2624,7 +2653,7 @@ namespace ralvebexs3service
 
 		private static ImageCodecInfo GetEncoder(string mimeType)
 		{
-			ImageCodecInfo[] encoders = ImageCodecInfo.GetImageDecoders();
+			ImageCodecInfo[] encoders = ImageCodecInfo.GetImageEncoders();
 			foreach( ImageCodecInfo e in encoders)
 			{
 				if( e.MimeType == mimeType)

@@ -7,6 +7,7 @@ using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
+using System.Xml.Linq;
 using DiscUtils.Iso9660;
 using NAudio.Wave;
 using ralvebexs3service;
@@ -221,8 +222,15 @@ namespace Backend.Tests
             Assert.Equal("<okay/>", r);
             Assert.Equal("<d></d>", Folder(s, b + "moved\\"));
             string bucket = b.TrimEnd(':', '\\'), renamed = bucket + "r";
-            s.RenameEntry(renamed, b, "root", "", ref r);   // a bucket "rename" makes the new bucket
+            Upload(s, Local("kept.txt", "kept"), b);
+            s.RenameEntry(renamed, b, "root", "", ref r);   // S3 renames no bucket: a new bucket takes the content, the old one goes
             Assert.StartsWith("<fo id=\"" + renamed + "\"", r);
+            s.GetRootFolder(ref r);
+            Assert.DoesNotContain("\"" + b + "\"", r);
+            Assert.Equal("kept", Download(s, renamed + ":\\kept.txt"));
+            Assert.Contains("id=\"" + renamed + ":\\moved\\\"", Folder(s, renamed + ":\\"));
+            s.DeleteEntry(renamed + ":\\kept.txt", ref r);
+            s.DeleteEntry(renamed + ":\\moved\\", ref r);
             s.DeleteEntry(renamed, ref r);
             Assert.Equal("<okay/>", r);
             s.GetRootFolder(ref r);
@@ -235,11 +243,14 @@ namespace Backend.Tests
             var s = Login();
             string b = Bucket(s), r = "";
             Upload(s, Local("t.txt", "toggle me"), b);
+            Password<cyvavo.FormSetPassword>("tg");
             s.ToggleEncryption(b + "t.txt", false, ref r);
             Assert.Equal("<okay encr=\"1\"/>", r);
             string meta = "";
             Assert.True(((S3DriveService)s).HasFileEa("t.txt", b.TrimEnd(':', '\\'), "encrypt", ref meta));
             Assert.Equal("True", meta);
+            Password<cyvavo.FormGetPassword>("tg");
+            Assert.Equal("toggle me", Download(Login(), b + "t.txt"));   // the content itself is encrypted with that password
             // now really encrypted content, then decrypt it back through the dialogs
             Password<cyvavo.FormSetPassword>("tg");
             s.UpdateDocument(Local("t2.txt", "toggle me"), b + "t.txt", true, 0, ref r);
@@ -258,6 +269,20 @@ namespace Backend.Tests
             s.ToggleEncryption(b + "t.txt", true, ref r);
             Assert.Equal("<okay encr=\"0\"/>", r);
             Assert.Equal("toggle me", Download(Login(), b + "t.txt"));
+        }
+
+        [Fact]
+        public void NamesWithAmpersandListAsXml()
+        {
+            var s = Login();
+            string b = Bucket(s), r = "";
+            s.CreateFolder("R&D", b, ref r);
+            Assert.Equal("R&D", XElement.Parse(r).Attribute("t").Value);
+            string fi = Upload(s, Local("Tom & Jerry's.txt", "cartoon"), b);
+            Assert.Equal(b + "Tom & Jerry's.txt", XElement.Parse(fi).Attribute("id").Value);
+            var listing = XElement.Parse(Folder(s, b));
+            Assert.Equal(new[] { "R&D", "Tom & Jerry's.txt" }, listing.Elements().Select(e => e.Attribute("t").Value));
+            Assert.Equal("cartoon", Download(s, listing.Element("fi").Attribute("id").Value));
         }
 
         [Fact]
