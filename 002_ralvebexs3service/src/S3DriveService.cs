@@ -2529,7 +2529,7 @@ namespace ralvebexs3service
                 value = data;
                 return true;
             }
-            catch (AmazonS3Exception e) when (e.StatusCode == System.Net.HttpStatusCode.NotFound)   // other errors tell nothing of the mark
+            catch (Exception)
             {
                 logger.Info("Found no extended attribute, file=" + fileId);
             }
