@@ -606,13 +606,15 @@ namespace ralvebexwdservice{
                 }
                 
                 bool isFinished = false;
+                Exception copyError = null;
                 Thread copyToInternetThread = new Thread(() => {
-                    fileToUpdate = davService.UploadFile(copyToStream, fileToUpdate.Name, fileToUpdate.Parent);
-                    isFinished = true;
+                    try { fileToUpdate = davService.UploadFile(copyToStream, fileToUpdate.Name, fileToUpdate.Parent); }
+                    catch (Exception e) { copyError = e; }
+                    Volatile.Write(ref isFinished, true);
                 });
                 copyToInternetThread.Start();
 
-                while (!userState.isCancelled && !isFinished)
+                while (!userState.isCancelled && !Volatile.Read(ref isFinished))
                 {
                     Thread.Sleep(250);
                 }
@@ -630,7 +632,9 @@ namespace ralvebexwdservice{
                 {
                     logger.Warn("Cancelled copy file to *REMOTE*, file=" + localPath);
                     result = STATUS_CANCELLED;
+                    return;
                 }
+                if (copyError != null) throw copyError;
                 var docId = GetEntryId(fileToUpdate);
                 Uri uri = davService.GetFileSystemObjectUrl(fileToUpdate.Name, fileToUpdate.Parent);
                 result += "id=\"" + docId + "\" ";
@@ -785,14 +789,19 @@ namespace ralvebexwdservice{
                 }
                 
                 bool isFinished = false;
+                Exception copyError = null;
                 Thread copyToInternetThread = new Thread(() => {
-                    if (string.IsNullOrEmpty(alternateFileName)) file = davService.UploadFile(copyToStream, fileInfo.Name, parentFolder);
-                    else file = davService.UploadFile(copyToStream, alternateFileName, parentFolder);
-                    isFinished = true;
+                    try
+                    {
+                        if (string.IsNullOrEmpty(alternateFileName)) file = davService.UploadFile(copyToStream, fileInfo.Name, parentFolder);
+                        else file = davService.UploadFile(copyToStream, alternateFileName, parentFolder);
+                    }
+                    catch (Exception e) { copyError = e; }
+                    Volatile.Write(ref isFinished, true);
                 });
                 copyToInternetThread.Start();
 
-                while (!userState.isCancelled && !isFinished )
+                while (!userState.isCancelled && !Volatile.Read(ref isFinished))
                 {
                     Thread.Sleep(250);
                 }
@@ -810,7 +819,9 @@ namespace ralvebexwdservice{
                 {
                     logger.Warn("Cancelled copy file to *REMOTE*, file=" + localPath);
                     result = STATUS_CANCELLED;
+                    return;
                 }
+                if (copyError != null) throw copyError;
 
                 var docId = GetEntryId(file);
                 Uri uri = davService.GetFileSystemObjectUrl(file.Name, file.Parent);
@@ -1330,36 +1341,41 @@ namespace ralvebexwdservice{
                 }
 
                 bool isFinished = false;
+                Exception copyError = null;
                 Thread copyToLocalThread = new Thread(() =>
                 {
-                    if (!doDecrpytion)
+                    try
                     {
-                        using (var localFile = new FileStream(localPath, FileMode.Create, FileAccess.Write))
+                        if (!doDecrpytion)
                         {
-                            davService.DownloadFile(fname, parent, localFile);
-                        }
-                        isFinished = true;
-
-                    }else
-                    {
-                        string tmpEncryptzedFile = Path.GetTempFileName();
-                        using (var tmpFile = new FileStream(tmpEncryptzedFile, FileMode.OpenOrCreate, FileAccess.Write))
-                        {
-                            davService.DownloadFile( fname, parent, tmpFile);
-                        }
-                        using (var localFile = new FileStream(localPath, FileMode.Create, FileAccess.Write, FileShare.Read))
-                        {
-                            using (var tmpFile = new FileStream(tmpEncryptzedFile, FileMode.Open, FileAccess.Read, FileShare.Read))
+                            using (var localFile = new FileStream(localPath, FileMode.Create, FileAccess.Write))
                             {
-                                Cryptography.DecryptStream<RijndaelManaged>(tmpFile, localFile, decryptPassword, ref _result);
+                                davService.DownloadFile(fname, parent, localFile);
                             }
+                            Volatile.Write(ref isFinished, true);
+
+                        }else
+                        {
+                            string tmpEncryptzedFile = Path.GetTempFileName();
+                            using (var tmpFile = new FileStream(tmpEncryptzedFile, FileMode.OpenOrCreate, FileAccess.Write))
+                            {
+                                davService.DownloadFile( fname, parent, tmpFile);
+                            }
+                            using (var localFile = new FileStream(localPath, FileMode.Create, FileAccess.Write, FileShare.Read))
+                            {
+                                using (var tmpFile = new FileStream(tmpEncryptzedFile, FileMode.Open, FileAccess.Read, FileShare.Read))
+                                {
+                                    Cryptography.DecryptStream<RijndaelManaged>(tmpFile, localFile, decryptPassword, ref _result);
+                                }
+                            }
+                            Volatile.Write(ref isFinished, true);
                         }
-                        isFinished = true;
                     }
+                    catch (Exception e) { copyError = e; Volatile.Write(ref isFinished, true); }
                 });
                 copyToLocalThread.Start();
 
-                while (!userState.isCancelled && !isFinished )
+                while (!userState.isCancelled && !Volatile.Read(ref isFinished))
                 {
                     Thread.Sleep(250);
                 }
@@ -1377,7 +1393,9 @@ namespace ralvebexwdservice{
                 {
                     logger.Warn("Cancelled copy file to *REMOTE*, file=" + localPath);
                     status = STATUS_CANCELLED;
+                    return;
                 }
+                if (copyError != null) throw copyError;
                 logger.Info("Finished writing content to LOCAL file="+localPath);
 
                 status += "id=\"" + fileId + "\" ";

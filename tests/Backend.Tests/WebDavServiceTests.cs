@@ -196,6 +196,21 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void DownloadWithAWrongPasswordAnswersAnError()
+        {
+            var service = Login();
+            string result = "";
+            TypePassword<FormSetPassword>("secret1");
+            service.CopyDocumentToRemote(Local("plain.txt", "the plain text"), "", true, 0, ref result);
+            service.Shutdown();
+
+            service = Login();
+            TypePassword<FormGetPassword>("wrong");
+            service.CopyDocumentToLocal(Local("back.txt"), "/plain.txt", ref result);
+            Assert.StartsWith("<err>", result);
+        }
+
+        [Fact]
         public void UpdateDocumentReplacesTheServerFile()
         {
             string result = "";
