@@ -1727,7 +1727,7 @@ namespace ralvebexwdservice{
                 if ( !davService.MoveFileSystemEntry(file, (ICloudDirectoryEntry) destFolder) )
                 {
                     logger.Error("Failed to move entry (3) sourceId="+sourceId);
-                    result = destVersion;
+                    result = "<err>Failed to move entry sourceId=" + sourceId + "</err>";
                     return;
                 }
 

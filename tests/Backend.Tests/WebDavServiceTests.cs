@@ -251,6 +251,16 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void MoveEntryTheServerRefusesAnswersAnError()
+        {
+            File.WriteAllText(Srv("A/one.txt"), "other");
+            string result = "";
+            Login().MoveEntry("/one.txt", "/", "/A", ref result);
+            Assert.StartsWith("<err>", result);
+            Assert.Equal("one", File.ReadAllText(Srv("one.txt")));
+        }
+
+        [Fact]
         public void DeleteEntryRemovesFileAndFolder()
         {
             var service = Login();
