@@ -1746,6 +1746,7 @@ namespace ralvebexwdservice{
                 }
                 if (encrptedFiles.Contains(sourceId))
                 {
+                    encrypted = true;
                     encrptedFiles.Remove(sourceId);
                     if (!encrptedFiles.Contains(docId)) encrptedFiles.Add(docId);
                 }
