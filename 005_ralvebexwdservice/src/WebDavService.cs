@@ -426,8 +426,8 @@ namespace ralvebexwdservice{
                     }
                     
                     string id = GetEntryId(folderItem);
-                    result += "id=\"" + id+ "\" ";
-                    result += "t=\"" + folderItem.Name + "\" ";
+                    result += "id=\"" + XMLEncode(id) + "\" ";
+                    result += "t=\"" + XMLEncode(folderItem.Name) + "\" ";
                     result += "ro=\"false\" ";
                     result += "for=\"\" ";
                     result += "sz=\"" + folderItem.Length + "\" ";
@@ -637,7 +637,7 @@ namespace ralvebexwdservice{
                 if (copyError != null) throw copyError;
                 var docId = GetEntryId(fileToUpdate);
                 Uri uri = davService.GetFileSystemObjectUrl(fileToUpdate.Name, fileToUpdate.Parent);
-                result += "id=\"" + docId + "\" ";
+                result += "id=\"" + XMLEncode(docId) + "\" ";
                 result += "uri=\"" + uri.AbsoluteUri + "\" ";
                 result += "encr=\"" + (encrypted ? "1" : "0") + "\" ";
 
@@ -825,7 +825,7 @@ namespace ralvebexwdservice{
 
                 var docId = GetEntryId(file);
                 Uri uri = davService.GetFileSystemObjectUrl(file.Name, file.Parent);
-                result += "id=\"" + docId + "\" ";
+                result += "id=\"" + XMLEncode(docId) + "\" ";
                 result += "uri=\"" + uri.AbsoluteUri + "\" ";
                 result += "encr=\"" + (encrypted ? "1" : "0") + "\" ";
                 
@@ -1398,8 +1398,8 @@ namespace ralvebexwdservice{
                 if (copyError != null) throw copyError;
                 logger.Info("Finished writing content to LOCAL file="+localPath);
 
-                status += "id=\"" + fileId + "\" ";
-                status += "t=\"" + file.Name + "\" ";
+                status += "id=\"" + XMLEncode(fileId) + "\" ";
+                status += "t=\"" + XMLEncode(file.Name) + "\" ";
                 status += "encr=\"" + (doDecrpytion ? "1" : "0") + "\" ";
 				status += "pencr=\"0\">";
 				status += "</fi>";
@@ -1472,7 +1472,7 @@ namespace ralvebexwdservice{
                 }
 
                 Uri uri = davService.GetFileSystemObjectUrl(newFolder.Name, newFolder.Parent);
-                result += "id=\"" + newFolderId + "\" ";
+                result += "id=\"" + XMLEncode(newFolderId) + "\" ";
                 result += "uri=\"" + uri.AbsoluteUri + "\" ";
                 result += "encr=\"" + (encrypted ? "1" : "0")+"\" ";
                 
@@ -1529,7 +1529,7 @@ namespace ralvebexwdservice{
                     }
                 }
                 Uri uri = davService.GetFileSystemObjectUrl(resFile.Name, resFile.Parent);
-                result += "id=\"" + resFileId + "\" ";
+                result += "id=\"" + XMLEncode(resFileId) + "\" ";
                 result += "uri=\"" + uri.AbsoluteUri + "\" ";
                 result += "encr=\"" + (encrypted ? "1" : "0") + "\" ";
                 
@@ -1664,7 +1664,7 @@ namespace ralvebexwdservice{
                     if (!encrptedFiles.Contains(docId)) encrptedFiles.Add(docId);
                 }
 
-                result += "id=\"" + docId + "\" ";
+                result += "id=\"" + XMLEncode(docId) + "\" ";
                 if (isFolder) result += "uri=\"" + uri.AbsoluteUri + "/\" ";
                 else result += "uri=\"" + uri.AbsoluteUri + "\" ";
                 result += "encr=\"" + (encrypted ? "1" : "0") + "\" ";
@@ -1759,7 +1759,7 @@ namespace ralvebexwdservice{
                 }
                 else result = "<fi ";
 
-                result += "id=\"" + docId + "\" ";
+                result += "id=\"" + XMLEncode(docId) + "\" ";
                 if (isFolder) result += "uri=\"" + uri.AbsoluteUri + "/\" ";
                 else result += "uri=\"" + uri.AbsoluteUri + "\" ";
                 result += "encr=\"" + (encrypted ? "1" : "0") + "\" ";
@@ -2148,7 +2148,7 @@ namespace ralvebexwdservice{
             int pos = result.IndexOf("t=\"");
             if (pos < 0) return val;
             int pos1 = result.IndexOf("\"", pos + 4);
-            val = result.Substring(pos + 3, pos1 - pos - 3);
+            val = WebUtility.HtmlDecode(result.Substring(pos + 3, pos1 - pos - 3));
             return val;
         }
 

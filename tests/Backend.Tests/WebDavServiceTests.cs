@@ -136,6 +136,19 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void NamesWithAnAmpersandGiveWellFormedListingsAndResults()
+        {
+            var service = Login();
+            string result = "";
+            service.CopyDocumentToRemote(Local("a&b.txt", "and"), "/B", false, 0, ref result);
+            Assert.Equal("/B/a&b.txt", System.Xml.Linq.XElement.Parse(result).Attribute("id").Value);
+            service.GetFolder("/B", "/B", ref result);
+            Assert.Equal("a&b.txt", System.Xml.Linq.XElement.Parse(result).Element("fi").Attribute("t").Value);
+            service.CopyDocumentToLocal(Local("back.txt"), "/B/a&b.txt", ref result);
+            Assert.Equal("a&b.txt", System.Xml.Linq.XElement.Parse(result).Attribute("t").Value);
+        }
+
+        [Fact]
         public void FolderCacheAnswersWithinItsTimeIsWrittenAtShutdownReadAtLoginAndCleared()
         {
             string image = Path.Combine(Environment.GetEnvironmentVariable("AppData"), "RalveBex Drive", User + "_wd_f.img");
