@@ -137,7 +137,7 @@ namespace cyvavo
             }
 
             // text and format are URL-encoded. The response body is the MP3 audio itself.
-            string url = (Environment.GetEnvironmentVariable("MST_HTTP_BASE") ?? "http://api.microsofttranslator.com/v2/Http.svc/") + "Speak?text=" + HttpUtility.UrlEncode(text) + "&language=" + language + "&format=" + HttpUtility.UrlEncode("audio/mp3") + "&options=MaxQuality";
+            string url = (Environment.GetEnvironmentVariable("MST_HTTP_BASE") ?? "https://api.microsofttranslator.com/v2/Http.svc/") + "Speak?text=" + HttpUtility.UrlEncode(text) + "&language=" + language + "&format=" + HttpUtility.UrlEncode("audio/mp3") + "&options=MaxQuality";
             WebRequest request = WebRequest.Create(url);
             request.Headers.Add("Authorization", authToken);
             WebResponse response = null;
@@ -182,7 +182,7 @@ namespace cyvavo
         /// </summary>
         private static string MSTDetectLanguage(string authToken, string textToDetect)
         {
-            string uri = (Environment.GetEnvironmentVariable("MST_HTTP_BASE") ?? "http://api.microsofttranslator.com/v2/Http.svc/") + "Detect?text=" + HttpUtility.UrlEncode(textToDetect);
+            string uri = (Environment.GetEnvironmentVariable("MST_HTTP_BASE") ?? "https://api.microsofttranslator.com/v2/Http.svc/") + "Detect?text=" + HttpUtility.UrlEncode(textToDetect);
             HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(uri);
             httpWebRequest.Headers.Add("Authorization", authToken);
             WebResponse response = null;

@@ -20,10 +20,16 @@ namespace ralvebexwdservice.ServiceTranslate
 
     public partial class LanguageServiceClient : ClientBase<LanguageService>, LanguageService
     {
-        public static readonly string DefaultAddress = "http://api.microsofttranslator.com/V2/soap.svc";
+        public static readonly string DefaultAddress = "https://api.microsofttranslator.com/V2/soap.svc";
 
         public LanguageServiceClient()
-            : base(new BasicHttpBinding(), new EndpointAddress(Environment.GetEnvironmentVariable("MST_SOAP_URL") ?? DefaultAddress))
+            : this(Environment.GetEnvironmentVariable("MST_SOAP_URL") ?? DefaultAddress)
+        {
+        }
+
+        // An https address takes transport security (the bearer token goes with every call).
+        private LanguageServiceClient(string address)
+            : base(new BasicHttpBinding(address.StartsWith("https:", StringComparison.OrdinalIgnoreCase) ? BasicHttpSecurityMode.Transport : BasicHttpSecurityMode.None), new EndpointAddress(address))
         {
         }
 
