@@ -58,9 +58,10 @@ namespace cyvavo
         {
             result = "<okay/>";
             string translatedText = "";
+            LanguageServiceClient client = null;
             try
             {
-                LanguageServiceClient client = new LanguageServiceClient();
+                client = new LanguageServiceClient();
 
                 // Creates an HttpRequestMessageProperty instance and the associated Authorization header.
                 HttpRequestMessageProperty httpRequestProperty = new HttpRequestMessageProperty();
@@ -87,10 +88,10 @@ namespace cyvavo
                             text4Detecting = text.Substring(0, 100);
                         languageFrom = MSTDetectLanguage(authToken, text4Detecting);
                         // MSTDetectLanguage returns "" on any failure, so this falls back to the
-                        // current culture's English name.
+                        // current culture's two-letter language code.
                         if (languageFrom == "")
                         {
-                            languageFrom = System.Globalization.CultureInfo.CurrentCulture.EnglishName;
+                            languageFrom = System.Globalization.CultureInfo.CurrentCulture.TwoLetterISOLanguageName;
                         }
                     }
 
@@ -108,6 +109,10 @@ namespace cyvavo
             catch (Exception ex)
             {
                 result = "<err>" + ex.Message + "</err>";
+            }
+            finally
+            {
+                if (client != null) client.Abort();
             }
 
             return translatedText;
@@ -227,7 +232,7 @@ namespace cyvavo
                         strResponse = reader.ReadToEnd();
                 }
             }
-            strResponse += e.Status + " " + strResponse;
+            strResponse = e.Status + " " + strResponse;
             return strResponse;
         }
 
