@@ -1609,6 +1609,7 @@ namespace cyvavo
                 value = key.GetValue("Content Type");
                 if (value != null)
                     result = value.ToString();
+                key.Close();
             }
 
             return result;

@@ -32,7 +32,7 @@ namespace ralvebexwdservice
 
             System.UInt32 dwMimeFlags,
 
-            out System.UInt32 ppwzMimeOut,
+            out System.IntPtr ppwzMimeOut,
 
             System.UInt32 dwReserverd
         );
@@ -51,7 +51,7 @@ namespace ralvebexwdservice
                 // The buffer is always 256 bytes and all 256 are passed on. A shorter file leaves
                 // the tail zero-filled, e.g. a 40-byte file sends 40 data bytes and 216 zeros.
                 byte[] buffer = new byte[256];
-                using (FileStream fs = new FileStream(filename, FileMode.Open))
+                using (FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     if (fs.Length >= 256)
                         fs.Read(buffer, 0, 256);
@@ -59,11 +59,10 @@ namespace ralvebexwdservice
                         fs.Read(buffer, 0, (int)fs.Length);
 
                 }
-                uint mimetype;
-                FindMimeFromData(0, null, buffer, 256, null, 0, out mimetype, 0);
+                System.IntPtr mimeTypePtr;
+                FindMimeFromData(0, null, buffer, 256, null, 0, out mimeTypePtr, 0);
                 // The out value is a pointer to a UTF-16 string allocated by urlmon, freed here
                 // after copying.
-                System.IntPtr mimeTypePtr = new IntPtr(mimetype);
                 string mime = Marshal.PtrToStringUni(mimeTypePtr);
                 Marshal.FreeCoTaskMem(mimeTypePtr);
                 logger.Info("Found MIME=" + mime + " file=" + filename);
