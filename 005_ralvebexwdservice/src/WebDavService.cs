@@ -1235,6 +1235,7 @@ namespace ralvebexwdservice{
                         break;
                     }
                 }
+                inputStream.Close();
             }            
         }
 
@@ -1257,6 +1258,7 @@ namespace ralvebexwdservice{
                 {
                     output.Write(frame.RawData, 0, frame.RawData.Length);
                 }
+                mp3Reader.Dispose();
             }
         }
 
@@ -2299,6 +2301,7 @@ namespace ralvebexwdservice{
                     EncoderParameter myEncoderParameter = new EncoderParameter(myEncoder, LQuality);
                     myEncoderParameters.Param[0] = myEncoderParameter;
                     image0.Save(localPath, jpgEncoder, myEncoderParameters);
+                    image0.Dispose();
                 }
                 return localPath;
             }
