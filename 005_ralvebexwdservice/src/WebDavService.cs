@@ -326,10 +326,10 @@ namespace ralvebexwdservice{
             {
                 try
                 {
-                    status += "name=\"" + displayName + "\" ";
-                    status += "user=\"" + loginUser + "\" ";
-                    status += "password=\"" + loginPassword + "\" ";
-                    status += "server=\"" + serverURL + "\">";
+                    status += "name=\"" + XMLEncode(displayName) + "\" ";
+                    status += "user=\"" + XMLEncode(loginUser) + "\" ";
+                    status += "password=\"" + XMLEncode(loginPassword) + "\" ";
+                    status += "server=\"" + XMLEncode(serverURL) + "\">";
 
                     status += "</user>";
                     return status;

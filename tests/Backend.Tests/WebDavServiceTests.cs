@@ -100,6 +100,14 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void LoginAnswerIsWellFormedForANameWithAnAmpersand()
+        {
+            string status = "";
+            new WebDavService().Login(User, Pass, "", "Me & Co", Url, false, false, ref status);
+            Assert.Equal("Me & Co", System.Xml.Linq.XElement.Parse(status).Attribute("name").Value);
+        }
+
+        [Fact]
         public void LoginDialogShowsThePassedValuesHandsOnItsFieldsAndCancels()
         {
             string shown = null;
