@@ -955,7 +955,7 @@ namespace ralvebexwdservice{
                         string sfinalname = fi.DirectoryName;
                         if (!sfinalname.EndsWith(@"\")) sfinalname += @"\";
                         fileInfo = new FileInfo(fileName);
-                        fileName = fileInfo.Name.Replace(fileInfo.Extension, "");
+                        fileName = Path.GetFileNameWithoutExtension(fileInfo.Name);
 
                         sfinalname = sfinalname + fileName + "_" + language;
                         string finalname = sfinalname + ".txt";

@@ -345,6 +345,17 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void TranslateDocumentOfAFileWithoutExtension()
+        {
+            File.WriteAllText(Srv("notes"), "notes");
+            string result = "";
+            var service = Login();
+            service.ExtensionFunc1("cyvavo.x.salt", "cyvavo.y.salt", "client", "secret", "", ref result);
+            service.TranslateDocument(Local("x.txt"), "/notes", "", "de", ref result);
+            Assert.Matches(@"^\[\w*>de\] notes$", File.ReadAllText(Local("notes_de.txt")));
+        }
+
+        [Fact]
         public void GetLastServerErrorTellsTheLastFailure()
         {
             var service = Login();
