@@ -58,9 +58,10 @@ namespace cyvavo
         {
             result = "<okay/>";
             string translatedText = "";
+            LanguageServiceClient client = null;
             try
             {
-                LanguageServiceClient client = new LanguageServiceClient();
+                client = new LanguageServiceClient();
 
                 // Creates an HttpRequestMessageProperty instance and the associated Authorization header.
                 HttpRequestMessageProperty httpRequestProperty = new HttpRequestMessageProperty();
@@ -87,10 +88,10 @@ namespace cyvavo
                             text4Detecting = text.Substring(0, 100);
                         languageFrom = MSTDetectLanguage(authToken, text4Detecting);
                         // MSTDetectLanguage returns "" on any failure, so this falls back to the
-                        // current culture's English name.
+                        // current culture's two-letter language code.
                         if (languageFrom == "")
                         {
-                            languageFrom = System.Globalization.CultureInfo.CurrentCulture.EnglishName;
+                            languageFrom = System.Globalization.CultureInfo.CurrentCulture.TwoLetterISOLanguageName;
                         }
                     }
 
@@ -108,6 +109,10 @@ namespace cyvavo
             catch (Exception ex)
             {
                 result = "<err>" + ex.Message + "</err>";
+            }
+            finally
+            {
+                if (client != null) client.Abort();
             }
 
             return translatedText;
@@ -137,7 +142,7 @@ namespace cyvavo
             }
 
             // text and format are URL-encoded. The response body is the MP3 audio itself.
-            string url = (Environment.GetEnvironmentVariable("MST_HTTP_BASE") ?? "http://api.microsofttranslator.com/v2/Http.svc/") + "Speak?text=" + HttpUtility.UrlEncode(text) + "&language=" + language + "&format=" + HttpUtility.UrlEncode("audio/mp3") + "&options=MaxQuality";
+            string url = (Environment.GetEnvironmentVariable("MST_HTTP_BASE") ?? "https://api.microsofttranslator.com/v2/Http.svc/") + "Speak?text=" + HttpUtility.UrlEncode(text) + "&language=" + language + "&format=" + HttpUtility.UrlEncode("audio/mp3") + "&options=MaxQuality";
             WebRequest request = WebRequest.Create(url);
             request.Headers.Add("Authorization", authToken);
             WebResponse response = null;
@@ -182,7 +187,7 @@ namespace cyvavo
         /// </summary>
         private static string MSTDetectLanguage(string authToken, string textToDetect)
         {
-            string uri = (Environment.GetEnvironmentVariable("MST_HTTP_BASE") ?? "http://api.microsofttranslator.com/v2/Http.svc/") + "Detect?text=" + HttpUtility.UrlEncode(textToDetect);
+            string uri = (Environment.GetEnvironmentVariable("MST_HTTP_BASE") ?? "https://api.microsofttranslator.com/v2/Http.svc/") + "Detect?text=" + HttpUtility.UrlEncode(textToDetect);
             HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(uri);
             httpWebRequest.Headers.Add("Authorization", authToken);
             WebResponse response = null;
@@ -227,7 +232,7 @@ namespace cyvavo
                         strResponse = reader.ReadToEnd();
                 }
             }
-            strResponse += e.Status + " " + strResponse;
+            strResponse = e.Status + " " + strResponse;
             return strResponse;
         }
 

@@ -326,10 +326,10 @@ namespace ralvebexwdservice{
             {
                 try
                 {
-                    status += "name=\"" + displayName + "\" ";
-                    status += "user=\"" + loginUser + "\" ";
-                    status += "password=\"" + loginPassword + "\" ";
-                    status += "server=\"" + serverURL + "\">";
+                    status += "name=\"" + XMLEncode(displayName) + "\" ";
+                    status += "user=\"" + XMLEncode(loginUser) + "\" ";
+                    status += "password=\"" + XMLEncode(loginPassword) + "\" ";
+                    status += "server=\"" + XMLEncode(serverURL) + "\">";
 
                     status += "</user>";
                     return status;
@@ -426,8 +426,8 @@ namespace ralvebexwdservice{
                     }
                     
                     string id = GetEntryId(folderItem);
-                    result += "id=\"" + id+ "\" ";
-                    result += "t=\"" + folderItem.Name + "\" ";
+                    result += "id=\"" + XMLEncode(id) + "\" ";
+                    result += "t=\"" + XMLEncode(folderItem.Name) + "\" ";
                     result += "ro=\"false\" ";
                     result += "for=\"\" ";
                     result += "sz=\"" + folderItem.Length + "\" ";
@@ -606,13 +606,15 @@ namespace ralvebexwdservice{
                 }
                 
                 bool isFinished = false;
+                Exception copyError = null;
                 Thread copyToInternetThread = new Thread(() => {
-                    fileToUpdate = davService.UploadFile(copyToStream, fileToUpdate.Name, fileToUpdate.Parent);
-                    isFinished = true;
+                    try { fileToUpdate = davService.UploadFile(copyToStream, fileToUpdate.Name, fileToUpdate.Parent); }
+                    catch (Exception e) { copyError = e; }
+                    Volatile.Write(ref isFinished, true);
                 });
                 copyToInternetThread.Start();
 
-                while (!userState.isCancelled && !isFinished)
+                while (!userState.isCancelled && !Volatile.Read(ref isFinished))
                 {
                     Thread.Sleep(250);
                 }
@@ -630,10 +632,12 @@ namespace ralvebexwdservice{
                 {
                     logger.Warn("Cancelled copy file to *REMOTE*, file=" + localPath);
                     result = STATUS_CANCELLED;
+                    return;
                 }
+                if (copyError != null) throw copyError;
                 var docId = GetEntryId(fileToUpdate);
                 Uri uri = davService.GetFileSystemObjectUrl(fileToUpdate.Name, fileToUpdate.Parent);
-                result += "id=\"" + docId + "\" ";
+                result += "id=\"" + XMLEncode(docId) + "\" ";
                 result += "uri=\"" + uri.AbsoluteUri + "\" ";
                 result += "encr=\"" + (encrypted ? "1" : "0") + "\" ";
 
@@ -785,14 +789,19 @@ namespace ralvebexwdservice{
                 }
                 
                 bool isFinished = false;
+                Exception copyError = null;
                 Thread copyToInternetThread = new Thread(() => {
-                    if (string.IsNullOrEmpty(alternateFileName)) file = davService.UploadFile(copyToStream, fileInfo.Name, parentFolder);
-                    else file = davService.UploadFile(copyToStream, alternateFileName, parentFolder);
-                    isFinished = true;
+                    try
+                    {
+                        if (string.IsNullOrEmpty(alternateFileName)) file = davService.UploadFile(copyToStream, fileInfo.Name, parentFolder);
+                        else file = davService.UploadFile(copyToStream, alternateFileName, parentFolder);
+                    }
+                    catch (Exception e) { copyError = e; }
+                    Volatile.Write(ref isFinished, true);
                 });
                 copyToInternetThread.Start();
 
-                while (!userState.isCancelled && !isFinished )
+                while (!userState.isCancelled && !Volatile.Read(ref isFinished))
                 {
                     Thread.Sleep(250);
                 }
@@ -810,11 +819,13 @@ namespace ralvebexwdservice{
                 {
                     logger.Warn("Cancelled copy file to *REMOTE*, file=" + localPath);
                     result = STATUS_CANCELLED;
+                    return;
                 }
+                if (copyError != null) throw copyError;
 
                 var docId = GetEntryId(file);
                 Uri uri = davService.GetFileSystemObjectUrl(file.Name, file.Parent);
-                result += "id=\"" + docId + "\" ";
+                result += "id=\"" + XMLEncode(docId) + "\" ";
                 result += "uri=\"" + uri.AbsoluteUri + "\" ";
                 result += "encr=\"" + (encrypted ? "1" : "0") + "\" ";
                 
@@ -944,7 +955,7 @@ namespace ralvebexwdservice{
                         string sfinalname = fi.DirectoryName;
                         if (!sfinalname.EndsWith(@"\")) sfinalname += @"\";
                         fileInfo = new FileInfo(fileName);
-                        fileName = fileInfo.Name.Replace(fileInfo.Extension, "");
+                        fileName = Path.GetFileNameWithoutExtension(fileInfo.Name);
 
                         sfinalname = sfinalname + fileName + "_" + language;
                         string finalname = sfinalname + ".txt";
@@ -1224,6 +1235,7 @@ namespace ralvebexwdservice{
                         break;
                     }
                 }
+                inputStream.Close();
             }            
         }
 
@@ -1246,6 +1258,7 @@ namespace ralvebexwdservice{
                 {
                     output.Write(frame.RawData, 0, frame.RawData.Length);
                 }
+                mp3Reader.Dispose();
             }
         }
 
@@ -1330,36 +1343,41 @@ namespace ralvebexwdservice{
                 }
 
                 bool isFinished = false;
+                Exception copyError = null;
                 Thread copyToLocalThread = new Thread(() =>
                 {
-                    if (!doDecrpytion)
+                    try
                     {
-                        using (var localFile = new FileStream(localPath, FileMode.Create, FileAccess.Write))
+                        if (!doDecrpytion)
                         {
-                            davService.DownloadFile(fname, parent, localFile);
-                        }
-                        isFinished = true;
-
-                    }else
-                    {
-                        string tmpEncryptzedFile = Path.GetTempFileName();
-                        using (var tmpFile = new FileStream(tmpEncryptzedFile, FileMode.OpenOrCreate, FileAccess.Write))
-                        {
-                            davService.DownloadFile( fname, parent, tmpFile);
-                        }
-                        using (var localFile = new FileStream(localPath, FileMode.Create, FileAccess.Write, FileShare.Read))
-                        {
-                            using (var tmpFile = new FileStream(tmpEncryptzedFile, FileMode.Open, FileAccess.Read, FileShare.Read))
+                            using (var localFile = new FileStream(localPath, FileMode.Create, FileAccess.Write))
                             {
-                                Cryptography.DecryptStream<RijndaelManaged>(tmpFile, localFile, decryptPassword, ref _result);
+                                davService.DownloadFile(fname, parent, localFile);
                             }
+                            Volatile.Write(ref isFinished, true);
+
+                        }else
+                        {
+                            string tmpEncryptzedFile = Path.GetTempFileName();
+                            using (var tmpFile = new FileStream(tmpEncryptzedFile, FileMode.OpenOrCreate, FileAccess.Write))
+                            {
+                                davService.DownloadFile( fname, parent, tmpFile);
+                            }
+                            using (var localFile = new FileStream(localPath, FileMode.Create, FileAccess.Write, FileShare.Read))
+                            {
+                                using (var tmpFile = new FileStream(tmpEncryptzedFile, FileMode.Open, FileAccess.Read, FileShare.Read))
+                                {
+                                    Cryptography.DecryptStream<RijndaelManaged>(tmpFile, localFile, decryptPassword, ref _result);
+                                }
+                            }
+                            Volatile.Write(ref isFinished, true);
                         }
-                        isFinished = true;
                     }
+                    catch (Exception e) { copyError = e; Volatile.Write(ref isFinished, true); }
                 });
                 copyToLocalThread.Start();
 
-                while (!userState.isCancelled && !isFinished )
+                while (!userState.isCancelled && !Volatile.Read(ref isFinished))
                 {
                     Thread.Sleep(250);
                 }
@@ -1377,11 +1395,13 @@ namespace ralvebexwdservice{
                 {
                     logger.Warn("Cancelled copy file to *REMOTE*, file=" + localPath);
                     status = STATUS_CANCELLED;
+                    return;
                 }
+                if (copyError != null) throw copyError;
                 logger.Info("Finished writing content to LOCAL file="+localPath);
 
-                status += "id=\"" + fileId + "\" ";
-                status += "t=\"" + file.Name + "\" ";
+                status += "id=\"" + XMLEncode(fileId) + "\" ";
+                status += "t=\"" + XMLEncode(file.Name) + "\" ";
                 status += "encr=\"" + (doDecrpytion ? "1" : "0") + "\" ";
 				status += "pencr=\"0\">";
 				status += "</fi>";
@@ -1454,7 +1474,7 @@ namespace ralvebexwdservice{
                 }
 
                 Uri uri = davService.GetFileSystemObjectUrl(newFolder.Name, newFolder.Parent);
-                result += "id=\"" + newFolderId + "\" ";
+                result += "id=\"" + XMLEncode(newFolderId) + "\" ";
                 result += "uri=\"" + uri.AbsoluteUri + "\" ";
                 result += "encr=\"" + (encrypted ? "1" : "0")+"\" ";
                 
@@ -1511,7 +1531,7 @@ namespace ralvebexwdservice{
                     }
                 }
                 Uri uri = davService.GetFileSystemObjectUrl(resFile.Name, resFile.Parent);
-                result += "id=\"" + resFileId + "\" ";
+                result += "id=\"" + XMLEncode(resFileId) + "\" ";
                 result += "uri=\"" + uri.AbsoluteUri + "\" ";
                 result += "encr=\"" + (encrypted ? "1" : "0") + "\" ";
                 
@@ -1646,7 +1666,7 @@ namespace ralvebexwdservice{
                     if (!encrptedFiles.Contains(docId)) encrptedFiles.Add(docId);
                 }
 
-                result += "id=\"" + docId + "\" ";
+                result += "id=\"" + XMLEncode(docId) + "\" ";
                 if (isFolder) result += "uri=\"" + uri.AbsoluteUri + "/\" ";
                 else result += "uri=\"" + uri.AbsoluteUri + "\" ";
                 result += "encr=\"" + (encrypted ? "1" : "0") + "\" ";
@@ -1709,7 +1729,7 @@ namespace ralvebexwdservice{
                 if ( !davService.MoveFileSystemEntry(file, (ICloudDirectoryEntry) destFolder) )
                 {
                     logger.Error("Failed to move entry (3) sourceId="+sourceId);
-                    result = destVersion;
+                    result = "<err>Failed to move entry sourceId=" + sourceId + "</err>";
                     return;
                 }
 
@@ -1728,6 +1748,7 @@ namespace ralvebexwdservice{
                 }
                 if (encrptedFiles.Contains(sourceId))
                 {
+                    encrypted = true;
                     encrptedFiles.Remove(sourceId);
                     if (!encrptedFiles.Contains(docId)) encrptedFiles.Add(docId);
                 }
@@ -1740,7 +1761,7 @@ namespace ralvebexwdservice{
                 }
                 else result = "<fi ";
 
-                result += "id=\"" + docId + "\" ";
+                result += "id=\"" + XMLEncode(docId) + "\" ";
                 if (isFolder) result += "uri=\"" + uri.AbsoluteUri + "/\" ";
                 else result += "uri=\"" + uri.AbsoluteUri + "\" ";
                 result += "encr=\"" + (encrypted ? "1" : "0") + "\" ";
@@ -2129,7 +2150,7 @@ namespace ralvebexwdservice{
             int pos = result.IndexOf("t=\"");
             if (pos < 0) return val;
             int pos1 = result.IndexOf("\"", pos + 4);
-            val = result.Substring(pos + 3, pos1 - pos - 3);
+            val = WebUtility.HtmlDecode(result.Substring(pos + 3, pos1 - pos - 3));
             return val;
         }
 
@@ -2280,6 +2301,7 @@ namespace ralvebexwdservice{
                     EncoderParameter myEncoderParameter = new EncoderParameter(myEncoder, LQuality);
                     myEncoderParameters.Param[0] = myEncoderParameter;
                     image0.Save(localPath, jpgEncoder, myEncoderParameters);
+                    image0.Dispose();
                 }
                 return localPath;
             }

@@ -100,6 +100,14 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void LoginAnswerIsWellFormedForANameWithAnAmpersand()
+        {
+            string status = "";
+            new WebDavService().Login(User, Pass, "", "Me & Co", Url, false, false, ref status);
+            Assert.Equal("Me & Co", System.Xml.Linq.XElement.Parse(status).Attribute("name").Value);
+        }
+
+        [Fact]
         public void LoginDialogShowsThePassedValuesHandsOnItsFieldsAndCancels()
         {
             string shown = null;
@@ -133,6 +141,19 @@ namespace Backend.Tests
             string folder = "";
             service.GetFolder("/A", "/A", ref folder);
             Assert.Matches("^<d><fi id=\"/A/inner.txt\" t=\"inner.txt\" .*sz=\"5\".*uri=\"" + Url + "A/inner.txt\" " + up + "></fi></d>$", folder);
+        }
+
+        [Fact]
+        public void NamesWithAnAmpersandGiveWellFormedListingsAndResults()
+        {
+            var service = Login();
+            string result = "";
+            service.CopyDocumentToRemote(Local("a&b.txt", "and"), "/B", false, 0, ref result);
+            Assert.Equal("/B/a&b.txt", System.Xml.Linq.XElement.Parse(result).Attribute("id").Value);
+            service.GetFolder("/B", "/B", ref result);
+            Assert.Equal("a&b.txt", System.Xml.Linq.XElement.Parse(result).Element("fi").Attribute("t").Value);
+            service.CopyDocumentToLocal(Local("back.txt"), "/B/a&b.txt", ref result);
+            Assert.Equal("a&b.txt", System.Xml.Linq.XElement.Parse(result).Attribute("t").Value);
         }
 
         [Fact]
@@ -196,6 +217,21 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void DownloadWithAWrongPasswordAnswersAnError()
+        {
+            var service = Login();
+            string result = "";
+            TypePassword<FormSetPassword>("secret1");
+            service.CopyDocumentToRemote(Local("plain.txt", "the plain text"), "", true, 0, ref result);
+            service.Shutdown();
+
+            service = Login();
+            TypePassword<FormGetPassword>("wrong");
+            service.CopyDocumentToLocal(Local("back.txt"), "/plain.txt", ref result);
+            Assert.StartsWith("<err>", result);
+        }
+
+        [Fact]
         public void UpdateDocumentReplacesTheServerFile()
         {
             string result = "";
@@ -233,6 +269,16 @@ namespace Backend.Tests
             Assert.Equal("one", File.ReadAllText(Srv("B/uno.txt")));
             Assert.Equal("inner", File.ReadAllText(Srv("B/A2/inner.txt")));
             Assert.False(File.Exists(Srv("one.txt")) || Directory.Exists(Srv("A")));
+        }
+
+        [Fact]
+        public void MoveEntryTheServerRefusesAnswersAnError()
+        {
+            File.WriteAllText(Srv("A/one.txt"), "other");
+            string result = "";
+            Login().MoveEntry("/one.txt", "/", "/A", ref result);
+            Assert.StartsWith("<err>", result);
+            Assert.Equal("one", File.ReadAllText(Srv("one.txt")));
         }
 
         [Fact]
@@ -296,6 +342,17 @@ namespace Backend.Tests
             service.ExtractVoiceFromDocument("/one.txt", local, "de", ref result);
             MSTranslateService.MSTGenerateSpeechFile(MSTranslateService.MSTLogon(ref result), "one", "de", Local("direct.mp3"), ref result);
             Assert.Equal(File.ReadAllBytes(Local("direct.mp3")), File.ReadAllBytes(Local("one.txt.mp3")));
+        }
+
+        [Fact]
+        public void TranslateDocumentOfAFileWithoutExtension()
+        {
+            File.WriteAllText(Srv("notes"), "notes");
+            string result = "";
+            var service = Login();
+            service.ExtensionFunc1("cyvavo.x.salt", "cyvavo.y.salt", "client", "secret", "", ref result);
+            service.TranslateDocument(Local("x.txt"), "/notes", "", "de", ref result);
+            Assert.Matches(@"^\[\w*>de\] notes$", File.ReadAllText(Local("notes_de.txt")));
         }
 
         [Fact]
