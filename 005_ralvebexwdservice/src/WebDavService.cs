@@ -1729,7 +1729,7 @@ namespace ralvebexwdservice{
                 if ( !davService.MoveFileSystemEntry(file, (ICloudDirectoryEntry) destFolder) )
                 {
                     logger.Error("Failed to move entry (3) sourceId="+sourceId);
-                    result = "<err>Failed to move entry sourceId=" + sourceId + "</err>";
+                    result = "<err>Failed to move entry sourceId=" + XMLEncode(sourceId) + "</err>";
                     return;
                 }
 
