@@ -214,16 +214,6 @@ namespace Backend.Tests
             service.CopyDocumentToLocal(Local("back.txt", new string('x', 3000)), "/plain.txt", ref result);
             Assert.Equal("<fi id=\"/plain.txt\" t=\"plain.txt\" encr=\"1\" pencr=\"0\"></fi>", result);
             Assert.Equal("the plain text", File.ReadAllText(Local("back.txt")));
-        }
-
-        [Fact]
-        public void DownloadWithAWrongPasswordAnswersAnError()
-        {
-            var service = Login();
-            string result = "";
-            TypePassword<FormSetPassword>("secret1");
-            service.CopyDocumentToRemote(Local("plain.txt", "the plain text"), "", true, 0, ref result);
-            service.Shutdown();
 
             service = Login();
             TypePassword<FormGetPassword>("wrong");
