@@ -57,7 +57,7 @@ namespace mitebex {
 		private const short CACHE_REFRESH_DELAY = 2500;
 		private const uint SHOW_PROGRESS_LIMIT = 256000;
 		private enum CacheOperation { update, create, delete }
-		private enum FileExtentionsForCopyToRemote { doc, docx, htm, html, pptx, xls, xlsx, rtf, txt }
+		private enum FileExtensionsForCopyToRemote { doc, docx, htm, html, pptx, xls, xlsx, rtf, txt }
 
 		static readonly log4net.ILog logger = log4net.LogManager.GetLogger(typeof(GoogleDriveService));
 
@@ -240,8 +240,8 @@ namespace mitebex {
 			this.password = password;
 			this.proxyserver = proxyserver;
 			status = "";
-			string __status = "";
-			string _result = "";
+			string loginStatus = "";
+			string rootListing = "";
 			FileInfo fileInfo;
 			string folderToStart = DOCS_ROOT;
 			bool isFinished = false;
@@ -252,81 +252,74 @@ namespace mitebex {
 			Thread threadShowProgress = new Thread(progress.CreateProgress);
 			threadShowProgress.Start();
 
-			Thread thr = null;
+			Thread loginThread = null;
 			CreateOwnProjectForm dlg = new CreateOwnProjectForm();
 			dlg.Show();
 			try {
-				DateTime now = DateTime.Now;
-				TimeSpan ts = DateTime.Now - now;
-
-				credential = null;
 				loginIdPath = Environment.ExpandEnvironmentVariables(APP_TEMP_DIR) + "client_secrets.json";
 				fileInfo = new FileInfo(loginIdPath);
 
-					// Sign-in runs on its own thread so the loop below can stop waiting as soon as
-					// the user cancels the progress dialog.
-					thr = new Thread(() => {
-					#region try
-							// A client_secrets.json file in the app data folder takes precedence
-							// over the built-in client credentials.
-							if(fileInfo.Exists) {
-							Task<UserCredential> t = LogonWithClientSecrets(loginIdPath);
-							try {
-								t.Wait();
-								credential = t.Result;
-							} catch(AggregateException ae) {
-								logger.Error("Failed to logon", ae);
-								__status = STATUS_CANCELLED;
-								isFinished = true;
-								return;
-							}
-						} else {
-							Task<UserCredential> t = LogonStatic();
-							try {
-								t.Wait();
-								credential = t.Result;
-							} catch(AggregateException ae) {
-								logger.Error("Failed to logon", ae);
-								__status = STATUS_CANCELLED;
-								isFinished = true;
-								return;
-							}
+				// Sign-in runs on its own thread so the loop below can stop waiting as soon as
+				// the user cancels the progress dialog.
+				loginThread = new Thread(() => {
+					// A client_secrets.json file in the app data folder takes precedence
+					// over the built-in client credentials.
+					if(fileInfo.Exists) {
+						Task<UserCredential> t = LogonWithClientSecrets(loginIdPath);
+						try {
+							t.Wait();
+							credential = t.Result;
+						} catch(AggregateException ae) {
+							logger.Error("Failed to logon", ae);
+							loginStatus = STATUS_CANCELLED;
+							isFinished = true;
+							return;
 						}
+					} else {
+						Task<UserCredential> t = LogonStatic();
+						try {
+							t.Wait();
+							credential = t.Result;
+						} catch(AggregateException ae) {
+							logger.Error("Failed to logon", ae);
+							loginStatus = STATUS_CANCELLED;
+							isFinished = true;
+							return;
+						}
+					}
 
-						driveService = new DriveService(new Google.Apis.Services.BaseClientService.Initializer() {
-							HttpClientInitializer = credential,
-							ApplicationName = RALVEBEX_DRIVE_RELEASE
-						});
-						driveServiceCache = new DriveService(new Google.Apis.Services.BaseClientService.Initializer() {
-							HttpClientInitializer = credential,
-							ApplicationName = RALVEBEX_DRIVE_RELEASE
-						});
-						
-						// GetAbout turns status into the "<user …>" element, or into
-						// "<cancelled/>" or "<err>".
-						GetAbout(ref __status);
-						if(__status == STATUS_CANCELLED) isFinished = true;
-						else {
-							// The cache image is read before the root is listed, so a fresh root
-							// entry replaces any stale one.
-							if(useCacheRefresh) ReadCache();
-							GetRootFolder(ref _result);
-						}
-						isFinished = true;
-						#endregion try
+					driveService = new DriveService(new Google.Apis.Services.BaseClientService.Initializer() {
+						HttpClientInitializer = credential,
+						ApplicationName = RALVEBEX_DRIVE_RELEASE
 					});
-					thr.Start();
-					// Polls every 100 ms until the worker finishes or the user cancels.
-					while(!state.isCancelled && !isFinished) {
+					driveServiceCache = new DriveService(new Google.Apis.Services.BaseClientService.Initializer() {
+						HttpClientInitializer = credential,
+						ApplicationName = RALVEBEX_DRIVE_RELEASE
+					});
+
+					// GetAbout turns status into the "<user …>" element, or into
+					// "<cancelled/>" or "<err>".
+					GetAbout(ref loginStatus);
+					if(loginStatus == STATUS_CANCELLED) isFinished = true;
+					else {
+						// The cache image is read before the root is listed, so a fresh root
+						// entry replaces any stale one.
+						if(useCacheRefresh) ReadCache();
+						GetRootFolder(ref rootListing);
+					}
+					isFinished = true;
+				});
+				loginThread.Start();
+				// Polls every 100 ms until the worker finishes or the user cancels.
+				while(!state.isCancelled && !isFinished) {
 					Thread.Sleep(100);
-					ts = DateTime.Now - now;
 				}
-				status = __status;
+				status = loginStatus;
 				// The refresher starts only if caching is enabled, the user did not cancel, and
 				// the root listing succeeded, which is shown by the result beginning with "<d>".
-				if(!state.isCancelled && useCacheRefresh && _result.StartsWith("<d>")) {
-					TaskFactory t = new TaskFactory(cacheRefresherCancelToken.Token);
-					cacheRefresherTask = t.StartNew((factory) => {
+				if(!state.isCancelled && useCacheRefresh && rootListing.StartsWith("<d>")) {
+					TaskFactory taskFactory = new TaskFactory(cacheRefresherCancelToken.Token);
+					cacheRefresherTask = taskFactory.StartNew((factory) => {
 						CancellationToken ct = (factory as TaskFactory).CancellationToken;
 						// Used as a cancellable 2500 ms pause before the first pass. It throws
 						// OperationCanceledException when the token fires.
@@ -337,7 +330,7 @@ namespace mitebex {
 							ThrRefreshCachedFolderMap(ref folderToStart, ref ct);
 						}
 					}
-					, t, TaskCreationOptions.LongRunning);
+					, taskFactory, TaskCreationOptions.LongRunning);
 				}
 
 			} catch (Exception e) {
@@ -346,7 +339,7 @@ namespace mitebex {
 			} finally {
 				// Aborts the sign-in thread in every case, so a cancelled login does not leave
 				// authorization running in the background.
-				if(thr != null) thr.Abort();
+				if(loginThread != null) loginThread.Abort();
 				progress.Stop();
 				threadShowProgress.Abort();
 			}
@@ -502,9 +495,9 @@ namespace mitebex {
 				if(items.Count > 0) {
 					logger.Debug("\n");
 					logger.Debug("Listing content of folder=" + folderPath + " id=" + folderId);
-					bool isLink;
+					bool isFile;
 					foreach(var item in items) {
-						isLink = true;
+						isFile = true;
 						itemId = item.Id;
 						if(item.MimeType == DRIVE_FOLDER_MIME_TYPE) {
 							//must be folder
@@ -513,13 +506,13 @@ namespace mitebex {
 							// Child folder ids are kept so the background refresher can descend
 							// into them.
 							folders.Add(itemId);
-							isLink = false;
+							isFile = false;
 						} else {
 							result += "<fi ";
 							tag = "</fi>";
 						}
 						result += "id=\"" + itemId + "\" ";
-						if(isLink) {
+						if(isFile) {
 							FileInfo fi = new FileInfo(item.Title);
 							// Native Google documents have no extension in their title. One is
 							// added from the Google type map, then from the registry MIME
@@ -583,8 +576,8 @@ namespace mitebex {
 		/// "&amp;" has to be replaced first; otherwise the entities produced by the later
 		/// replacements would be escaped a second time.
 		/// </summary>
-		private string XMLEncode(string Value) {
-			return Value.Replace("&", "&amp;").Replace("'", "&apos;").Replace("\"", "&quot;").Replace("<", "&lt;").Replace(">", "&gt;");
+		private string XMLEncode(string value) {
+			return value.Replace("&", "&amp;").Replace("'", "&apos;").Replace("\"", "&quot;").Replace("<", "&lt;").Replace(">", "&gt;");
 		}
 		/// <summary>
 		/// Uploads a new revision of an existing remote file from localPath. It may re-encode
@@ -626,8 +619,8 @@ namespace mitebex {
 			bool isEncrypted = false;
 			string encryptedFile = "";
 			try {
-				string encVal = "";
-				File body = GetEntryById(fileId, ref encVal);
+				string entryStatus = "";
+				File body = GetEntryById(fileId, ref entryStatus);
 				if(body == null) {
 					result = "<err>File not existing on remote site</err>";
 					logger.Fatal("Getting file object on gog side failed, fileId=" + fileId);
@@ -669,11 +662,11 @@ namespace mitebex {
 					// format.
 					convert = false;
 					encryptedFile = System.IO.Path.GetTempFileName();
-					string seletedFile = localPath;
-					if(reducedFile != null) seletedFile = reducedFile;
-					using(FileStream input = new System.IO.FileStream(seletedFile, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read)) {
+					string selectedFile = localPath;
+					if(reducedFile != null) selectedFile = reducedFile;
+					using(FileStream input = new System.IO.FileStream(selectedFile, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read)) {
 						using(Stream output = System.IO.File.OpenWrite(encryptedFile)) {
-							Cryptography.EncryptStream<RijndaelManaged>(input, output, password, ref encVal);
+							Cryptography.EncryptStream<RijndaelManaged>(input, output, password, ref entryStatus);
 						}
 					}
 					myfileStream = System.IO.File.OpenRead(encryptedFile);
@@ -686,9 +679,7 @@ namespace mitebex {
 				// An empty upload stream is replaced by a single space byte.
 				if(myfileStream.Length == 0) {
 					myfileStream.Close();
-					string txt = " ";
-					byte[] bt = System.Text.Encoding.ASCII.GetBytes(txt);
-					myfileStream = new System.IO.MemoryStream(bt); ;
+					myfileStream = new System.IO.MemoryStream(System.Text.Encoding.ASCII.GetBytes(" "));
 					logger.Warn("Copy document to remote, empty document found");
 				}
 				// An encrypted file whose remote type differs from the local format is trashed and
@@ -697,13 +688,13 @@ namespace mitebex {
 				if(isEncrypted && body.MimeType != createFormat) {
 					// proper MimeType
 					// create a destination Document to get new document format
-					string titel = body.Title;
-					encVal = "";
+					string title = body.Title;
+					entryStatus = "";
 					parentId = GetParentId(body);
-					DeleteEntry(fileId, ref encVal);
+					DeleteEntry(fileId, ref entryStatus);
 					body = new File();
-					body.Title = titel;
-					body.Description = titel;
+					body.Title = title;
+					body.Description = title;
 					body.MimeType = createFormat;
 					if(!string.IsNullOrEmpty(parentId)) {
 						body.Parents = new List<ParentReference>() { new ParentReference() { Id = parentId } };
@@ -713,7 +704,7 @@ namespace mitebex {
 					body = r.Execute();
 					fileId = body.Id;
 					AddFileEa(fileId, META_DATA_ENCRYPT, true.ToString());
-					body = GetEntryById(fileId, ref encVal);
+					body = GetEntryById(fileId, ref entryStatus);
 				} else if(body.MimeType != createFormat && !isEncrypted) {
 					// save as original Format
 					logger.Debug("Different mime types local=" + createFormat + " remote=" + body.MimeType);
@@ -738,10 +729,10 @@ namespace mitebex {
 				// Only uploads above 256000 bytes get a progress dialog and 512 KiB chunks, so the
 				// dialog receives several progress events.
 				if(fi.Length > SHOW_PROGRESS_LIMIT) {
-					progress = new ProgressPlayer(state, ST.UPDATING, fi.Name, ST.FROM+StringUtil.TruncateFileName(localPath,50), "", false, (long)myfileStream.Length, logger);
+					progress = new ProgressPlayer(state, ST.UPDATING, fi.Name, ST.FROM+StringUtil.TruncateFileName(localPath,50), "", false, myfileStream.Length, logger);
 					uReq.ChunkSize = 524288;
-					uReq.ProgressChanged += new Action<IUploadProgress>(progress.UploadProgressChanged);
-					uReq.ResponseReceived += new Action<Google.Apis.Drive.v2.Data.File>(progress.ResponseReceived);
+					uReq.ProgressChanged += progress.UploadProgressChanged;
+					uReq.ResponseReceived += progress.ResponseReceived;
 				}
 
 				CancellationTokenSource cancelToken = new CancellationTokenSource();
@@ -879,12 +870,12 @@ namespace mitebex {
 					// reports encr="0".
 					if(!noEncrypt) {
 						encryptedFile = System.IO.Path.GetTempFileName();
-						string ofileId = "";
+						string cryptoResult = "";
 						string selectedFile = localPath;
 						if(reducedFile != null) selectedFile = reducedFile;
 						using(FileStream input = new System.IO.FileStream(selectedFile, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read)) {
 							using(Stream output = System.IO.File.OpenWrite( encryptedFile )) {
-								Cryptography.EncryptStream<RijndaelManaged>(input, output, password, ref ofileId);
+								Cryptography.EncryptStream<RijndaelManaged>(input, output, password, ref cryptoResult);
 							}
 						}
 						myfileStream = System.IO.File.OpenRead(encryptedFile);
@@ -898,9 +889,7 @@ namespace mitebex {
 						myfileStream = new System.IO.FileStream(reducedFile, FileMode.Open, FileAccess.Read, FileShare.Read);
 				}
 				if(myfileStream.Length == 0) {
-					string txt = " ";
-					byte[] bt = System.Text.Encoding.ASCII.GetBytes(txt);
-					myfileStream = new System.IO.MemoryStream(bt); ;
+					myfileStream = new System.IO.MemoryStream(System.Text.Encoding.ASCII.GetBytes(" "));
 					logger.Warn("Copy document to remote, empty document found");
 				}
 				// An empty parent id means the Drive root.
@@ -928,9 +917,9 @@ namespace mitebex {
 
 				if(fi.Length > SHOW_PROGRESS_LIMIT) {
 					insertRequest.ChunkSize = 524288;
-					progress = new ProgressPlayer(state, ST.UPDATING, fi.Name, ST.FROM+StringUtil.TruncateFileName(localPath,50), "", false, (long)myfileStream.Length, logger);
-					insertRequest.ProgressChanged += new Action<IUploadProgress>(progress.UploadProgressChanged);
-					insertRequest.ResponseReceived += new Action<Google.Apis.Drive.v2.Data.File>(progress.ResponseReceived);
+					progress = new ProgressPlayer(state, ST.UPDATING, fi.Name, ST.FROM+StringUtil.TruncateFileName(localPath,50), "", false, myfileStream.Length, logger);
+					insertRequest.ProgressChanged += progress.UploadProgressChanged;
+					insertRequest.ResponseReceived += progress.ResponseReceived;
 				}
 
 				CancellationTokenSource cancelToken = new CancellationTokenSource();
@@ -970,7 +959,7 @@ namespace mitebex {
 				result += "uri=\"" + PrepareUrl(fileCreated.AlternateLink) + "\" ";
 				DateTime updateTime = fileCreated.ModifiedDate.Value.ToLocalTime();
 				result += "up=\"" + updateTime.ToString("yyyyMMddHHmmss") + "\" ";
-				result += "encr=\"" + (encrypted==true?"1":"0") + "\" ";
+				result += "encr=\"" + (encrypted?"1":"0") + "\" ";
 				result += "for=\"" + fileCreated.MimeType + "\">";
 				result += "</fi>";
 				if(fileCreated.MimeType != createFormat) {
@@ -1011,12 +1000,12 @@ namespace mitebex {
 		/// program.
 		/// </summary>
 		public void TranslateDocument(string localPath, string entryId, string folderId, string language, ref string result) {
-			string encryptFileId = "";
+			string entryStatus = "";
 			result = RESULT_OKAY;
-			string ts;
+			string piece;
 			FileInfo fi = null;
 			try {
-				File file = GetEntryById(entryId, ref encryptFileId);
+				File file = GetEntryById(entryId, ref entryStatus);
 				if(file != null) {
 					string pathBase = System.Environment.ExpandEnvironmentVariables(APP_TEMP_DIR);
 					// Colons and slashes are removed because the timestamp string becomes part of a Windows
@@ -1030,7 +1019,7 @@ namespace mitebex {
 					Stream stream = null;
 					// Documents that cannot be exported as text are rejected before any password
 					// prompt.
-					if(!GetDocumentContent(file, cachedContentFile, "text/plain", ref encryptFileId)) {
+					if(!GetDocumentContent(file, cachedContentFile, "text/plain", ref entryStatus)) {
 						result = "<err>Only documents can be used supporting text export, please try to extract the text first in a separate text file</err>";
 						lastServerErrorMessage = "Only documents can be used supporting text export, please try to extract the text first in a separate text file";
 						return;
@@ -1069,16 +1058,16 @@ namespace mitebex {
 					if(passwordOkay) {
 						// Decrypts into a temporary file and copies the plain text back over the
 						// cached file, so the reader below always reads cachedContentFile.
-						string encryptedFile = System.IO.Path.GetTempFileName();
+						string decryptedFile = System.IO.Path.GetTempFileName();
 
-						using(FileStream output = new System.IO.FileStream(encryptedFile, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.Read)) {
+						using(FileStream output = new System.IO.FileStream(decryptedFile, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.Read)) {
 							using(FileStream input = new System.IO.FileStream(cachedContentFile, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read)) {
-								Cryptography.DecryptStream<RijndaelManaged>(input, output, password, ref encryptFileId);
+								Cryptography.DecryptStream<RijndaelManaged>(input, output, password, ref entryStatus);
 							}
 						}
 						
 						using(FileStream output = new System.IO.FileStream(cachedContentFile, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.Read)) {
-							using(FileStream input = new System.IO.FileStream(encryptedFile, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read)) {
+							using(FileStream input = new System.IO.FileStream(decryptedFile, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read)) {
 								input.CopyTo(output);
 							}
 						}
@@ -1106,19 +1095,19 @@ namespace mitebex {
 							numRead = sr.Read(buffer, 0, 4000);
 							sb.Append(buffer, 0, numRead);
 							total += numRead;
-							ts = sb.ToString();
+							piece = sb.ToString();
 							// Text that begins with NUL is treated as binary data, and reading
 							// stops there.
-							if(ts.StartsWith("\0", StringComparison.Ordinal)) {
+							if(piece.StartsWith("\0", StringComparison.Ordinal)) {
 								break;
 							}
-							if(ts == "" || ts.Trim() == "") continue;
+							if(piece == "" || piece.Trim() == "") continue;
 
 							sb.Remove(0, sb.Length);
 							string translatedFileName = (translatedFileBase + "_" + outputCounter.ToString() + ".txt");
 							// A failed call writes the service's error text into that piece's file
 							// instead of a translation, so the output stays in order.
-							string translatedValue = MSTranslateService.MSTTranslate(accessToken, ts, null, language, ref authInformation);
+							string translatedValue = MSTranslateService.MSTTranslate(accessToken, piece, null, language, ref authInformation);
 							if(authInformation != RESULT_OKAY) {
 								translatedValue = authInformation;
 							}
@@ -1126,7 +1115,7 @@ namespace mitebex {
 							using(StreamWriter writer = new StreamWriter(translatedFileName)) {
 								writer.Write(translatedValue);
 							}
-							logger.Debug("Translated " + ts + " in lang=" + language);
+							logger.Debug("Translated " + piece + " in lang=" + language);
 
 							listOfTransFiles.Add(translatedFileName);
 							outputCounter++;
@@ -1141,25 +1130,25 @@ namespace mitebex {
 						AppendFiles(inputFiles, output);
 					}
 					FileInfo outFileInfo = new FileInfo(localPath);
-					string translFileName = outFileInfo.DirectoryName;
-					if(!translFileName.EndsWith("\\")) translFileName += "\\";
-					translFileName += fileNameBase+"_" + language;
-					string translFileName2 = translFileName + ".txt";
+					string targetFileBase = outFileInfo.DirectoryName;
+					if(!targetFileBase.EndsWith("\\")) targetFileBase += "\\";
+					targetFileBase += fileNameBase+"_" + language;
+					string targetFileName = targetFileBase + ".txt";
 					int cnt = 0;
 					// Finds a free output name: "<name>_<lang>.txt", then "<name>_<lang>.1.txt",
 					// "<name>_<lang>.2.txt" and so on, up to 9999 attempts.
 					while(cnt++ < 9999) {
-						if(System.IO.File.Exists(translFileName2)) {
-							translFileName2 = translFileName + "." + cnt.ToString() + ".txt";
+						if(System.IO.File.Exists(targetFileName)) {
+							targetFileName = targetFileBase + "." + cnt.ToString() + ".txt";
 						} else {
 							break;
 						}
 
 					}
-					logger.Info("Translated file " + translFileName2);
-					System.IO.File.Copy(outFileName, translFileName2, true);
+					logger.Info("Translated file " + targetFileName);
+					System.IO.File.Copy(outFileName, targetFileName, true);
 					DeleteFiles(inputFiles);
-					System.Diagnostics.Process.Start(translFileName2);
+					System.Diagnostics.Process.Start(targetFileName);
 				} else {
 					logger.Error("Cannot translate document id=" + entryId + " not found.");
 					result = "<err>Document is not existing</err>";
@@ -1174,13 +1163,13 @@ namespace mitebex {
 			return;
 		}
 		public void TranslateDocument_org(string localPath, string entryId, string folderId, string language, ref string result) {
-			string encryptFileId = "";
+			string entryStatus = "";
 			result = RESULT_OKAY;
 
-			string ts;
+			string piece;
 			FileInfo fi = null;
 			try {
-				File file = GetEntryById(entryId, ref encryptFileId);
+				File file = GetEntryById(entryId, ref entryStatus);
 				if(file != null) {
 					if(file.MimeType != DRIVE_DOCUMENT_MIME_TYPE) {
 						result = "<err>Only documents will be supported, please try to extract the text first</err>";
@@ -1259,16 +1248,16 @@ namespace mitebex {
 						}
 					}
 					if(passwordOkay) {
-						string encryptedFile = System.IO.Path.GetTempFileName();
+						string decryptedFile = System.IO.Path.GetTempFileName();
 
-						using(FileStream output = new System.IO.FileStream(encryptedFile, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.Read)) {
+						using(FileStream output = new System.IO.FileStream(decryptedFile, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.Read)) {
 							using(FileStream input = new System.IO.FileStream(cachedContentFile, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read)) {
-								Cryptography.DecryptStream<RijndaelManaged>(input, output, password, ref encryptFileId);
+								Cryptography.DecryptStream<RijndaelManaged>(input, output, password, ref entryStatus);
 							}
 						}
 						
 						using(FileStream output = new System.IO.FileStream(cachedContentFile, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.Read)) {
-							using(FileStream input = new System.IO.FileStream(encryptedFile, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read)) {
+							using(FileStream input = new System.IO.FileStream(decryptedFile, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read)) {
 								input.CopyTo(output);
 							}
 						}
@@ -1294,15 +1283,15 @@ namespace mitebex {
 							numRead = sr.Read(buffer, 0, 4000);
 							sb.Append(buffer, 0, numRead);
 							total += numRead;
-							ts = sb.ToString();
-							if(ts.StartsWith("\0")) {
+							piece = sb.ToString();
+							if(piece.StartsWith("\0")) {
 								break;
 							}
-							if(ts == "" || ts.Trim() == "") continue;
+							if(piece == "" || piece.Trim() == "") continue;
 
 							sb.Remove(0, sb.Length);
 							string translatedFileName = (translatedFileBase + "_" + outputCounter.ToString() + ".txt");
-							string translatedValue = MSTranslateService.MSTTranslate(accessToken, ts, null, language, ref authInformation);
+							string translatedValue = MSTranslateService.MSTTranslate(accessToken, piece, null, language, ref authInformation);
 							if(authInformation != RESULT_OKAY) {
 								translatedValue = authInformation;
 							}
@@ -1310,7 +1299,7 @@ namespace mitebex {
 							using(StreamWriter writer = new StreamWriter(translatedFileName)) {
 								writer.Write(translatedValue);
 							}
-							logger.Debug("Translated " + ts + " in lang=" + language);
+							logger.Debug("Translated " + piece + " in lang=" + language);
 
 							listOfTransFiles.Add(translatedFileName);
 							outputCounter++;
@@ -1323,23 +1312,23 @@ namespace mitebex {
 						AppendFiles(inputFiles, output);
 					}
 					FileInfo outFileInfo = new FileInfo(localPath);
-					string translFileName = outFileInfo.DirectoryName;
-					if(!translFileName.EndsWith("\\")) translFileName += "\\";
-					translFileName += fileNameBase+"_" + language;
-					string translFileName2 = translFileName + ".txt";
+					string targetFileBase = outFileInfo.DirectoryName;
+					if(!targetFileBase.EndsWith("\\")) targetFileBase += "\\";
+					targetFileBase += fileNameBase+"_" + language;
+					string targetFileName = targetFileBase + ".txt";
 					int cnt = 0;
 					while(cnt++ < 9999) {
-						if(System.IO.File.Exists(translFileName2)) {
-							translFileName2 = translFileName + "." + cnt.ToString() + ".txt";
+						if(System.IO.File.Exists(targetFileName)) {
+							targetFileName = targetFileBase + "." + cnt.ToString() + ".txt";
 						} else {
 							break;
 						}
 
 					}
-					logger.Info("Translated file " + translFileName2);
-					System.IO.File.Copy(outFileName, translFileName2, true);
+					logger.Info("Translated file " + targetFileName);
+					System.IO.File.Copy(outFileName, targetFileName, true);
 					DeleteFiles(inputFiles);
-					System.Diagnostics.Process.Start(translFileName2);
+					System.Diagnostics.Process.Start(targetFileName);
 				} else {
 					logger.Error("Cannot translate document id=" + entryId + " not found.");
 					result = "<err>Document is not existing</err>";
@@ -1385,20 +1374,20 @@ namespace mitebex {
 		/// pieces into numbered MP3 files, which are joined into "&lt;folder&gt;\&lt;name&gt;.mp3".
 		/// </summary>
 		public void ExtractVoiceFromDocument(string entryId, string folder, string language, ref string result) {
-			string encryptFileId = "";
+			string entryStatus = "";
 			result = RESULT_OKAY;
 
-			string ts;
+			string piece;
 			FileInfo fi = null;
 			try {
-				File file = GetEntryById(entryId, ref encryptFileId);
+				File file = GetEntryById(entryId, ref entryStatus);
 				if(file != null) {
 					string pathBase = System.Environment.ExpandEnvironmentVariables(APP_TEMP_DIR);
 					string uniqueKey = DateTime.Now.ToString().Replace(":", "").Replace("/", "");
 					string titleName = Path.GetFileName(file.Title);
 					string cleanedContentFile = pathBase + titleName + "_" + uniqueKey + ".txt";
 					string cachedContentFile = pathBase + titleName + "_" + uniqueKey + ".txt~";
-					string translatedFileName = pathBase + titleName + "_" + uniqueKey;
+					string speechFileBase = pathBase + titleName + "_" + uniqueKey;
 					fi = new FileInfo(file.Title);
 					string fileNameBase = Path.GetFileNameWithoutExtension(fi.Name);
 
@@ -1480,16 +1469,16 @@ namespace mitebex {
 						}
 					}
 					if(passwordOkay) {
-						string encryptedFile = System.IO.Path.GetTempFileName();
+						string decryptedFile = System.IO.Path.GetTempFileName();
 
-						using(FileStream output = new System.IO.FileStream(encryptedFile, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.Read)) {
+						using(FileStream output = new System.IO.FileStream(decryptedFile, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.Read)) {
 							using(FileStream input = new System.IO.FileStream(cachedContentFile, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read)) {
-								Cryptography.DecryptStream<RijndaelManaged>(input, output, password, ref encryptFileId);
+								Cryptography.DecryptStream<RijndaelManaged>(input, output, password, ref entryStatus);
 							}
 						}
 						
 						using(FileStream output = new System.IO.FileStream(cachedContentFile, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.Read)) {
-							using(FileStream input = new System.IO.FileStream(encryptedFile, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read)) {
+							using(FileStream input = new System.IO.FileStream(decryptedFile, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read)) {
 								input.CopyTo(output);
 							}
 						}
@@ -1499,19 +1488,19 @@ namespace mitebex {
 					// single spaces, runs of hyphens collapse to one, and underscores are removed.
 					StreamWriter sw = new StreamWriter(cleanedContentFile);
 					using(StreamReader sr = new StreamReader(cachedContentFile)) {
-						char[] foo = null;
-						string sstring;
+						char[] chunk = null;
+						string cleaned;
 						while(sr.Peek() >=0) {
-							foo = new char[1024];
-							int read = sr.Read(foo, 0, foo.Length);
-							sstring = new string(foo, 0, read);
-							sstring = Regex.Replace(sstring, @"\r\n+", " ");
-							sstring = Regex.Replace(sstring, @"\s+", " ");
-							sstring = Regex.Replace(sstring, @"-+", @"-");
-							ts = sstring.Replace("_", "");
-							if(sr.Peek() < 0) ts = ts.TrimEnd();
-							if(ts.Length>0) {
-								sw.Write(ts);
+							chunk = new char[1024];
+							int read = sr.Read(chunk, 0, chunk.Length);
+							cleaned = new string(chunk, 0, read);
+							cleaned = Regex.Replace(cleaned, @"\r\n+", " ");
+							cleaned = Regex.Replace(cleaned, @"\s+", " ");
+							cleaned = Regex.Replace(cleaned, @"-+", @"-");
+							piece = cleaned.Replace("_", "");
+							if(sr.Peek() < 0) piece = piece.TrimEnd();
+							if(piece.Length>0) {
+								sw.Write(piece);
 							}
 							 
 						}
@@ -1539,15 +1528,15 @@ namespace mitebex {
 							numRead = srRead.Read(buffer, 0, 1800);
 							sb.Append(buffer, 0, numRead);
 							total += numRead;
-							ts = sb.ToString();
-							if(ts.StartsWith("\0", StringComparison.Ordinal)) {
+							piece = sb.ToString();
+							if(piece.StartsWith("\0", StringComparison.Ordinal)) {
 								break;
 							}
-							if(ts == "" || ts.Trim() == "") continue;
+							if(piece == "" || piece.Trim() == "") continue;
 
 							sb.Remove(0, sb.Length);
-							string translatedFileName2 = (translatedFileName + "_" + outputCounter.ToString() + ".mp3");
-							MSTranslateService.MSTGenerateSpeechFile(accessToken, ts, language, translatedFileName2, ref authInformation);
+							string speechPieceFile = (speechFileBase + "_" + outputCounter.ToString() + ".mp3");
+							MSTranslateService.MSTGenerateSpeechFile(accessToken, piece, language, speechPieceFile, ref authInformation);
 							// Unlike translation, a failed speech piece stops the whole run, and
 							// the pieces already written are left in place.
 							if(authInformation != RESULT_OKAY) {
@@ -1557,38 +1546,38 @@ namespace mitebex {
 								return;
 							}
 
-							logger.Debug("Extracted voice " + ts + " in lang=" + language);
+							logger.Debug("Extracted voice " + piece + " in lang=" + language);
 
 							Thread.Sleep(500);
-							listOfTransFiles.Add(translatedFileName2);
+							listOfTransFiles.Add(speechPieceFile);
 							outputCounter++;
 
 							System.Threading.Thread.Sleep(100);
 						}
 
 						string[] inputFiles = listOfTransFiles.ToArray();
-						using(FileStream output = System.IO.File.Create(translatedFileName+".mp3")) {
+						using(FileStream output = System.IO.File.Create(speechFileBase+".mp3")) {
 							AppendMp3Files(inputFiles, output);
 						}
-						string translFileName = folder;
-						if(!translFileName.EndsWith("\\")) translFileName += "\\";
-						translFileName += fileNameBase;
-						string translFileName2 = translFileName + ".mp3";
+						string targetFileBase = folder;
+						if(!targetFileBase.EndsWith("\\")) targetFileBase += "\\";
+						targetFileBase += fileNameBase;
+						string targetFileName = targetFileBase + ".mp3";
 						int cnt = 0;
 						while(cnt++ < 9999) {
-							if(System.IO.File.Exists(translFileName2)) {
-								translFileName2 = translFileName + "." + cnt.ToString() + ".mp3";
+							if(System.IO.File.Exists(targetFileName)) {
+								targetFileName = targetFileBase + "." + cnt.ToString() + ".mp3";
 							} else {
 								break;
 							}
 						}
-						logger.Info("Translated file " + translFileName2);
-						translatedFileName += ".mp3";
-						logger.Info("Generated voice file " + translatedFileName);
+						logger.Info("Translated file " + targetFileName);
+						speechFileBase += ".mp3";
+						logger.Info("Generated voice file " + speechFileBase);
 
-						System.IO.File.Copy(translatedFileName, translFileName2, true);
+						System.IO.File.Copy(speechFileBase, targetFileName, true);
 						DeleteFiles(inputFiles);
-						System.Diagnostics.Process.Start(translFileName2);
+						System.Diagnostics.Process.Start(targetFileName);
 					}
 				} else {
 					logger.Error("Cannot generate voice file, entry=" + entryId + " not found.");
@@ -1663,12 +1652,12 @@ namespace mitebex {
 			status = "<fi ";
 
 			try {
-				string encryptFileId="";
+				string entryStatus="";
 				string encrVal="";
 				bool isEncrypted = false;
 				string password = "";
 				FormGetPassword pwForm = null;
-				File body = GetEntryById(fileId, ref encryptFileId);
+				File body = GetEntryById(fileId, ref entryStatus);
 				if(body != null) {
 					if(entryToPasswordMap.ContainsKey(fileId)) {
 						password = entryToPasswordMap[fileId];
@@ -1709,7 +1698,7 @@ namespace mitebex {
 						}
 					} else {
 						string tempPath = System.IO.Path.GetTempFileName();
-						string ofileId = "";
+						string cryptoResult = "";
 						if(!GetDocumentContent(body, tempPath, null, ref copyStatus)) {
 							status = copyStatus;
 							return;
@@ -1717,7 +1706,7 @@ namespace mitebex {
 						// Create truncates an existing local file, so none of its old bytes remain.
 						using(FileStream output = new System.IO.FileStream(localPath, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.Read)) {
 							using(FileStream input = new System.IO.FileStream(tempPath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read)) {
-								Cryptography.DecryptStream<RijndaelManaged>(input, output, password, ref ofileId);
+								Cryptography.DecryptStream<RijndaelManaged>(input, output, password, ref cryptoResult);
 							}
 						}
 					}
@@ -1740,7 +1729,7 @@ namespace mitebex {
 				} else {
 					logger.Error("Failed to get document with Id=" + fileId );
 					// On lookup failure the error text that GetEntryById wrote becomes the status.
-					status = encryptFileId;
+					status = entryStatus;
 					return;
 				}
 			} catch (Exception e) {
@@ -1823,7 +1812,7 @@ namespace mitebex {
 		public void CreateFile( string localPath, string folderId, bool encrypted, ref string result ) {
 			FileInfo fi = new FileInfo(localPath);
 			string createFormat = "";
-			string pw = "";
+			string encryptionStatus = "";
 			string googleCreateFormat = "";
 			bool convert = MimeHelper.MapExportFormat(fi.Extension, ref createFormat, ref googleCreateFormat);
 			if(encrypted) {
@@ -1867,8 +1856,8 @@ namespace mitebex {
 
 							// The property can only be set after the insert has produced a file
 							// id.
-							SetEncryption(file.Id, true, ref pw);
-							if(pw != RESULT_OKAY) encrypted = false;
+							SetEncryption(file.Id, true, ref encryptionStatus);
+							if(encryptionStatus != RESULT_OKAY) encrypted = false;
 							else {
 								if(pwForm.ApplyPasswordToFurther)
 									passwordForAllEncryption = pwForm.Password;
@@ -1880,8 +1869,8 @@ namespace mitebex {
 					} else {
 						// With a shared password, no prompt is shown and nothing is stored per
 						// file.
-						SetEncryption(file.Id, true, ref pw);
-						if(pw!=RESULT_OKAY) encrypted = false; 
+						SetEncryption(file.Id, true, ref encryptionStatus);
+						if(encryptionStatus!=RESULT_OKAY) encrypted = false; 
 					}
 				}
 
@@ -1908,7 +1897,7 @@ namespace mitebex {
 		public void DeleteEntry(string entryId, ref string result ) {
 			logger.Debug("Deleting file id=" + entryId);
 			string folderId = "";
-			string hasEncrVal = "";
+			string entryStatus = "";
 			result = RESULT_OKAY;
 			if( entryId == "") {
 				logger.Error("Delete Entry failed, Document Id missing");
@@ -1923,7 +1912,7 @@ namespace mitebex {
 			}
 			try {
 				bool isFolder = true;
-				File file = GetEntryById(entryId, ref hasEncrVal);
+				File file = GetEntryById(entryId, ref entryStatus);
 				// An entry that does not exist counts as a successful delete, because result stays
 				// "<okay/>".
 				if(file == null) {
@@ -1959,19 +1948,19 @@ namespace mitebex {
 				result = "<err>Document Id missing</err>";
 				return;
 			}
-			string encrytFileId;
+			string entryStatus;
 			string createFormat;
 			string googleCreateFormat;
 			Stream myfileStream = null;
 			try {
-				encrytFileId = "";
+				entryStatus = "";
 				createFormat = "";
 				googleCreateFormat = "";
 				myfileStream = null;
-				File body = GetEntryById(entryId, ref encrytFileId); 
+				File body = GetEntryById(entryId, ref entryStatus); 
 				if(body == null) {
 					logger.Error("Failed to rename document docId=" + entryId);
-					result = encrytFileId;
+					result = entryStatus;
 					return;
 				}
 				bool convert = false;
@@ -2024,14 +2013,10 @@ namespace mitebex {
 			return;
 		}
 		private string PrepareUrl(string url) {
-			string urlNew = url;
-			urlNew = urlNew.Replace("&","&amp;");
-			return urlNew;
+			return url.Replace("&","&amp;");
 		}
 		private string EncodeId(string id) {
-			string idNew = id;
-			idNew = idNew.Replace(":", "%3A");
-			return idNew;
+			return id.Replace(":", "%3A");
 		}
 		/// <summary>
 		/// Moves an entry by removing one parent reference and then adding the destination. Empty
@@ -2048,20 +2033,20 @@ namespace mitebex {
 
 			logger.Debug("Moving sourceId="+sourceId+" destId="+destFolderId);
 			try {
-				string hasEncrValue = "";
-				File entry = GetEntryById(sourceId, ref hasEncrValue);
+				string entryStatus = "";
+				File entry = GetEntryById(sourceId, ref entryStatus);
 				if(entry == null) {
 					logger.Error("Failed to move entry (1) sourceId=" + sourceId);
-					result = hasEncrValue;
+					result = entryStatus;
 					return;
 				}
 				File fileDestination;
 				// A non-root destination is checked to exist before anything is changed.
 				if(destFolderId != DOCS_ROOT) {
-					fileDestination = GetEntryById(destFolderId, ref hasEncrValue);
+					fileDestination = GetEntryById(destFolderId, ref entryStatus);
 					if(fileDestination == null) {
 						logger.Error("Failed to move entry (2) sourceId=" + sourceId);
-						result = hasEncrValue;
+						result = entryStatus;
 						return;
 					}
 				}
@@ -2071,7 +2056,7 @@ namespace mitebex {
 				newParent.Id = destFolderId;
 				driveService.Parents.Insert(newParent, sourceId).Execute();
 				System.Threading.Thread.Sleep(100);
-				File file = GetEntryById(sourceId, ref hasEncrValue);
+				File file = GetEntryById(sourceId, ref entryStatus);
 				bool isFolder = false;
 				if(file.MimeType == DRIVE_FOLDER_MIME_TYPE ) {
 					isFolder = true;
@@ -2092,17 +2077,17 @@ namespace mitebex {
 
 				RefreshFolder(sourceFolderId);
 
-				string encryptFileId = "";
-				int contERR = 0;
+				string sourceListing = "";
+				int attempts = 0;
 				// The source listing may still show the moved entry for a short time. The folder
 				// is evicted and listed again up to 3 times until the entry has disappeared.
-				while(contERR < 3) {
-					GetFolder(sourceFolderId, sourceFolderId, ref encryptFileId);
-					if(encryptFileId.Contains(sourceId)) {
+				while(attempts < 3) {
+					GetFolder(sourceFolderId, sourceFolderId, ref sourceListing);
+					if(sourceListing.Contains(sourceId)) {
 						logger.Warn("Entry=" + sourceId + " should *NOT* exists anymore in folder=" + sourceFolderId);
 						System.Threading.Thread.Sleep(100);
 						RefreshFolder(sourceFolderId);
-						contERR++;
+						attempts++;
 					} else {
 						break;
 					}
@@ -2203,8 +2188,8 @@ namespace mitebex {
 			if(HasFileEa(entryId, META_DATA_ENCRYPT, ref hasEncrValue)) {
 				if(bool.Parse(hasEncrValue)) {
 					FormGetPassword pwForm = null;
-					var sret = MessageBox.Show(ST.FILE_IS_ENCRYPTED, ST.FILE_ENCRYPTION, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
-					if(sret == DialogResult.Yes) {
+					var answer = MessageBox.Show(ST.FILE_IS_ENCRYPTED, ST.FILE_ENCRYPTION, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
+					if(answer == DialogResult.Yes) {
 						string password = "";
 						// For decryption, the shared password is tried before a password
 						// remembered for the file.
@@ -2233,11 +2218,11 @@ namespace mitebex {
 							return;
 						}
 
-						String encryptFileId = "";
+						String entryStatus = "";
 						string encryptedFile = Path.GetTempFileName();
-						Stream stream = GetDocumentContent_old(src, encryptedFile, ref encryptFileId);
+						Stream stream = GetDocumentContent_old(src, encryptedFile, ref entryStatus);
 						if(stream == null) {
-							result = encryptFileId;
+							result = entryStatus;
 							return;
 						}
 						using(FileStream output = new System.IO.FileStream(encryptedFile, System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.Write, System.IO.FileShare.Read)) {
@@ -2246,19 +2231,19 @@ namespace mitebex {
 							output.Flush();
 						}
 
-						string encryptFile = Path.GetTempFileName();
+						string decryptedFile = Path.GetTempFileName();
 
-						using(FileStream output = System.IO.File.Create(encryptFile)) {
+						using(FileStream output = System.IO.File.Create(decryptedFile)) {
 							using(FileStream input = new System.IO.FileStream(encryptedFile, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read)) {
-								Cryptography.DecryptStream<RijndaelManaged>(input, output, password, ref encryptFileId);
+								Cryptography.DecryptStream<RijndaelManaged>(input, output, password, ref entryStatus);
 							}
 						}
-						FilesResource.UpdateMediaUpload uReq = driveService.Files.Update(src, entryId, (Stream)System.IO.File.Open(encryptFile, FileMode.Open), src.MimeType);
+						FilesResource.UpdateMediaUpload uReq = driveService.Files.Update(src, entryId, System.IO.File.Open(decryptedFile, FileMode.Open), src.MimeType);
 						uReq.NewRevision = true;
 						uReq.Convert = true;
 						uReq.Upload();
 
-						SetEncryption(entryId, false, ref encryptFileId);
+						SetEncryption(entryId, false, ref entryStatus);
 						string res = "";
 
 							entryToPasswordMap.TryRemove(entryId, out res);
@@ -2361,7 +2346,7 @@ namespace mitebex {
 				modifiedProperty.Visibility = "PUBLIC";
 				PropertiesResource.UpdateRequest updated = driveService.Properties.Update(modifiedProperty, fileId, key);
 				updated.Visibility = "PUBLIC";
-				Property updatedProperty = updated.Execute();
+				updated.Execute();
 				return true;
 			} catch (Exception e) {
 				logger.Error("Cannot add extended attribute to file=" + fileId, e);
@@ -2426,7 +2411,7 @@ namespace mitebex {
 					} else if(!MimeHelper.MapExportFormat(fi.Extension, ref createFormat, ref googleCreateFormat)) {
 						logger.Error("Failed to get the correct export format for " + localPath);
 					}
-					downloadUrl = (string)doc.ExportLinks[createFormat];
+					downloadUrl = doc.ExportLinks[createFormat];
 					logger.Info("Writing file "+localPath + " with createFormat=" + createFormat+" using URL="+downloadUrl);
 				} catch (Exception e) {
 					if(forceExportFormat == null && doc.ExportLinks!=null && doc.ExportLinks.Count>0) {
@@ -2461,7 +2446,7 @@ namespace mitebex {
 						progress = new ProgressPlayer(state, ST.DOWNLOADING, fi.Name, ST.TO+StringUtil.TruncateFileName(localPath, 50), "", true, 0, logger);
 					} else if(doc.FileSize > SHOW_PROGRESS_LIMIT) {
 						progress = new ProgressPlayer(state, ST.DOWNLOADING, fi.Name, ST.TO+StringUtil.TruncateFileName(localPath, 50), "", false, (long)doc.FileSize, logger);
-						downloader.ProgressChanged += new Action<IDownloadProgress>(progress.DownloadProgressChanged);
+						downloader.ProgressChanged += progress.DownloadProgressChanged;
 					}
 					CancellationTokenSource cancelToken = new CancellationTokenSource();
 
@@ -2521,7 +2506,7 @@ namespace mitebex {
 					if(!MimeHelper.MapExportFormat(fi.Extension, ref createFormat, ref googleCreateFormat)) {
 						logger.Error("Failed to get the correct export format for " + localPath);
 					}
-					downloadUrl = (string)doc.ExportLinks[createFormat];
+					downloadUrl = doc.ExportLinks[createFormat];
 					logger.Info("Writing file " + localPath + " with createFormat=" + createFormat + " using URL=" + downloadUrl);
 				} catch (Exception e) {
 					if(doc.ExportLinks.Count > 0) {
@@ -2561,7 +2546,7 @@ namespace mitebex {
 					if(!MimeHelper.MapExportFormat(fi.Extension, ref createFormat, ref googleCreateFormat)) {
 						logger.Error("Failed to get the correct export format for " + localPath);
 					}
-					downloadUrl = (string)doc.ExportLinks[createFormat];
+					downloadUrl = doc.ExportLinks[createFormat];
 					logger.Info("Writing file " + localPath + " with createFormat=" + createFormat + " using URL=" + downloadUrl);
 				} catch (Exception e) {
 					if(doc.ExportLinks.Count > 0) {
@@ -2599,15 +2584,15 @@ namespace mitebex {
 			Application.Run(pwForm);
 			if(!pwForm.Cancelled) {
 				string tempFile = Path.GetTempFileName();
-				string encrytFileId = "";
+				string cryptoResult = "";
 				using(FileStream input = new System.IO.FileStream(localPath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read)) {
 					using(Stream output = System.IO.File.OpenWrite(tempFile)) {
-						Cryptography.EncryptStream<RijndaelManaged>(input, output, pwForm.Password, ref encrytFileId);
+						Cryptography.EncryptStream<RijndaelManaged>(input, output, pwForm.Password, ref cryptoResult);
 					}
 				}
 				FileInfo origFile = new FileInfo(localPath);
-				String newEncFile = origFile.DirectoryName + '\\' + Path.GetFileNameWithoutExtension(origFile.Name) + "_encrypt" + origFile.Extension;
-				System.IO.File.Copy(tempFile, newEncFile, true);
+				String encryptedCopy = origFile.DirectoryName + '\\' + Path.GetFileNameWithoutExtension(origFile.Name) + "_encrypt" + origFile.Extension;
+				System.IO.File.Copy(tempFile, encryptedCopy, true);
 				System.IO.File.Delete(tempFile);
 			}
 		}
@@ -2618,17 +2603,17 @@ namespace mitebex {
 		public void DecryptFile(string localPath, ref string result) {
 			FormGetPassword pwForm = new FormGetPassword( localPath, null, false );
 			Application.Run(pwForm);
-			String encrytFileId = "";
+			String cryptoResult = "";
 			if(!pwForm.Cancelled) {
 				string tempFile = Path.GetTempFileName();
 				using(FileStream input = new System.IO.FileStream(localPath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read)) {
 					using(Stream output = System.IO.File.OpenWrite(tempFile)) {
-						Cryptography.DecryptStream<RijndaelManaged>(input, output, pwForm.Password, ref encrytFileId);
+						Cryptography.DecryptStream<RijndaelManaged>(input, output, pwForm.Password, ref cryptoResult);
 					}
 				}
 				FileInfo origFile = new FileInfo(localPath);
-				String newEncFile = origFile.DirectoryName + '\\' + Path.GetFileNameWithoutExtension(origFile.Name) + "_decrypt" + origFile.Extension;
-				System.IO.File.Copy(tempFile, newEncFile, true);
+				String decryptedCopy = origFile.DirectoryName + '\\' + Path.GetFileNameWithoutExtension(origFile.Name) + "_decrypt" + origFile.Extension;
+				System.IO.File.Copy(tempFile, decryptedCopy, true);
 				System.IO.File.Delete(tempFile);
 			}
 		}
@@ -2654,11 +2639,9 @@ namespace mitebex {
 		/// the type is not registered.
 		/// </summary>
 		private static string GetDefaultExtension(string mimeType) {
-			string result;
 			RegistryKey key = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(@"MIME\Database\Content Type\" + mimeType, false);
 			object value = key != null ? key.GetValue("Extension", null) : null;
-			result = value != null ? value.ToString() : string.Empty;
-			return result;
+			return value != null ? value.ToString() : string.Empty;
 		}
 		private static string MapGMimeTypeToExt(string mimeType) {
 			switch(mimeType) {
@@ -2693,8 +2676,7 @@ namespace mitebex {
 		/// </summary>
 		public string GetParentId(Google.Apis.Drive.v2.Data.File doc) {
 			if(doc.Parents[0] != null && doc.Parents[0].IsRoot != null) {
-				bool rootIsDocs = doc.Parents[0].IsRoot.Value;
-				if(rootIsDocs) return DOCS_ROOT;
+				if(doc.Parents[0].IsRoot.Value) return DOCS_ROOT;
 				return doc.Parents[0].Id;
 			}
 			return DOCS_ROOT;
@@ -2716,12 +2698,12 @@ namespace mitebex {
 		}
 		public bool UpdateFolderTime(string folderId, DateTime newTimeStamp) {
 			//remote folder changed
-			string encryptFileId="";
+			string entryStatus="";
 			if(folderId.Length == 0 || folderId == DOCS_ROOT) {
 				RemoveCacheEntry(DOCS_ROOT);
 				return true;
 			}
-			Google.Apis.Drive.v2.Data.File df = GetEntryById(folderId, ref encryptFileId);
+			Google.Apis.Drive.v2.Data.File df = GetEntryById(folderId, ref entryStatus);
 			if(df == null) {
 				logger.Fatal("Getting folder object on google drive side failed, folderId=" + folderId);
 				return false;
@@ -2761,14 +2743,14 @@ namespace mitebex {
 			file.Flush();
 			file.Close();
 		}
-		private string __BuildDocumentPartialExportUrl(string baseUrl) {
+		private string BuildDocumentPartialExportUrl(string baseUrl) {
 			// Appends the parameter with "?" or "&", depending on whether the URL already has a
 			// query.
-			char builtSoFarSeparator = '?';
+			char separator = '?';
 			if(baseUrl.IndexOf('?') != -1) {
-				builtSoFarSeparator = '&';
+				separator = '&';
 			}
-			return baseUrl + builtSoFarSeparator + "createFormat=";
+			return baseUrl + separator + "createFormat=";
 		}
 		private void WriteContentToFile(FileStream file, Stream stream, ulong fileSize, UserState userState) {
 			int chunkSize = 2048;
@@ -2792,11 +2774,11 @@ namespace mitebex {
 			file.Close();
 		}
 		public void GetThumbnail(string entryId, string localPath, ref string result) {
-			string encryptFileId;
+			string entryStatus;
 			result = RESULT_OKAY;
 			try {
-				encryptFileId = "";
-				File doc = GetEntryById(entryId, ref encryptFileId);
+				entryStatus = "";
+				File doc = GetEntryById(entryId, ref entryStatus);
 				if(doc != null && doc.ThumbnailLink.Length>0) {
 					var downloader = new MediaDownloader(driveService);
 					using(var fileStream = new FileStream(localPath, FileMode.Create, FileAccess.Write)) {
@@ -2830,19 +2812,19 @@ namespace mitebex {
 		/// </summary>
 		private static string ReduceImageQuality(int reduction, FileInfo fileInfo) {
 			try {
-				string encryptFile = null;
+				string reducedFile = null;
 				long jpgQual = reduction;
 				ImageCodecInfo ici = GetEncoder(MimeHelper.MimeType(fileInfo.Extension));
 				if(ici != null) {
-					encryptFile = Path.GetTempFileName();
+					reducedFile = Path.GetTempFileName();
 					Bitmap img = new Bitmap(fileInfo.FullName);
 					System.Drawing.Imaging.Encoder encoder = System.Drawing.Imaging.Encoder.Quality;
 					EncoderParameters encoderParameters = new EncoderParameters(1);
 					EncoderParameter encoderParameter = new EncoderParameter(encoder, jpgQual);
 					encoderParameters.Param[0] = encoderParameter;
-					img.Save(encryptFile, ici, encoderParameters);
+					img.Save(reducedFile, ici, encoderParameters);
 				}
-				return encryptFile;
+				return reducedFile;
 			} catch(Exception e) {
 				logger.Error("Cannot reduce image quality, \n"+e.Message);
 				return null;
