@@ -99,7 +99,7 @@ namespace ralvebexs3service
         private const UInt32 SHOW_PROGRESS_LIMIT = 256000;
 
         private const string ROOT = "root";
-        private const string S3_META_PREF = "x-amz-meta-";
+        private const string S3_META_PREFIX = "x-amz-meta-";
 
         private string loginUser;
         private string loginPassword;
@@ -133,7 +133,7 @@ namespace ralvebexs3service
         private IAmazonS3 s3Client;
         private IAmazonS3 s3ClientCache;
 
-        private AmazonS3Config S3Config;
+        private AmazonS3Config s3Config;
 
         [EditorBrowsable(EditorBrowsableState.Never)]
         [ComRegisterFunction]
@@ -194,7 +194,7 @@ namespace ralvebexs3service
             s3ClientCache = null;
             // RALVEBEX_S3_URL points the service at another S3 server (path-style addressing).
             string serviceUrl = Environment.GetEnvironmentVariable("RALVEBEX_S3_URL");
-            S3Config = new AmazonS3Config() { ServiceURL = serviceUrl ?? "http://s3.amazonaws.com", ForcePathStyle = serviceUrl != null };
+            s3Config = new AmazonS3Config() { ServiceURL = serviceUrl ?? "http://s3.amazonaws.com", ForcePathStyle = serviceUrl != null };
 
             log4net.Config.XmlConfigurator.Configure();
             logger.Debug("Amazon S3 Service started...");
@@ -215,8 +215,7 @@ namespace ralvebexs3service
 
         private bool ReadCache()
         {
-            string path;
-            path = Environment.ExpandEnvironmentVariables(APP_TEMP_DIR);
+            string path = Environment.ExpandEnvironmentVariables(APP_TEMP_DIR);
             string fileName = path + loginUser + "_s3_f.img";
 
             FileInfo fileInfo = new FileInfo(fileName);
@@ -250,8 +249,7 @@ namespace ralvebexs3service
             System.Threading.Thread.Sleep(200);
             if (useCacheRefresh)
             {
-                string path;
-                path = Environment.ExpandEnvironmentVariables(APP_TEMP_DIR);
+                string path = Environment.ExpandEnvironmentVariables(APP_TEMP_DIR);
                 string fileName = path + loginUser + "_s3_f.img";
                 FileSerializer.Serialize(fileName, folderMap);
                 logger.Debug("Cache written...");
@@ -292,7 +290,7 @@ namespace ralvebexs3service
 
                 UserState state = new UserState();
 
-                s3Client = new AmazonS3Client(loginUser, loginPassword, S3Config);
+                s3Client = new AmazonS3Client(loginUser, loginPassword, s3Config);
                 GetAbout(ref status);
                 if (useCacheRefresh)
                     ReadCache();
@@ -306,7 +304,7 @@ namespace ralvebexs3service
                 }
                 if (useCacheRefresh && result.StartsWith("<d>"))
                 {
-                    s3ClientCache = new AmazonS3Client(loginUser, loginPassword, S3Config);
+                    s3ClientCache = new AmazonS3Client(loginUser, loginPassword, s3Config);
                     TaskFactory factory = new TaskFactory(cacheRefresherCancelToken.Token);
                     cacheRefresherTask = factory.StartNew(f =>
                     {
@@ -481,7 +479,7 @@ namespace ralvebexs3service
                 }
 
                 // folders
-                string dirEndTag = "</fo>";
+                string endTag = "</fo>";
                 logger.Debug("------------------------------- Folders begin -------------------------------------------------");
                 foreach (S3DirectoryInfo dirInfo in info.EnumerateDirectories())
                 {
@@ -491,7 +489,7 @@ namespace ralvebexs3service
                     result += "t=\"" + XMLEncode(dirInfo.Name) + "\" ";
                     result += "up=\"" + dirInfo.LastWriteTime.ToLocalTime().ToString("yyyyMMddHHmmss") + "\" ";
                     result += ">";
-                    result += dirEndTag;
+                    result += endTag;
 
                     logger.Debug("folder=" + dirInfo.FullName + " updated=" + dirInfo.LastWriteTime.ToLocalTime().ToString("yyyy.MM.dd HH:mm:ss"));
 
@@ -499,7 +497,7 @@ namespace ralvebexs3service
                 logger.Debug("------------------------------- Folders end -------------------------------------------------");
 
                 // files
-                dirEndTag = "</fi>";
+                endTag = "</fi>";
                 logger.Debug("------------------------------- Files begin -------------------------------------------------");
                 foreach (S3FileInfo fileInfo in info.EnumerateFiles())
                 {
@@ -511,7 +509,7 @@ namespace ralvebexs3service
                     result += "sz=\"" + fileInfo.Length.ToString() + "\" ";
                     result += "up=\"" + fileInfo.LastWriteTime.ToLocalTime().ToString("yyyyMMddHHmmss") + "\" ";
                     result += ">";
-                    result += dirEndTag;
+                    result += endTag;
 
                     logger.Debug("file=" + fileInfo.FullName + " updated=" + fileInfo.LastWriteTime.ToLocalTime().ToString("yyyy.MM.dd HH:mm:ss"));
 
@@ -557,7 +555,7 @@ namespace ralvebexs3service
 
             try
             {
-                string dirEndTag = "</fo>";
+                string endTag = "</fo>";
                 List<string> cacheFolders = new List<string>();
                 ListBucketsResponse response = s3Client.ListBuckets();
                 foreach (S3Bucket bucket in response.Buckets)
@@ -570,7 +568,7 @@ namespace ralvebexs3service
                     result += "cr=\"" + myDateTime.ToString("yyyyMMddHHmmss") + "\" ";
                     result += "up=\"" + myDateTime.ToString("yyyyMMddHHmmss") + "\" ";
                     result += ">";
-                    result += dirEndTag;
+                    result += endTag;
 
                     logger.Debug("\tbucket=" + bucket.BucketName + " created=" + myDateTime.ToString("yyyy.MM.dd HH:mm:ss"));
                     logger.Debug("\n");
@@ -592,9 +590,9 @@ namespace ralvebexs3service
             logger.Debug("Finished reading buckets");
         }
 
-        private string XMLEncode(string Value)
+        private string XMLEncode(string value)
         {
-            return Value.Replace("&", "&amp;")
+            return value.Replace("&", "&amp;")
                 .Replace("'", "&apos;")
                 .Replace("\"", "&quot;")
                 .Replace("<", "&lt;")
@@ -635,11 +633,11 @@ namespace ralvebexs3service
                 try
                 {
                     FormSetPassword pwForm = null;
-                    bool doEncrpytion = false;
+                    bool doEncryption = false;
                     if(entryToPasswordMap.ContainsKey(fileId))
                     {
                         encryptPassword = entryToPasswordMap[fileId];
-                        doEncrpytion = true;
+                        doEncryption = true;
                     }
                     else
                     {
@@ -648,7 +646,7 @@ namespace ralvebexs3service
                             if (passwordForAllEncryption.Length > 0)
                             {
                                 encryptPassword = passwordForAllEncryption;
-                                doEncrpytion = true;
+                                doEncryption = true;
                             }
                             else
                             {
@@ -656,7 +654,7 @@ namespace ralvebexs3service
                                 Application.Run(pwForm);
                                 if (!pwForm.Cancelled)
                                 {
-                                    doEncrpytion = true;
+                                    doEncryption = true;
                                     if (pwForm.ApplyPasswordToFurther)
                                         passwordForAllEncryption = pwForm.Password;
                                     else
@@ -669,7 +667,7 @@ namespace ralvebexs3service
                     S3FileInfo s3FileInfo = null;
                     Stream encStream = null;
                     string encFile = "";
-                    if (doEncrpytion)
+                    if (doEncryption)
                     {
                         encFile = Path.GetTempFileName();
                         string copyFile = localPath;
@@ -717,11 +715,11 @@ namespace ralvebexs3service
                     result += "id=\"" + XMLEncode(fullName) + "\" ";
                     entry = result;
                     result += "t=\"" + XMLEncode(fileName) + "\" ";
-                    result += "encr=\"" + (doEncrpytion ? "1" : "0") + "\" ";
+                    result += "encr=\"" + (doEncryption ? "1" : "0") + "\" ";
                     result += "up=\"" + lastModified.ToLocalTime().ToString("yyyyMMddHHmmss") + "\">";
                     result += "</fi>";
 
-                    if (doEncrpytion)
+                    if (doEncryption)
                     {
                         if(encFile.Length>0)
                             File.Delete(encFile);
@@ -815,7 +813,7 @@ namespace ralvebexs3service
             }
         }
 
-        public void CopyDocumentToRemote(string localPath, string folderId, bool doEncrpytion, Int32 reduction, ref string result)
+        public void CopyDocumentToRemote(string localPath, string folderId, bool doEncryption, Int32 reduction, ref string result)
         {
             if (!File.Exists(localPath))
             {
@@ -834,7 +832,7 @@ namespace ralvebexs3service
                 string keyName = "";
                 ExtractBucketAndKey(folderId, ref bucketName, ref keyName);
 
-                if ((keyName != "") && !(keyName.EndsWith("\\")))
+                if ((keyName != "") && !keyName.EndsWith("\\"))
                     keyName += "\\";
                 keyName += fileInfo.Name;
 
@@ -847,7 +845,7 @@ namespace ralvebexs3service
                     string encFile = "";
                     string entry = "";
 
-                    if (doEncrpytion)
+                    if (doEncryption)
                     {
                         string encryptPassword = "";
                         bool cancelled = false;
@@ -858,7 +856,7 @@ namespace ralvebexs3service
                             if (pwForm.Cancelled)
                             {
                                 cancelled = true;
-                                doEncrpytion = false;
+                                doEncryption = false;
                             }
                             else
                             {
@@ -885,7 +883,7 @@ namespace ralvebexs3service
                             }
                         }
                     }
-                    if(!doEncrpytion)
+                    if(!doEncryption)
                     {
                         if (reducedImagePath == null)
                             encStream = new FileStream(localPath, FileMode.Open, FileAccess.Read, FileShare.Read);
@@ -917,18 +915,18 @@ namespace ralvebexs3service
 
                     result += "id=\"" + XMLEncode(fullName) + "\" ";
                     result += "t=\"" + XMLEncode(fileName) + "\" ";
-                    result += "encr=\"" + (doEncrpytion ? "1" : "0") + "\" ";
+                    result += "encr=\"" + (doEncryption ? "1" : "0") + "\" ";
                     result += "up=\"" + lastModified.ToLocalTime().ToString("yyyyMMddHHmmss") + "\">";
                     result += "</fi>";
 
                     RemoveCacheEntry(folderId);
-                    if (doEncrpytion)
+                    if (doEncryption)
                     {
                         if (encFile.Length > 0)
                             File.Delete(encFile);
                         if (passwordForAllEncryption.Length == 0)
                             entryToPasswordMap.AddOrUpdate(fullName, pwForm.Password, delegate (string key, string oldValue) { return pwForm.Password; });
-                        SetEncryption(fullName, doEncrpytion, ref entry);
+                        SetEncryption(fullName, doEncryption, ref entry);
                     }
 
                     logger.Info("Created file=" + fileInfo.Name + " folder=" + folderId + "  result=" + result);
@@ -1108,25 +1106,25 @@ namespace ralvebexs3service
             try
             {
                 CopyDocumentToLocal(documentPath, entryId, ref status);
-                if (status.StartsWith("<err>") == false)
+                if (!status.StartsWith("<err>"))
                 {
                     StringBuilder sb = new StringBuilder();
-                    int MaxCount = 4000;
+                    int maxCount = 4000;
 
-                    char[] cbuffer = new char[MaxCount];
+                    char[] buffer = new char[maxCount];
 
                     long totalpos = 0;
 
-                    int size = MaxCount;
+                    int size = maxCount;
 
                     string title = GetDocumentTitle(status);
                     string tempDir = Environment.ExpandEnvironmentVariables(APP_TEMP_DIR);
                     string timestamp = System.DateTime.Now.ToString().Replace(":", "").Replace("/", "");   // no path separators of a date format
 
                     string trgtFilePath = tempDir + title + "_" + timestamp + ".txt~";
-                    string multipastempfilename = tempDir + System.Guid.NewGuid().ToString() + "_" + timestamp;
+                    string partFileBase = tempDir + System.Guid.NewGuid().ToString() + "_" + timestamp;
 
-                    string linetrans;
+                    string piece;
 
                     List<string> tempFiles = new List<string>();
                     trgtFileInfo = new FileInfo(documentPath);
@@ -1134,7 +1132,7 @@ namespace ralvebexs3service
                     StreamReader sr = new StreamReader(documentPath);
                     try
                     {
-                        int thelength = 0;
+                        int partIndex = 0;
 
                         // Logon
                         string mstClientToken = MSTranslateService.MSTLogon(ref lastServerError);
@@ -1146,50 +1144,48 @@ namespace ralvebexs3service
                         }
                         while (size > 0)
                         {
-                            size = sr.Read(cbuffer, 0, MaxCount);
+                            size = sr.Read(buffer, 0, maxCount);
 
-                            sb.Append(cbuffer, 0, size);
+                            sb.Append(buffer, 0, size);
 
                             totalpos += size;
 
-                            linetrans = sb.ToString();
+                            piece = sb.ToString();
 
-                            if (linetrans.StartsWith("\0", StringComparison.Ordinal))   // ordinal: Mono ignores "\0" in culture comparisons
+                            if (piece.StartsWith("\0", StringComparison.Ordinal))   // ordinal: Mono ignores "\0" in culture comparisons
                             {
                                 // We are finished
                                 break;
                             }
-                            if (linetrans == "" || linetrans.Trim() == "")
+                            if (piece == "" || piece.Trim() == "")
                             {
                                 continue;
                             }
                             sb.Remove(0, sb.Length);
 
-                            string multipastemfile;
-                            multipastemfile = multipastempfilename + "_" + thelength.ToString() + ".txt";
+                            string partFile = partFileBase + "_" + partIndex.ToString() + ".txt";
 
-                            string translated = MSTranslateService.MSTTranslate(mstClientToken, linetrans, null, language, ref lastServerError);
+                            string translated = MSTranslateService.MSTTranslate(mstClientToken, piece, null, language, ref lastServerError);
                             if (lastServerError != RESULT_OKAY)
                             {
                                 translated = lastServerError;
                             }
-                            using (StreamWriter writer = new StreamWriter(multipastemfile))
+                            using (StreamWriter writer = new StreamWriter(partFile))
                             {
                                 writer.Write(translated);
                             }
 
-                            logger.Debug("Translated " + linetrans + " in lang=" + language);
+                            logger.Debug("Translated " + piece + " in lang=" + language);
 
-                            tempFiles.Add(multipastemfile);
+                            tempFiles.Add(partFile);
 
-                            thelength++;
+                            partIndex++;
                             System.Threading.Thread.Sleep(100);
                         }
 
                         string[] inputFiles = tempFiles.ToArray();
 
-                        string destFile;
-                        destFile = multipastempfilename + "_" + language + ".txt";
+                        string destFile = partFileBase + "_" + language + ".txt";
                         FileStream output = System.IO.File.Create(destFile);
                         AppendFiles(inputFiles, output);
                         output.Close();
@@ -1277,18 +1273,18 @@ namespace ralvebexs3service
                 }
 
                 CopyDocumentToLocal(documentPath, entryId, ref status);
-                if (status.StartsWith("<err>") == false)
+                if (!status.StartsWith("<err>"))
                 {
                     if (language == "")
                     {
                         FileInfo fi = new FileInfo(s3FileInfo.Name);
-                        string aux = fi.Name.Replace(fi.Extension, "");
-                        if (aux.Length > 3)
+                        string baseName = fi.Name.Replace(fi.Extension, "");
+                        if (baseName.Length > 3)
                         {
-                            aux = aux.Substring(aux.Length - 3);
-                            if (aux.StartsWith("_"))
+                            baseName = baseName.Substring(baseName.Length - 3);
+                            if (baseName.StartsWith("_"))
                             {
-                                language = aux.Substring(1, 2);
+                                language = baseName.Substring(1, 2);
                             }
                         }
                     }
@@ -1296,7 +1292,7 @@ namespace ralvebexs3service
                     string timestamp = System.DateTime.Now.ToString().Replace(":", "").Replace("/", "");   // no path separators of a date format
 
                     string docFilePath = tempDir + s3FileInfo.Name + "__" + timestamp + "__.txt";
-                    string multipastempfilename = tempDir + s3FileInfo.Name + "_" + timestamp;
+                    string partFileBase = tempDir + s3FileInfo.Name + "_" + timestamp;
 
                     using (StreamWriter sw = new StreamWriter(docFilePath))
                     {
@@ -1321,7 +1317,7 @@ namespace ralvebexs3service
                         }
                     }
                     StringBuilder sb = new StringBuilder();
-                    char[] cbuffer = new char[1800];
+                    char[] buffer = new char[1800];
 
                     long totalpos = 0;
 
@@ -1331,9 +1327,9 @@ namespace ralvebexs3service
                     trgtFileInfo = new FileInfo(documentPath);
 
                     string lastServerError = "";
-                    using (StreamReader sr2 = new StreamReader(docFilePath))
+                    using (StreamReader reader = new StreamReader(docFilePath))
                     {
-                        int thelength = 0;
+                        int partIndex = 0;
 
                         // Logon
                         string mstClientToken = MSTranslateService.MSTLogon(ref lastServerError);
@@ -1346,27 +1342,26 @@ namespace ralvebexs3service
                         }
                         while (size > 0)
                         {
-                            size = sr2.Read(cbuffer, 0, 1800);
+                            size = reader.Read(buffer, 0, 1800);
 
-                            sb.Append(cbuffer, 0, size);
+                            sb.Append(buffer, 0, size);
 
                             totalpos += size;
 
-                            string extracted_voice = sb.ToString();
-                            if (extracted_voice.StartsWith("\0", StringComparison.Ordinal))
+                            string piece = sb.ToString();
+                            if (piece.StartsWith("\0", StringComparison.Ordinal))
                             {
                                 // We are finished
                                 break;
                             }
-                            if (extracted_voice == "" || extracted_voice.Trim() == "")
+                            if (piece == "" || piece.Trim() == "")
                             {
                                 continue;
                             }
                             sb.Remove(0, sb.Length);
 
-                            string multipastemfile;
-                            multipastemfile = multipastempfilename + "_" + thelength.ToString() + ".mp3";
-                            MSTranslateService.MSTGenerateSpeechFile(mstClientToken, extracted_voice, language, multipastemfile, ref lastServerError);
+                            string partFile = partFileBase + "_" + partIndex.ToString() + ".mp3";
+                            MSTranslateService.MSTGenerateSpeechFile(mstClientToken, piece, language, partFile, ref lastServerError);
                             if (lastServerError != RESULT_OKAY)
                             {
                                 logger.Error("Failed to extract voice from " + s3FileInfo.Name + ", error=" + lastServerError);
@@ -1376,21 +1371,20 @@ namespace ralvebexs3service
                             }
                    
 
-                            logger.Debug("Extracted voice " + extracted_voice + " in lang=" + language);
+                            logger.Debug("Extracted voice " + piece + " in lang=" + language);
 
                             // Wait while speech may happen
                             System.Threading.Thread.Sleep(500);
 
-                            tempFiles.Add(multipastemfile);
+                            tempFiles.Add(partFile);
 
-                            thelength++;
+                            partIndex++;
                             System.Threading.Thread.Sleep(100);
                         }
 
                         string[] inputFiles = tempFiles.ToArray();
 
-                        string destFile;
-                        destFile = multipastempfilename + ".mp3";
+                        string destFile = partFileBase + ".mp3";
                         FileStream output = System.IO.File.Create(destFile);
                         AppendMp3Files(inputFiles, output);
 
@@ -1505,24 +1499,24 @@ namespace ralvebexs3service
                 ExtractBucketAndKey(fileId, ref bucketName, ref keyName);
 
                 bool doEncrypted = false;
-                string encryptPassword = "";
-                string encrypted = "";
+                string decryptPassword = "";
+                string encryptValue = "";
                 FormGetPassword pwForm = null;
 
                 if (entryToPasswordMap.ContainsKey(fileId))
                 {
-                    encryptPassword = entryToPasswordMap[fileId];
+                    decryptPassword = entryToPasswordMap[fileId];
                     doEncrypted = true;
                 }
                 else
                 {
-                    if (HasFileEa(keyName, bucketName, META_DATA_ENCRYPT, ref encrypted))
+                    if (HasFileEa(keyName, bucketName, META_DATA_ENCRYPT, ref encryptValue))
                     {
-                        if (bool.Parse(encrypted))
+                        if (bool.Parse(encryptValue))
                         {
                             if( passwordForAllDecryption.Length > 0)
                             {
-                                encryptPassword = passwordForAllDecryption;
+                                decryptPassword = passwordForAllDecryption;
                                 doEncrypted = true;
                             }
                             else
@@ -1538,7 +1532,7 @@ namespace ralvebexs3service
                                             passwordForAllDecryption = pwForm.Password;
                                         else
                                             entryToPasswordMap.AddOrUpdate(fileId, pwForm.Password, delegate (string key, string oldValue) { return pwForm.Password; });
-                                        encryptPassword = pwForm.Password;
+                                        decryptPassword = pwForm.Password;
                                     }
                                     else
                                     {
@@ -1554,10 +1548,10 @@ namespace ralvebexs3service
  
                 keyName = keyName.Replace("\\", "/");
 
-                string s3FileName = localPath;
+                string downloadPath = localPath;
                 if(doEncrypted)
                 {
-                    s3FileName = Path.GetTempFileName();
+                    downloadPath = Path.GetTempFileName();
                 }
 
                 UserState userState = new UserState();
@@ -1572,7 +1566,7 @@ namespace ralvebexs3service
                 TransferUtilityDownloadRequest request = new TransferUtilityDownloadRequest
                 {
                     BucketName = bucketName,
-                    FilePath = s3FileName,
+                    FilePath = downloadPath,
                     Key = keyName
                 };
                 if (player != null)
@@ -1617,15 +1611,15 @@ namespace ralvebexs3service
                     string entry = "";
                     using (FileStream fs = File.Create(localPath))
                     {
-                        using (FileStream es = new FileStream(s3FileName, FileMode.Open, FileAccess.Read, FileShare.Read))
+                        using (FileStream es = new FileStream(downloadPath, FileMode.Open, FileAccess.Read, FileShare.Read))
                         {
-                            Cryptography.DecryptStream<RijndaelManaged>(es, fs, encryptPassword, ref entry);
+                            Cryptography.DecryptStream<RijndaelManaged>(es, fs, decryptPassword, ref entry);
                         }
                     }
                 }
                 if (doEncrypted)
                 {
-                    File.Delete(s3FileName);
+                    File.Delete(downloadPath);
                 }
 
                 status += "id=\"" + XMLEncode(fileId) + "\" ";
@@ -1633,9 +1627,9 @@ namespace ralvebexs3service
                 status += "encr=\"" + (doEncrypted ? "1" : "0") + "\" ";  
                 string folderId = "";
                 ExtractParentId(fileId, ref folderId);
-                if (HasFileEa(folderId, bucketName, META_DATA_ENCRYPT, ref encrypted))
+                if (HasFileEa(folderId, bucketName, META_DATA_ENCRYPT, ref encryptValue))
                 {
-                    if (bool.Parse(encrypted))
+                    if (bool.Parse(encryptValue))
                     {
                         status += "pencr=\"1\"";
                     }
@@ -1668,24 +1662,24 @@ namespace ralvebexs3service
                 ExtractBucketAndKey(fileId, ref bucketName, ref keyName);
 
                 bool doEncrypted = false;
-                string encryptPassword = "";
-                string encrypted = "";
+                string decryptPassword = "";
+                string encryptValue = "";
                 FormGetPassword pwForm = null;
 
                 if (entryToPasswordMap.ContainsKey(fileId))
                 {
-                    encryptPassword = entryToPasswordMap[fileId];
+                    decryptPassword = entryToPasswordMap[fileId];
                     doEncrypted = true;
                 }
                 else
                 {
-                    if (HasFileEa(keyName, bucketName, META_DATA_ENCRYPT, ref encrypted))
+                    if (HasFileEa(keyName, bucketName, META_DATA_ENCRYPT, ref encryptValue))
                     {
-                        if (bool.Parse(encrypted))
+                        if (bool.Parse(encryptValue))
                         {
                             if( passwordForAllDecryption.Length > 0)
                             {
-                                encryptPassword = passwordForAllDecryption;
+                                decryptPassword = passwordForAllDecryption;
                                 doEncrypted = true;
                             }
                             else
@@ -1701,7 +1695,7 @@ namespace ralvebexs3service
                                             passwordForAllDecryption = pwForm.Password;
                                         else
                                             entryToPasswordMap.AddOrUpdate(fileId, pwForm.Password, delegate (string key, string oldValue) { return pwForm.Password; });
-                                        encryptPassword = pwForm.Password;
+                                        decryptPassword = pwForm.Password;
                                     }
                                     else
                                     {
@@ -1723,7 +1717,7 @@ namespace ralvebexs3service
                     {
                         using (FileStream es = new FileStream(encFile, FileMode.Open, FileAccess.Read, FileShare.Read))
                         {
-                            Cryptography.DecryptStream<RijndaelManaged>(es, fs, encryptPassword, ref entry);
+                            Cryptography.DecryptStream<RijndaelManaged>(es, fs, decryptPassword, ref entry);
                         }
                     }
                     File.Delete(encFile);
@@ -1738,9 +1732,9 @@ namespace ralvebexs3service
                 status += "encr=\"" + (doEncrypted ? "1" : "0") + "\" ";  
                 string folderId = "";
                 ExtractParentId(fileId, ref folderId);
-                if (HasFileEa(folderId, bucketName, META_DATA_ENCRYPT, ref encrypted))
+                if (HasFileEa(folderId, bucketName, META_DATA_ENCRYPT, ref encryptValue))
                 {
-                    if (bool.Parse(encrypted))
+                    if (bool.Parse(encryptValue))
                     {
                         status += "pencr=\"1\"";
                     }
@@ -1793,8 +1787,7 @@ namespace ralvebexs3service
                     catch (Exception e)
                     {
                         logger.Error("Failed to create folder with name=" + folderName, e);
-                        string transformedName = folderName;
-                        transformedName = System.Guid.NewGuid().ToString();
+                        string transformedName = System.Guid.NewGuid().ToString();
                         transformedName = transformedName.Trim();
                         transformedName = transformedName.ToLower();
                         transformedName = transformedName.Replace(" ", "");
@@ -2071,9 +2064,9 @@ namespace ralvebexs3service
 
         public void ExtensionFunc2(string p1, string p2, string p3, string p4, string p5, ref string result)
         {
-            ISOBuilderForm formLogin = new ISOBuilderForm(p1, p2, logger);
-            Application.Run(formLogin);
-            if (formLogin.Cancelled)
+            ISOBuilderForm isoForm = new ISOBuilderForm(p1, p2, logger);
+            Application.Run(isoForm);
+            if (isoForm.Cancelled)
                 result = STATUS_CANCELLED;
             else
                 result = RESULT_OKAY;
@@ -2091,9 +2084,9 @@ namespace ralvebexs3service
         {
             string path = Environment.ExpandEnvironmentVariables(APP_TEMP_DIR);
             string[] fileNames = Directory.GetFiles(path, "*.img");
-            foreach (string caches in fileNames)
+            foreach (string cacheFile in fileNames)
             {
-                File.Delete(caches);
+                File.Delete(cacheFile);
             }
         }
 
@@ -2155,18 +2148,18 @@ namespace ralvebexs3service
             try
             {
                 string bucketName = "";
-                string keyOldPath = "";
+                string oldKeyPath = "";
                 string folderId = "";
                 ExtractParentId(entryId, ref folderId);
-                ExtractBucketAndKey(entryId, ref bucketName, ref keyOldPath);
-                RemoveCacheEntry(keyOldPath);
+                ExtractBucketAndKey(entryId, ref bucketName, ref oldKeyPath);
+                RemoveCacheEntry(oldKeyPath);
                 string newKeyPath = "";
-                string newEntryId = "";
-                int nIndex = keyOldPath.LastIndexOf("\\");
-                newKeyPath = keyOldPath.Substring(0, nIndex + 1);
+                string entryXml = "";
+                int nIndex = oldKeyPath.LastIndexOf("\\");
+                newKeyPath = oldKeyPath.Substring(0, nIndex + 1);
                 newKeyPath += newName;
 
-                S3FileInfo info = new S3FileInfo(s3Client, bucketName, keyOldPath);
+                S3FileInfo info = new S3FileInfo(s3Client, bucketName, oldKeyPath);
                 info.MoveTo(bucketName, newKeyPath);
 
                 S3FileInfo destFileInfo = new S3FileInfo(s3Client, bucketName, newKeyPath);
@@ -2179,13 +2172,13 @@ namespace ralvebexs3service
                     entryToPasswordMap.AddOrUpdate(destFileInfo.FullName, removedPassword, delegate (string key, string oldValue) { return removedPassword; });
                 }
 
-                newEntryId = "<fi id=\"" + XMLEncode(destFileInfo.FullName) + "\" ";
-                newEntryId += "t=\"" + XMLEncode(destFileInfo.Name) + "\" ";
-                newEntryId += "encr=\"" + (isEncrypted ? "1" : "0") + "\" ";   
-                newEntryId += "up=\"" + destFileInfo.LastWriteTime.ToLocalTime().ToString("yyyyMMddHHmmss") + "\">";
-                newEntryId += "</fi>";
+                entryXml = "<fi id=\"" + XMLEncode(destFileInfo.FullName) + "\" ";
+                entryXml += "t=\"" + XMLEncode(destFileInfo.Name) + "\" ";
+                entryXml += "encr=\"" + (isEncrypted ? "1" : "0") + "\" ";   
+                entryXml += "up=\"" + destFileInfo.LastWriteTime.ToLocalTime().ToString("yyyyMMddHHmmss") + "\">";
+                entryXml += "</fi>";
 
-                result = newEntryId;
+                result = entryXml;
                 RemoveCacheEntry(folderId);
                 logger.Debug("Deleted file=" + entryId);
 
@@ -2253,12 +2246,12 @@ namespace ralvebexs3service
                     RenameBucket(newName, bucketName, ref result);
                     return;
                 }
-                S3DirectoryInfo newDirectory = new S3DirectoryInfo(s3Client, bucketName, keyPath);
+                S3DirectoryInfo sourceDirectory = new S3DirectoryInfo(s3Client, bucketName, keyPath);
                 RemoveCacheEntry(keyPath);
                 string newKeyPath = "";
 
 
-                string newEntryId = "";
+                string entryXml = "";
                 if (keyPath.EndsWith("\\"))     // clean up last slash
                     keyPath = keyPath.Substring(0, keyPath.Length - 1);
 
@@ -2275,24 +2268,24 @@ namespace ralvebexs3service
                 S3DirectoryInfo destDirInfo = new S3DirectoryInfo(s3Client, bucketName, newKeyPath);
                 destDirInfo.Create();
 
-                foreach (S3DirectoryInfo dirInfo in newDirectory.EnumerateDirectories())
+                foreach (S3DirectoryInfo dirInfo in sourceDirectory.EnumerateDirectories())
                 {
                     dirInfo.MoveTo(destDirInfo);
                 }
-                foreach (S3FileInfo fileInfo in newDirectory.EnumerateFiles())
+                foreach (S3FileInfo fileInfo in sourceDirectory.EnumerateFiles())
                 {
                     fileInfo.MoveTo(destDirInfo);
                 }
-                newDirectory.Delete();
+                sourceDirectory.Delete();
 
                 RemoveCacheEntry(parentId);
 
-                newEntryId = "<fo id=\"" + XMLEncode(destDirInfo.FullName) + "\" ";
-                newEntryId += "t=\"" + XMLEncode(destDirInfo.Name) + "\" ";
-                newEntryId += "up=\"" + destDirInfo.LastWriteTime.ToLocalTime().ToString("yyyyMMddHHmmss") + "\">";
-                newEntryId += "</fo>";
+                entryXml = "<fo id=\"" + XMLEncode(destDirInfo.FullName) + "\" ";
+                entryXml += "t=\"" + XMLEncode(destDirInfo.Name) + "\" ";
+                entryXml += "up=\"" + destDirInfo.LastWriteTime.ToLocalTime().ToString("yyyyMMddHHmmss") + "\">";
+                entryXml += "</fo>";
 
-                result = newEntryId;
+                result = entryXml;
                 logger.Debug("Deleted folder=" + entryId);
             }
             catch (Exception e)
@@ -2302,7 +2295,7 @@ namespace ralvebexs3service
             }
         }
 
-        private void ExtractParentId(string folderId, ref string parendId)
+        private void ExtractParentId(string folderId, ref string parentId)
         {
             string[] tokens = folderId.Split('\\');
             int skipLastOffset = 2;
@@ -2323,7 +2316,7 @@ namespace ralvebexs3service
                     newParent += "\\";
                 }
             }
-            parendId = newParent;
+            parentId = newParent;
         }
 
         private void RemoveCacheEntry(string folderId)
@@ -2348,13 +2341,13 @@ namespace ralvebexs3service
         public void ToggleEncryption(string entryId, bool encrypted, ref string result)
         {
             result = "<okay ";
-            string isEncrypted = "";
+            string encryptValue = "";
             string bucket = "";
             string keyPath = "";
             ExtractBucketAndKey(entryId, ref bucket, ref keyPath);
-            if (HasFileEa(keyPath, bucket, META_DATA_ENCRYPT, ref isEncrypted))
+            if (HasFileEa(keyPath, bucket, META_DATA_ENCRYPT, ref encryptValue))
             {
-                if (bool.Parse(isEncrypted))
+                if (bool.Parse(encryptValue))
                 {
                     FormGetPassword pwForm = null;
                     DialogResult r = MessageBox.Show(ST.FILE_IS_ENCRYPTED, ST.FILE_ENCRYPTION, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
@@ -2391,20 +2384,20 @@ namespace ralvebexs3service
                         S3FileInfo info = new S3FileInfo(s3Client, bucket, keyPath);
                         string encFile = Path.GetTempFileName();
                         info.CopyToLocal(encFile, true);
-                        string needTemp = Path.GetTempFileName();
-                        FileStream fs = File.Create(needTemp);
+                        string plainFile = Path.GetTempFileName();
+                        FileStream fs = File.Create(plainFile);
                         string entry = "";
                         using (FileStream es = new FileStream(encFile, FileMode.Open, FileAccess.Read, FileShare.Read))
                         {
                             Cryptography.DecryptStream<RijndaelManaged>(es, fs, decryptPassword, ref entry);
                         }
                         Stream s3Stream = info.OpenWrite();
-                        using (FileStream temp = File.Open(needTemp, FileMode.Open))
+                        using (FileStream temp = File.Open(plainFile, FileMode.Open))
                             temp.CopyTo(s3Stream);
                         s3Stream.Flush();
                         s3Stream.Close();
                         File.Delete(encFile);
-                        File.Delete(needTemp);
+                        File.Delete(plainFile);
 
                         SetEncryption(entryId, false, ref entry);
                         string x = "";
@@ -2523,7 +2516,7 @@ namespace ralvebexs3service
                    
                 };
                 var metrsp = s3Client.GetObjectMetadata(mreq);
-                string data = metrsp.Metadata[S3_META_PREF+ key];
+                string data = metrsp.Metadata[S3_META_PREFIX+ key];
                 if (data == null)
                     return false;
                 value = data;
@@ -2591,7 +2584,7 @@ namespace ralvebexs3service
                     BucketName = bucket,
                     Key = key,
                     Expires = System.DateTime.Now.AddMinutes(4320),
-                    Protocol = S3Config.ServiceURL.StartsWith("https") ? Protocol.HTTPS : Protocol.HTTP   // the URL takes the ServiceURL's scheme
+                    Protocol = s3Config.ServiceURL.StartsWith("https") ? Protocol.HTTPS : Protocol.HTTP   // the URL takes the ServiceURL's scheme
                 });
                 if (showInBrowser)
                     System.Diagnostics.Process.Start(url);
@@ -2609,11 +2602,11 @@ namespace ralvebexs3service
         private static string GetDocumentTitle(string result)
         {
             string title = null;
-            int pos_s = result.IndexOf("t=\"");
-            if (pos_s < 0)
+            int start = result.IndexOf("t=\"");
+            if (start < 0)
                 return title;
-            int pos_e = result.IndexOf("\"", pos_s + 4);
-            title = result.Substring(pos_s + 3, pos_e - pos_s - 3);
+            int end = result.IndexOf("\"", start + 4);
+            title = result.Substring(start + 3, end - start - 3);
             return title;
         }
 
