@@ -32,7 +32,7 @@ using cyvavo;
 
 namespace ralvebexwdservice{
 	/// <summary>
-	/// WevDav File Access Implementation
+	/// WebDAV File Access Implementation
 	/// </summary>
 	[Guid(WebDavService.ClassId)]
 	[ClassInterface(ClassInterfaceType.None)]
@@ -98,7 +98,7 @@ namespace ralvebexwdservice{
 
         private CloudStorage davService = null;
 
-        private List<string> encrptedFiles = new List<string>();
+        private List<string> encryptedFiles = new List<string>();
 
         [ComRegisterFunction]
         [EditorBrowsable( EditorBrowsableState.Never ) ]
@@ -108,7 +108,7 @@ namespace ralvebexwdservice{
                 COMHelper.RegasmRegisterLocalServer(t);
             } catch (Exception e) {
                 System.Console.WriteLine(e.Message);
-                throw ( e );
+                throw e;
             }
         }
 
@@ -120,7 +120,7 @@ namespace ralvebexwdservice{
                 COMHelper.RegasmUnregisterLocalServer(t);
             } catch (Exception e) {
                 System.Console.WriteLine(e.Message);
-                throw ( e );
+                throw e;
             }
         }
         
@@ -145,8 +145,8 @@ namespace ralvebexwdservice{
         }
         private bool ReadCache()
         {
-            string appAppLocation = Environment.ExpandEnvironmentVariables(APP_TEMP_DIR);
-        	string folderMapFile = appAppLocation+ loginUser+ @"_wd_f.img";
+            string appDataDir = Environment.ExpandEnvironmentVariables(APP_TEMP_DIR);
+        	string folderMapFile = appDataDir+ loginUser+ @"_wd_f.img";
 
             FileInfo file = new FileInfo(folderMapFile);
             try
@@ -176,12 +176,12 @@ namespace ralvebexwdservice{
         }
         public void Shutdown()
         {
-            if (encrptedFiles.Count > 0)
+            if (encryptedFiles.Count > 0)
             {
                 string localPath = Path.GetTempFileName();
                 string result = "";
 
-                FileSerializer.Serialize(localPath, encrptedFiles);
+                FileSerializer.Serialize(localPath, encryptedFiles);
                 CopyDocumentToRemoteInternal(localPath, "", ENCRYPT_META_FILE ,"", false, false, 0, ref result);
             }
 
@@ -190,8 +190,8 @@ namespace ralvebexwdservice{
 
             if (useCacheRefresh)
             {
-                string appAppLocation = Environment.ExpandEnvironmentVariables(APP_TEMP_DIR);
-                string folderMapFile = appAppLocation + loginUser + @"_wd_f.img";
+                string appDataDir = Environment.ExpandEnvironmentVariables(APP_TEMP_DIR);
+                string folderMapFile = appDataDir + loginUser + @"_wd_f.img";
                 FileSerializer.Serialize(folderMapFile, folderMap);
                 logger.Debug("Cache written...");
             }
@@ -207,7 +207,6 @@ namespace ralvebexwdservice{
             status = "";
 
             string about = "";
-            string id = "";
             string folder = DAV_ROOT;
             useCacheRefresh = caching;
             FormWDUserData frmLogon = null;
@@ -321,7 +320,7 @@ namespace ralvebexwdservice{
         {
             status = "<user ";
 
-            int nr = 0;
+            int attempts = 0;
             while (true)
             {
                 try
@@ -350,7 +349,7 @@ namespace ralvebexwdservice{
                         status = "<err>" + ex.Message + "</err>";
                         return status;
                     }
-    				if (nr++ > 3)
+    				if (attempts++ > 3)
     				{
                         Thread.Sleep(150);
                         logger.Fatal("Failed to get about", ex);
@@ -385,8 +384,8 @@ namespace ralvebexwdservice{
             if (folderMap.ContainsKey(folderId))
             {
       			CacheItem item = folderMap[folderId];
-                TimeSpan currTime = DateTime.Now - item.Modified;
-     			if (((currTime.TotalSeconds) < FOLDER_DELAY))
+                TimeSpan age = DateTime.Now - item.Modified;
+     			if (age.TotalSeconds < FOLDER_DELAY)
     			{
                     // If not expired just answer using last result
                     result = item.Content;
@@ -399,7 +398,7 @@ namespace ralvebexwdservice{
             result = "<d>";
             
             logger.Debug("------------------------------- directory begin -------------------------------------------------");
-            string suffix, startTag;
+            string suffix;
             bool isFolder = false;
             try
             {
@@ -438,7 +437,7 @@ namespace ralvebexwdservice{
                     else result += "uri=\"" + uri.AbsoluteUri + "\" ";
                     DateTime lastMod = folderItem.Modified.ToLocalTime();
 
-                    if (encrptedFiles.Contains(id))
+                    if (encryptedFiles.Contains(id))
                     {
                         result += "encr=\"1\" ";
                     }
@@ -472,9 +471,9 @@ namespace ralvebexwdservice{
         {
             GetFolder(DAV_ROOT, DAV_ROOT, ref result);
         }
-        private string XMLEncode(string Value)
+        private string XMLEncode(string value)
         {
-            return Value.Replace("&", "&amp;")
+            return value.Replace("&", "&amp;")
                         .Replace("'", "&apos;")
                         .Replace("\"", "&quot;")
                         .Replace("<", "&lt;")
@@ -513,9 +512,9 @@ namespace ralvebexwdservice{
 
             result = "<fi ";
             Stream copyToStream = null;
-            string tmpEncryptzedFile = "";
+            string tmpEncryptedFile = "";
             string parentFolderId = "";
-            string mfVersion = "";
+            string entryStatus = "";
             bool encryptCanceled = false;
 
 
@@ -525,7 +524,7 @@ namespace ralvebexwdservice{
                 ICloudDirectoryEntry parentFolder = GetParentFolder(fileId, ref fileName);
                 parentFolderId = GetEntryId(parentFolder);
 
-                var fileToUpdate = GetEntryById(fileId, ref mfVersion);
+                var fileToUpdate = GetEntryById(fileId, ref entryStatus);
                 if (fileToUpdate == null)
                 {
                     // new file -> that's an copy instead of update
@@ -568,22 +567,22 @@ namespace ralvebexwdservice{
 
                     if (!encryptCanceled)
                     {
-                        tmpEncryptzedFile = Path.GetTempFileName();
+                        tmpEncryptedFile = Path.GetTempFileName();
                         
                         string sourceFile = localPath;
                         if (reducedImageFile != null) sourceFile = reducedImageFile;
 
                         using (var localFile = new FileStream(sourceFile, FileMode.Open, FileAccess.Read, FileShare.Read))
                         {
-                            using (var tmpFile = File.OpenWrite(tmpEncryptzedFile))
+                            using (var tmpFile = File.OpenWrite(tmpEncryptedFile))
                             {
-                                Cryptography.EncryptStream<RijndaelManaged>(localFile, tmpFile, encryptPassword, ref mfVersion);
+                                Cryptography.EncryptStream<RijndaelManaged>(localFile, tmpFile, encryptPassword, ref entryStatus);
                             }
                         }
-                        copyToStream = File.OpenRead(tmpEncryptzedFile);
+                        copyToStream = File.OpenRead(tmpEncryptedFile);
                     }
                 }
-                // Non-encrypted stream will we used
+                // Non-encrypted stream will be used
                 if (copyToStream == null)
                 {
                     if (reducedImageFile == null)
@@ -647,9 +646,9 @@ namespace ralvebexwdservice{
 
                 if (encrypted && !encryptCanceled)
                 {
-                    if (!encrptedFiles.Contains(docId))
+                    if (!encryptedFiles.Contains(docId))
                     {
-                        encrptedFiles.Add(docId);
+                        encryptedFiles.Add(docId);
                     }
                     if (passwordForAllEncryption.Length == 0)
                         entryToPasswordMap.AddOrUpdate(docId, encryptPassword, (key, oldValue) => encryptPassword );
@@ -666,9 +665,9 @@ namespace ralvebexwdservice{
             {
                 if (copyToStream != null) copyToStream.Close();
                 // remove temporary created files
-                if (tmpEncryptzedFile.Length > 0)
+                if (tmpEncryptedFile.Length > 0)
                 {
-                    File.Delete(tmpEncryptzedFile);
+                    File.Delete(tmpEncryptedFile);
                 }
                 if (reducedImageFile != null)
                 {
@@ -712,7 +711,7 @@ namespace ralvebexwdservice{
             if (string.IsNullOrEmpty(parentFolderId) || parentFolderId == DAV_ROOT) parentFolderId = DAV_ROOT;
 
             Stream copyToStream = null;
-            string tmpEncryptzedFile = "" ;
+            string tmpEncryptedFile = "" ;
             bool encryptCanceled = false;
 
             try
@@ -739,22 +738,22 @@ namespace ralvebexwdservice{
 
                     if (!encryptCanceled)
                     {
-                        tmpEncryptzedFile = Path.GetTempFileName();
-                        string unimportent = "";
+                        tmpEncryptedFile = Path.GetTempFileName();
+                        string cryptoResult = "";
                         string sourceFile = localPath;
                         if (reducedImageFile != null) sourceFile = reducedImageFile;
                         using (var localFile = new FileStream(sourceFile, FileMode.Open, FileAccess.Read, FileShare.Read))
                         {
-                            using (var tmpFile = File.OpenWrite(tmpEncryptzedFile))
+                            using (var tmpFile = File.OpenWrite(tmpEncryptedFile))
                             {
-    							Cryptography.EncryptStream<RijndaelManaged>(localFile, tmpFile, password, ref unimportent);
+    							Cryptography.EncryptStream<RijndaelManaged>(localFile, tmpFile, password, ref cryptoResult);
     	                    }
                         }
-                        copyToStream = File.OpenRead(tmpEncryptzedFile);
+                        copyToStream = File.OpenRead(tmpEncryptedFile);
                     }
                 }
 
-                // Non-encrypted stream will we used
+                // Non-encrypted stream will be used
                 if (copyToStream==null)
                 {
                     if (reducedImageFile == null)
@@ -834,9 +833,9 @@ namespace ralvebexwdservice{
                 result += "</fi>";
                 if (encrypted && !encryptCanceled)
                 {
-                    if (!encrptedFiles.Contains(docId))
+                    if (!encryptedFiles.Contains(docId))
                     {
-                        encrptedFiles.Add(docId) ;
+                        encryptedFiles.Add(docId) ;
                     }
                     if (passwordForAllEncryption.Length == 0 )entryToPasswordMap.AddOrUpdate(docId, password, (key, oldValue) => password);
                 }
@@ -884,7 +883,7 @@ namespace ralvebexwdservice{
                     string tempPath = Environment.ExpandEnvironmentVariables(APP_TEMP_DIR);
                     string idstr = DateTime.Now.ToString().Replace(":", "").Replace("/", "");
                     string filename = tempPath+fileName + "_" + idstr + ".txt~";
-                    string translation_file = tempPath + Guid.NewGuid().ToString() + "_" + idstr;
+                    string translationFile = tempPath + Guid.NewGuid().ToString() + "_" + idstr;
                     string sourceText;
 
                     List<string> tmpTranslationFiles = new List<string>();
@@ -922,7 +921,7 @@ namespace ralvebexwdservice{
                             else
                             {
                                 buffer.Remove(0, buffer.Length);
-                                string tmpTranslFilename = translation_file + "_" + tmpTranslFileId.ToString() + ".txt";
+                                string tmpTranslFilename = translationFile + "_" + tmpTranslFileId.ToString() + ".txt";
 
                                 translateResult = MSTranslateService.MSTTranslate(token, sourceText, null, language, ref logonResult);
                                 if (logonResult != RESULT_OKAY)
@@ -944,7 +943,7 @@ namespace ralvebexwdservice{
                         }
                         //build translation file
                         String[] inputFiles  = tmpTranslationFiles.ToArray();
-                        string tmpFinished = translation_file + "_" + language + ".txt";
+                        string tmpFinished = translationFile + "_" + language + ".txt";
 
                         var stream = File.Create(tmpFinished);
                         AppendFiles(inputFiles, stream);
@@ -1058,7 +1057,7 @@ namespace ralvebexwdservice{
                     string idstr = DateTime.Now.ToString().Replace(":", "").Replace("/", "");
 
                     var tmpFile = tempPath + docinfo.Name +"__"+idstr+"__.txt";
-                    string voice_translation_file = tempPath + docinfo.Name + "_" + idstr;
+                    string voiceTranslationFile = tempPath + docinfo.Name + "_" + idstr;
                     var wfile = new StreamWriter(tmpFile);
 
                     using (var reader = new StreamReader(sourceFile))
@@ -1128,7 +1127,7 @@ namespace ralvebexwdservice{
                             else
                             {
                                 buffer.Remove(0, buffer.Length);
-                                string tmpTranslFilename = voice_translation_file + "_" + tmpTranslFileId.ToString() + ".mp3";
+                                string tmpTranslFilename = voiceTranslationFile + "_" + tmpTranslFileId.ToString() + ".mp3";
 
                                 MSTranslateService.MSTGenerateSpeechFile(token, sourceText, language, tmpTranslFilename, ref logonResult);
 
@@ -1151,7 +1150,7 @@ namespace ralvebexwdservice{
                         }
                         //collect files
                         String[] inputFiles  = tmpTranslationFiles.ToArray();
-                        var stream = File.Create( voice_translation_file + ".mp3");
+                        var stream = File.Create( voiceTranslationFile + ".mp3");
                         AppendMp3Files(inputFiles, stream);
                         stream.Close();
  
@@ -1172,9 +1171,9 @@ namespace ralvebexwdservice{
                         }
 
                         logger.Info("Translated file " + finalname);
-                        voice_translation_file += ".mp3";
-                        logger.Info("Generated voice file " + voice_translation_file);
-                        File.Copy(voice_translation_file, finalname, true);
+                        voiceTranslationFile += ".mp3";
+                        logger.Info("Generated voice file " + voiceTranslationFile);
+                        File.Copy(voiceTranslationFile, finalname, true);
                         DeleteFiles(inputFiles);
                         Process.Start(finalname);
 
@@ -1282,22 +1281,22 @@ namespace ralvebexwdservice{
                     return;
                 }
 
-                bool doDecrpytion = false;
+                bool doDecryption = false;
                 var decryptPassword = "";
 
                 if (entryToPasswordMap.ContainsKey(fileId))
                 {
                     decryptPassword = entryToPasswordMap[fileId];
-                    doDecrpytion = true;
+                    doDecryption = true;
                 }
                 else
                 {
-                    if (encrptedFiles.Contains(fileId))
+                    if (encryptedFiles.Contains(fileId))
                     {
                         
                         if (passwordForAllDecryption.Length>0)
                         {
-                            doDecrpytion = true;
+                            doDecryption = true;
                             decryptPassword = passwordForAllDecryption;
                         }
                         else
@@ -1309,7 +1308,7 @@ namespace ralvebexwdservice{
                             {
                                 if (frmPassword.Password.Length > 0)
                                 {
-                                    doDecrpytion = true;
+                                    doDecryption = true;
 
                                     if (frmPassword.ApplyPasswordToFurther ) passwordForAllDecryption = frmPassword.Password;
                                     else entryToPasswordMap.AddOrUpdate(fileId, frmPassword.Password, (key, oldValue) => frmPassword.Password);
@@ -1318,7 +1317,7 @@ namespace ralvebexwdservice{
                                 }
                                 else
                                 {
-                                    doDecrpytion = false;
+                                    doDecryption = false;
                                 }
                             }
                         }
@@ -1348,7 +1347,7 @@ namespace ralvebexwdservice{
                 {
                     try
                     {
-                        if (!doDecrpytion)
+                        if (!doDecryption)
                         {
                             using (var localFile = new FileStream(localPath, FileMode.Create, FileAccess.Write))
                             {
@@ -1358,14 +1357,14 @@ namespace ralvebexwdservice{
 
                         }else
                         {
-                            string tmpEncryptzedFile = Path.GetTempFileName();
-                            using (var tmpFile = new FileStream(tmpEncryptzedFile, FileMode.OpenOrCreate, FileAccess.Write))
+                            string tmpEncryptedFile = Path.GetTempFileName();
+                            using (var tmpFile = new FileStream(tmpEncryptedFile, FileMode.OpenOrCreate, FileAccess.Write))
                             {
                                 davService.DownloadFile( fname, parent, tmpFile);
                             }
                             using (var localFile = new FileStream(localPath, FileMode.Create, FileAccess.Write, FileShare.Read))
                             {
-                                using (var tmpFile = new FileStream(tmpEncryptzedFile, FileMode.Open, FileAccess.Read, FileShare.Read))
+                                using (var tmpFile = new FileStream(tmpEncryptedFile, FileMode.Open, FileAccess.Read, FileShare.Read))
                                 {
                                     Cryptography.DecryptStream<RijndaelManaged>(tmpFile, localFile, decryptPassword, ref _result);
                                 }
@@ -1402,7 +1401,7 @@ namespace ralvebexwdservice{
 
                 status += "id=\"" + XMLEncode(fileId) + "\" ";
                 status += "t=\"" + XMLEncode(file.Name) + "\" ";
-                status += "encr=\"" + (doDecrpytion ? "1" : "0") + "\" ";
+                status += "encr=\"" + (doDecryption ? "1" : "0") + "\" ";
 				status += "pencr=\"0\">";
 				status += "</fi>";
 
@@ -1467,10 +1466,10 @@ namespace ralvebexwdservice{
                 
                 var newFolderId = GetEntryId(newFolder);
 
-                if (encrptedFiles.Contains(folderId))
+                if (encryptedFiles.Contains(folderId))
                 {
                     encrypted = true;
-                    encrptedFiles.Add(newFolderId);
+                    encryptedFiles.Add(newFolderId);
                 }
 
                 Uri uri = davService.GetFileSystemObjectUrl(newFolder.Name, newFolder.Parent);
@@ -1542,9 +1541,9 @@ namespace ralvebexwdservice{
 
                 if (encrypted)
                 {
-                	if (!encrptedFiles.Contains(resFileId))
+                	if (!encryptedFiles.Contains(resFileId))
                 	{
-                    	encrptedFiles.Add(resFileId);
+                    	encryptedFiles.Add(resFileId);
                 	}
 				}
 
@@ -1559,7 +1558,7 @@ namespace ralvebexwdservice{
         public void DeleteEntry(string entryId, ref string result)
         {
             logger.Debug("Deleting file id=" + entryId);
-            string mfVersion = ""; // files MF version or error
+            string entryStatus = "";
 
             result = RESULT_OKAY;
 
@@ -1575,7 +1574,7 @@ namespace ralvebexwdservice{
                 return;
             }
 
-            ICloudFileSystemEntry file = GetEntryById(entryId, ref mfVersion);
+            ICloudFileSystemEntry file = GetEntryById(entryId, ref entryStatus);
             if (file==null)
             {
                 logger.Warn("Failed to delete entry  id=" + entryId);
@@ -1598,7 +1597,7 @@ namespace ralvebexwdservice{
                     var removedPassword = "";
                     entryToPasswordMap.TryRemove(entryId, out removedPassword);
                 }
-                if (encrptedFiles.Contains(entryId)) encrptedFiles.Remove(entryId);
+                if (encryptedFiles.Contains(entryId)) encryptedFiles.Remove(entryId);
 
                 RemoveCacheEntry(folderId);
                 logger.Debug("Deleted entryId="+entryId+" folderId="+folderId);
@@ -1622,8 +1621,8 @@ namespace ralvebexwdservice{
 
             try
             {
-                string mfVersion = "";
-                var file = GetEntryById(entryId, ref mfVersion);
+                string entryStatus = "";
+                var file = GetEntryById(entryId, ref entryStatus);
                 if (file == null)
                 {
                     result = "<err>File not existing on remote site</err>";
@@ -1658,12 +1657,12 @@ namespace ralvebexwdservice{
                     entryToPasswordMap.TryRemove(entryId, out removedPassword);
                     entryToPasswordMap.AddOrUpdate(docId, removedPassword, (key, oldValue) => removedPassword);
                 }
-                if (encrptedFiles.Contains(entryId))
+                if (encryptedFiles.Contains(entryId))
                 {
                     encrypted = true;
 
-                    encrptedFiles.Remove(entryId);
-                    if (!encrptedFiles.Contains(docId)) encrptedFiles.Add(docId);
+                    encryptedFiles.Remove(entryId);
+                    if (!encryptedFiles.Contains(docId)) encryptedFiles.Add(docId);
                 }
 
                 result += "id=\"" + XMLEncode(docId) + "\" ";
@@ -1709,21 +1708,21 @@ namespace ralvebexwdservice{
 
             try
             {
-                string sourceVersion = "";
-                var file = GetEntryById(sourceId, ref sourceVersion);
+                string sourceStatus = "";
+                var file = GetEntryById(sourceId, ref sourceStatus);
                 if (file == null)
                 {
                     logger.Error("Failed to move entry (1) sourceId=" + sourceId);
-                    result = sourceVersion;
+                    result = sourceStatus;
                     return;
                 }
 
-                string destVersion = "";
-                var destFolder = GetEntryById(destFolderId, ref destVersion);
+                string destStatus = "";
+                var destFolder = GetEntryById(destFolderId, ref destStatus);
                 if (destFolder == null || !(destFolder is ICloudDirectoryEntry))
                 {
                     logger.Error("Failed to move entry (2) destFolderId=" + destFolderId);
-                    result = destVersion;
+                    result = destStatus;
                     return;
                 }
                 if ( !davService.MoveFileSystemEntry(file, (ICloudDirectoryEntry) destFolder) )
@@ -1746,11 +1745,11 @@ namespace ralvebexwdservice{
                     entryToPasswordMap.TryRemove(sourceId, out removedPassword);
                     entryToPasswordMap.AddOrUpdate(docId, removedPassword, (key, oldValue) => removedPassword);
                 }
-                if (encrptedFiles.Contains(sourceId))
+                if (encryptedFiles.Contains(sourceId))
                 {
                     encrypted = true;
-                    encrptedFiles.Remove(sourceId);
-                    if (!encrptedFiles.Contains(docId)) encrptedFiles.Add(docId);
+                    encryptedFiles.Remove(sourceId);
+                    if (!encryptedFiles.Contains(docId)) encryptedFiles.Add(docId);
                 }
 
 
@@ -1802,7 +1801,7 @@ namespace ralvebexwdservice{
         {
         	// open for enhancements
         }
-        private enum FileExtentionsForCopyToRemote
+        private enum FileExtensionsForCopyToRemote
         {
             doc,
             docx,
@@ -1820,8 +1819,8 @@ namespace ralvebexwdservice{
         public void ClearCache()
         {
             // find image file and remove
-            string appAppLocation = Environment.ExpandEnvironmentVariables(APP_TEMP_DIR);
-            string[] files = Directory.GetFiles(appAppLocation, "*.img");
+            string appDataDir = Environment.ExpandEnvironmentVariables(APP_TEMP_DIR);
+            string[] files = Directory.GetFiles(appDataDir, "*.img");
             foreach (var file in files)
             {
                 File.Delete(file);
@@ -1875,14 +1874,14 @@ namespace ralvebexwdservice{
         private void RemoveCacheEntry(string folderId)
         {
             if (folderId == "") folderId = DAV_ROOT;
-            CacheItem item = null;
             CacheItem removedItem = null;
+            CacheItem item = null;
             if (folderMap.ContainsKey(folderId))
             {
-                removedItem = folderMap[folderId];
-                lock (removedItem)
+                item = folderMap[folderId];
+                lock (item)
                 {
-                    if (!folderMap.TryRemove(folderId, out item))
+                    if (!folderMap.TryRemove(folderId, out removedItem))
                     {
                         logger.Error("Cache: cannot remove id = " + folderId);
                     }
@@ -1973,26 +1972,26 @@ namespace ralvebexwdservice{
                     var localPath = Path.GetTempFileName();
 
                     // download
-                    string temp1 = "";
-                    ICloudDirectoryEntry parent = GetParentFolder(entryId, ref temp1);
+                    string fileName = "";
+                    ICloudDirectoryEntry parent = GetParentFolder(entryId, ref fileName);
                     using (var localFile = new FileStream(localPath, FileMode.OpenOrCreate, FileAccess.Write))
                     {
-             			davService.DownloadFile( temp1 , parent, localFile);
+             			davService.DownloadFile( fileName , parent, localFile);
         			}
 
                     // decrypt
-                    var tmpEncryptzedFile = Path.GetTempFileName();
-                    var tmpStream = System.IO.File.Create(tmpEncryptzedFile);                   
+                    var tmpDecryptedFile = Path.GetTempFileName();
+                    var tmpStream = System.IO.File.Create(tmpDecryptedFile);                   
                     using (var localFile = new FileStream(localPath, FileMode.Open, FileAccess.Read, FileShare.Read))
                     {
                         Cryptography.DecryptStream<RijndaelManaged>(localFile, tmpStream, passwd, ref status);
                     }
                     // decrypted copy
 
-                    file = davService.UploadFile( tmpEncryptzedFile, file.Parent, file.Name );
-					string printWastePaper = "";
-                    entryToPasswordMap.TryRemove(entryId, out printWastePaper); 
-                    encrptedFiles.Remove(entryId);
+                    file = davService.UploadFile( tmpDecryptedFile, file.Parent, file.Name );
+					string removedPassword = "";
+                    entryToPasswordMap.TryRemove(entryId, out removedPassword); 
+                    encryptedFiles.Remove(entryId);
 
 					result += "encr=\"0\"/>"; 
            		}
@@ -2005,7 +2004,7 @@ namespace ralvebexwdservice{
            	{
 				result += "encr=\"1\"/>";
 
-           		if (!encrptedFiles.Contains(entryId)) encrptedFiles.Add(entryId);
+           		if (!encryptedFiles.Contains(entryId)) encryptedFiles.Add(entryId);
            	}
 		}
 
@@ -2110,8 +2109,8 @@ namespace ralvebexwdservice{
 
 
 
-                string localPath1 = fi.DirectoryName + @"\" + Path.GetFileNameWithoutExtension( fi.Name) + @"_encrypt" + fi.Extension;
-                File.Copy(tmpEncryptedFile, localPath1, true);
+                string encryptedCopy = fi.DirectoryName + @"\" + Path.GetFileNameWithoutExtension( fi.Name) + @"_encrypt" + fi.Extension;
+                File.Copy(tmpEncryptedFile, encryptedCopy, true);
                 File.Delete(tmpEncryptedFile);
             }
         }
@@ -2133,8 +2132,8 @@ namespace ralvebexwdservice{
                     }
                 }
                 FileInfo fi = new FileInfo(localPath);
-                string localPath1 = fi.DirectoryName + @"\" + Path.GetFileNameWithoutExtension(fi.Name) + @"_decrypt" + fi.Extension;
-                File.Copy(tmpDecryptedFile, localPath1, true);
+                string decryptedCopy = fi.DirectoryName + @"\" + Path.GetFileNameWithoutExtension(fi.Name) + @"_decrypt" + fi.Extension;
+                File.Copy(tmpDecryptedFile, decryptedCopy, true);
                 File.Delete(tmpDecryptedFile);
             }
         }
@@ -2169,11 +2168,9 @@ namespace ralvebexwdservice{
 
         private static string GetDefaultExtension(string mimeType)
         {
-            string result;
             RegistryKey key = Registry.ClassesRoot.OpenSubKey(@"MIME\Database\Content Type\" + mimeType, false);
             object value = key != null ? key.GetValue("Extension", null) : null;
-            result = value != null ? value.ToString() : string.Empty;
-            return result;
+            return value != null ? value.ToString() : string.Empty;
         }
         private ICloudDirectoryEntry GetParentFolder(string id, ref string name)
         {
@@ -2181,14 +2178,12 @@ namespace ralvebexwdservice{
             if (workId.EndsWith("/")) workId = workId.Substring(0,workId.Length-1);
             int pos = workId.LastIndexOf('/');
             name = workId.Substring(pos + 1);
-            string parent_id = workId.Substring(0, pos);
-            parent_id = parent_id.Replace("//", "/");
+            string parentId = workId.Substring(0, pos);
+            parentId = parentId.Replace("//", "/");
 
-            if (string.IsNullOrEmpty(parent_id)) parent_id = DAV_ROOT;
+            if (string.IsNullOrEmpty(parentId)) parentId = DAV_ROOT;
 
-            ICloudDirectoryEntry pfolder = davService.GetFolder(parent_id);
-
-            return pfolder;
+            return davService.GetFolder(parentId);
         }
 
         private ICloudFileSystemEntry GetEntryById(string id, ref string result)
@@ -2259,13 +2254,13 @@ namespace ralvebexwdservice{
 
             string status = "";
 
-            CopyDocumentToLocal(sourceFile, "/"+ENCRYPT_META_FILE, ref status);
+            CopyDocumentToLocal(sourceFile, DAV_ROOT + ENCRYPT_META_FILE, ref status);
 
             if (status.StartsWith("<fi"))
             {
                 try
                 {
-                    encrptedFiles = FileSerializer.Deserialize<List<string>>(sourceFile);
+                    encryptedFiles = FileSerializer.Deserialize<List<string>>(sourceFile);
                     logger.Debug("Read encrypted file list successfully...");
                 }
                 catch (Exception ex)
@@ -2280,15 +2275,15 @@ namespace ralvebexwdservice{
             {
                 string localPath = null;
 
-                long LQuality = reduction;
-                ImageCodecInfo jpgEncoder = GetEncoder(MimeHelper.MimeType(fileInfo.Extension));
-                if (jpgEncoder != null)
+                long quality = reduction;
+                ImageCodecInfo imageEncoder = GetEncoder(MimeHelper.MimeType(fileInfo.Extension));
+                if (imageEncoder != null)
                 {
                     // Create an Encoder object based on the GUID
 
                     // for the Quality parameter category.
                     localPath = Path.GetTempFileName();
-                    System.Drawing.Bitmap image0 = new Bitmap(fileInfo.FullName);
+                    Bitmap image = new Bitmap(fileInfo.FullName);
                     System.Drawing.Imaging.Encoder myEncoder =
                         System.Drawing.Imaging.Encoder.Quality;
 
@@ -2298,10 +2293,10 @@ namespace ralvebexwdservice{
                     // EncoderParameter object in the array.
                     EncoderParameters myEncoderParameters = new EncoderParameters(1);
 
-                    EncoderParameter myEncoderParameter = new EncoderParameter(myEncoder, LQuality);
+                    EncoderParameter myEncoderParameter = new EncoderParameter(myEncoder, quality);
                     myEncoderParameters.Param[0] = myEncoderParameter;
-                    image0.Save(localPath, jpgEncoder, myEncoderParameters);
-                    image0.Dispose();
+                    image.Save(localPath, imageEncoder, myEncoderParameters);
+                    image.Dispose();
                 }
                 return localPath;
             }
