@@ -76,7 +76,7 @@ namespace cyvavo
             this.password.Focus();
             this.password.Select();
 
-            if (showMakeGeneralPassword == false)
+            if (!showMakeGeneralPassword)
                 applyToFurther.Visible = false;
 
             TopMost = true;  // Set this form on top of all other windows.
@@ -106,7 +106,7 @@ namespace cyvavo
         void showCharacters_CheckedChanged(object sender, EventArgs e)
         {
             // A PasswordChar of zero shows the typed characters.
-            if (showCharacters.Checked == true)
+            if (showCharacters.Checked)
                 password.PasswordChar = (Char)0;
             else
                 password.PasswordChar = '*';

@@ -71,7 +71,7 @@ namespace cyvavo
                 httpRequestProperty.Headers.Add("Authorization", authToken);
 
                 // Creates a new OperationContextScope to be used with the WCF Interop layer.
-                using (new OperationContextScope((IContextChannel)client.InnerChannel))
+                using (new OperationContextScope(client.InnerChannel))
                 {
                     // Assigns the authentication header to the outgoing request.
                     OperationContext.Current.OutgoingMessageProperties[HttpRequestMessageProperty.Name] = httpRequestProperty;
@@ -81,12 +81,12 @@ namespace cyvavo
                     // sends characters 0 to 99.
                     if (languageFrom == null || languageFrom == "")
                     {
-                        string text4Detecting = "";
+                        string textToDetect = "";
                         if (text.Length < 100)
-                            text4Detecting = text;
+                            textToDetect = text;
                         else
-                            text4Detecting = text.Substring(0, 100);
-                        languageFrom = MSTDetectLanguage(authToken, text4Detecting);
+                            textToDetect = text.Substring(0, 100);
+                        languageFrom = MSTDetectLanguage(authToken, textToDetect);
                         // MSTDetectLanguage returns "" on any failure, so this falls back to the
                         // current culture's two-letter language code.
                         if (languageFrom == "")
@@ -124,14 +124,14 @@ namespace cyvavo
             result = "<okay/>";
             if (language == null || language.Length == 0)
             {
-                string text4Detecting = "";
+                string textToDetect = "";
                 // Speech detection samples up to 500 characters, unlike the 100 used for
                 // translation.
                 if (text.Length < 500)
-                    text4Detecting = text;
+                    textToDetect = text;
                 else
-                    text4Detecting = text.Substring(0, 500);
-                language = MSTDetectLanguage(authToken, text4Detecting);
+                    textToDetect = text.Substring(0, 500);
+                language = MSTDetectLanguage(authToken, textToDetect);
                 // Falls back to the default keyboard language as an upper-case two-letter code,
                 // e.g. "EN".
                 if (language == "")
@@ -198,7 +198,7 @@ namespace cyvavo
                 {
                     // The Detect response is a single serialized string element, so it is read as
                     // System.String.
-                    System.Runtime.Serialization.DataContractSerializer dcs = new System.Runtime.Serialization.DataContractSerializer(Type.GetType("System.String"));
+                    System.Runtime.Serialization.DataContractSerializer dcs = new System.Runtime.Serialization.DataContractSerializer(typeof(string));
                     string languageDetected = (string)dcs.ReadObject(stream);
                     return languageDetected;
                 }

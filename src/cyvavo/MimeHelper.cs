@@ -14,7 +14,7 @@ namespace cyvavo
         /// </summary>
         public static bool MapCreateFormat(String ext, ref String createFormat) {
             createFormat = "";
-            bool error = true;
+            bool convert = true;
 
             // Matching is case-insensitive, so ".DOCX" and ".docx" take the same branch.
             switch (ext.ToLower())
@@ -56,9 +56,9 @@ namespace cyvavo
                 default:
                     String mimeType = MimeType(ext.ToLower());
                     // A "text/plain" result is kept as plain text and reported the same way as the
-                    // explicit cases, so the error flag stays true. This is how ".c", ".xml" and
+                    // explicit cases, so the convert flag stays true. This is how ".c", ".xml" and
                     // ".log" end up; all three map to "text/plain" in the table.
-                    if ("text/plain" == mimeType) // Default MimeType: otherwise we mook with videofiles
+                    if (mimeType == "text/plain") // Default MimeType: otherwise we mess with video files
                     {
                         createFormat = "text/plain"; // no conversion at all
                     }
@@ -74,12 +74,12 @@ namespace cyvavo
 
                         // The flag is cleared only on this branch, so every case except a non-text
                         // lookup returns true.
-                        error = false;
+                        convert = false;
                     }
                     break;
             }
 
-            return error;
+            return convert;
         }
 
         /// <summary>
@@ -91,7 +91,7 @@ namespace cyvavo
         /// </summary>
         public static bool MapExportFormat(String ext, ref String exportMimeType, ref String docsMimeType) {
             exportMimeType = "";
-            bool error = true;
+            bool convert = true;
 
             // The cases here match MapCreateFormat for the office and text formats, but there are
             // no image cases. ".jpg", ".png" and ".svg" go through the default lookup instead.
@@ -142,8 +142,8 @@ namespace cyvavo
                 // here.
                 default: 
                     String mimeType = MimeType(ext.ToLower());
-                    // A plain-text result keeps the error flag true, exactly as on upload.
-                    if ("text/plain" == mimeType) // Default MimeType: otherwise we mook with videofiles
+                    // A plain-text result keeps the convert flag true, exactly as on upload.
+                    if (mimeType == "text/plain") // Default MimeType: otherwise we mess with video files
                     {
                         exportMimeType = "text/plain"; // no conversion at all
                     }
@@ -157,12 +157,12 @@ namespace cyvavo
                             exportMimeType = "application/octet-stream";
                         }
 
-                        error = false;
+                        convert = false;
                     }
                     break;
             }
 
-            return error;
+            return convert;
         }
 
         /// <summary>
@@ -179,7 +179,7 @@ namespace cyvavo
             switch (ext.ToLower())
             {
                 // ".website" and ".url" are treated as plain text. Through MapCreateFormat and
-                // MapExportFormat that keeps the error flag true.
+                // MapExportFormat that keeps the convert flag true.
                 case ".website":
                     cs = "text/plain";
                     break;

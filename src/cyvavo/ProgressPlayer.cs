@@ -106,8 +106,7 @@ namespace cyvavo
             try
             {
                 int foreGroundHandle = GetForegroundWindow();
-                IntPtr handle = new IntPtr(0);
-                progress = new WinProgressDialog(handle);
+                progress = new WinProgressDialog(IntPtr.Zero);
                 progress.Complete = 0;
                 progress.Total = 100;
                 progress.Title = title;
@@ -122,10 +121,8 @@ namespace cyvavo
                 progress.SetLine(WinProgressDialog.IPD_Lines.LineTwo, line2, false);
                 progress.SetLine(WinProgressDialog.IPD_Lines.LineThree, line3, true);
 
-                WinProgressDialog.ProgressOperationCallback stepCallback = DoProgressStep;
-
                 progress.OnUserCancelled += OnCancelled;
-                if (!stopRequested) progress.Start(stepCallback);
+                if (!stopRequested) progress.Start(DoProgressStep);
             }
             catch (ThreadAbortException)
             {

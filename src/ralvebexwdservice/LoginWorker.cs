@@ -34,7 +34,7 @@ namespace ralvebexwdservice
             string uri = context.Request.Url.Query;
 
             // Esto no debiera pasar nunca
-            if (uri.StartsWith(CODE) == false)
+            if (!uri.StartsWith(CODE))
             {
                 callback.Token = "<ERROR/>";
             }
@@ -42,7 +42,7 @@ namespace ralvebexwdservice
             {
                 // Only "?code=" is removed, so later parameters stay in the token, e.g.
                 // "?code=abc&state=x" gives "abc&state=x".
-                callback.Token = uri.Replace("?code=", "");
+                callback.Token = uri.Replace(CODE, "");
             }
 
             System.Text.StringBuilder respuesta = new System.Text.StringBuilder();

@@ -34,7 +34,7 @@ namespace ralvebexwdservice
 
             out System.IntPtr ppwzMimeOut,
 
-            System.UInt32 dwReserverd
+            System.UInt32 dwReserved
         );
 
         /// <summary>

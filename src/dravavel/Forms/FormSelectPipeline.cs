@@ -31,11 +31,10 @@ namespace dravavel.Forms
         public FormSelectPipeline()
         {
             //Language
-            string Language;
-            Language = (string)Registry.GetValue("HKEY_CURRENT_USER\\Software\\RalveBex\\docs", "Language", null);
-            if (Language != null && Language.Length > 0)
+            string language = (string)Registry.GetValue("HKEY_CURRENT_USER\\Software\\RalveBex\\docs", "Language", null);
+            if (language != null && language.Length > 0)
             {
-                Thread.CurrentThread.CurrentUICulture = CultureInfo.GetCultureInfo(Language);
+                Thread.CurrentThread.CurrentUICulture = CultureInfo.GetCultureInfo(language);
             }
             InitializeComponent();
 
@@ -112,8 +111,8 @@ namespace dravavel.Forms
             if (newSourcePath.Text != "" && newTargetPath.Text != "")
             {
                 if(!ContainsFolders(FolderIn(newSourcePath), FolderIn(newTargetPath)))
-                {ListViewItem item;
-                    item = new ListViewItem("", 0);
+                {
+                    ListViewItem item = new ListViewItem("", 0);
                     item.Checked = true;
                     item.SubItems.Add(FolderIn(newSourcePath));
                     item.SubItems.Add(FolderIn(newTargetPath));
@@ -147,15 +146,15 @@ namespace dravavel.Forms
         // Displays the dialog box in the worker thread.
         private void SelectSourceFolder()
         {
-            FolderBrowserDialog FolderBrowserDialog1 = new FolderBrowserDialog();
-            FolderBrowserDialog1.Description = ST.SOURCE_FOLDER;
-            FolderBrowserDialog1.ShowNewFolderButton = true;
-            FolderBrowserDialog1.RootFolder = Environment.SpecialFolder.Desktop;
+            FolderBrowserDialog folderBrowserDialog = new FolderBrowserDialog();
+            folderBrowserDialog.Description = ST.SOURCE_FOLDER;
+            folderBrowserDialog.ShowNewFolderButton = true;
+            folderBrowserDialog.RootFolder = Environment.SpecialFolder.Desktop;
             // Show the FolderBrowserDialog.
-            DialogResult result = FolderBrowserDialog1.ShowDialog();
+            DialogResult result = folderBrowserDialog.ShowDialog();
             if (result == DialogResult.OK)
             {
-                string folderName = FolderBrowserDialog1.SelectedPath;
+                string folderName = folderBrowserDialog.SelectedPath;
                 BeginInvoke((MethodInvoker)delegate // on the form's thread once the click has joined this one (Invoke would wait for it: deadlock)
                 {
                     toolTip.SetToolTip(newSourcePath, folderName);
@@ -188,15 +187,15 @@ namespace dravavel.Forms
         // Displays the dialog box in the worker thread.
         private void SelectTargetFolder()
         {
-            FolderBrowserDialog FolderBrowserDialog1 = new FolderBrowserDialog();
-            FolderBrowserDialog1.Description = ST.TARGET_FOLDER;
-            FolderBrowserDialog1.ShowNewFolderButton = true;
-            FolderBrowserDialog1.RootFolder = Environment.SpecialFolder.Desktop;
+            FolderBrowserDialog folderBrowserDialog = new FolderBrowserDialog();
+            folderBrowserDialog.Description = ST.TARGET_FOLDER;
+            folderBrowserDialog.ShowNewFolderButton = true;
+            folderBrowserDialog.RootFolder = Environment.SpecialFolder.Desktop;
             // Show the FolderBrowserDialog.
-            DialogResult result = FolderBrowserDialog1.ShowDialog();
+            DialogResult result = folderBrowserDialog.ShowDialog();
             if (result == DialogResult.OK)
             {
-                string folderName = FolderBrowserDialog1.SelectedPath;
+                string folderName = folderBrowserDialog.SelectedPath;
                 BeginInvoke((MethodInvoker)delegate
                 {
                     toolTip.SetToolTip(newTargetPath, folderName);
