@@ -73,8 +73,8 @@ namespace cyvavo
         private readonly bool[] compacted = new bool[3];
 
         /// <summary>
-        /// libgdiplus on Mono crashes when two threads build forms at once (seen: a form built on
-        /// the caller's thread while this dialog starts on its own). A dialog holds this gate from
+        /// libgdiplus on Mono crashes when two threads build forms at once (for example a form built
+        /// on the caller's thread while this dialog starts on its own). A dialog holds this gate from
         /// Start until its first tick; a form built beside a starting dialog waits for it. Waits
         /// are bounded, as a dialog's thread may be aborted before it lets go.
         /// </summary>
@@ -178,7 +178,7 @@ namespace cyvavo
             else
                 form.Shown += (s, e) => form.Close();
             // Callers abort the dialog's thread right after Stop; by then that thread has left the
-            // message loop (on Mono an abort inside the loop printed its trace, seen).
+            // message loop (on Mono an abort inside the loop prints its trace).
             closed.WaitOne(2000);
         }
     }

@@ -2220,7 +2220,7 @@ namespace mitebex {
 
 						String entryStatus = "";
 						string encryptedFile = Path.GetTempFileName();
-						Stream stream = GetDocumentContent_old(src, encryptedFile, ref entryStatus);
+						Stream stream = OpenDocumentContent(src, encryptedFile, ref entryStatus);
 						if(stream == null) {
 							result = entryStatus;
 							return;
@@ -2535,7 +2535,7 @@ namespace mitebex {
 				return false;
 			}
 		}
-		private Stream GetDocumentContent_old(File doc, string localPath, ref string status) {
+		private Stream OpenDocumentContent(File doc, string localPath, ref string status) {
 			status = RESULT_OKAY;
 			FileInfo fi = new FileInfo(localPath);
 			string createFormat = ""; 

@@ -36,7 +36,7 @@ namespace ralvebexwdservice.ServiceTranslate
         public string Translate(string appId, string text, string from, string to, string contentType, string category)
         {
             // Mono's WCF call times out now and then on a thread that holds a Windows Forms
-            // synchronization context (seen): the call runs without it.
+            // synchronization context, so the call runs without it.
             SynchronizationContext context = SynchronizationContext.Current;
             SynchronizationContext.SetSynchronizationContext(null);
             try
