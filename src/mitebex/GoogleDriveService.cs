@@ -586,7 +586,6 @@ namespace mitebex {
 		/// </summary>
 		public void UpdateDocument(string localPath, string fileId, bool encrypted, int reduction, ref string result) {
 			string createFormat = "";
-			string fileName;
 			string parentId = "";
 			string googleCreateFormat = "";
 			string password = "";
@@ -1016,7 +1015,6 @@ namespace mitebex {
 					string translatedFileBase = pathBase + titleName + "_" + uniqueKey;
 					fi = new FileInfo(file.Title);
 					string fileNameBase = Path.GetFileNameWithoutExtension(fi.Name);
-					Stream stream = null;
 					// Documents that cannot be exported as text are rejected before any password
 					// prompt.
 					if(!GetDocumentContent(file, cachedContentFile, "text/plain", ref entryStatus)) {
@@ -1075,7 +1073,6 @@ namespace mitebex {
 
 					StringBuilder sb = new StringBuilder();
 					char[] buffer = new char[4000];
-					long total = 0;
 					int numRead = buffer.Length;
 					List<string> listOfTransFiles = new List<string>();
 					fi = new FileInfo(cachedContentFile);
@@ -1094,7 +1091,6 @@ namespace mitebex {
 						while(numRead > 0) {
 							numRead = sr.Read(buffer, 0, 4000);
 							sb.Append(buffer, 0, numRead);
-							total += numRead;
 							piece = sb.ToString();
 							// Text that begins with NUL is treated as binary data, and reading
 							// stops there.
@@ -1265,7 +1261,6 @@ namespace mitebex {
 
 					StringBuilder sb = new StringBuilder();
 					char[] buffer = new char[4000];
-					long total = 0;
 					int numRead = buffer.Length;
 					List<string> listOfTransFiles = new List<string>();
 					fi = new FileInfo(cachedContentFile);
@@ -1282,7 +1277,6 @@ namespace mitebex {
 						while(numRead > 0) {
 							numRead = sr.Read(buffer, 0, 4000);
 							sb.Append(buffer, 0, numRead);
-							total += numRead;
 							piece = sb.ToString();
 							if(piece.StartsWith("\0")) {
 								break;
@@ -1509,7 +1503,6 @@ namespace mitebex {
 
 					StringBuilder sb = new StringBuilder();
 					char[] buffer = new char[1800];
-					long total = 0;
 					int numRead = buffer.Length;
 					List<string> listOfTransFiles = new List<string>();
 					fi = new FileInfo(cleanedContentFile);
@@ -1527,7 +1520,6 @@ namespace mitebex {
 						while(numRead > 0) {
 							numRead = srRead.Read(buffer, 0, 1800);
 							sb.Append(buffer, 0, numRead);
-							total += numRead;
 							piece = sb.ToString();
 							if(piece.StartsWith("\0", StringComparison.Ordinal)) {
 								break;

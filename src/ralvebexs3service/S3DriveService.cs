@@ -1102,7 +1102,6 @@ namespace ralvebexs3service
             string status = "";
             string documentPath = Path.GetTempFileName();
             result = RESULT_OKAY;
-            FileInfo trgtFileInfo = null;
             try
             {
                 CopyDocumentToLocal(documentPath, entryId, ref status);
@@ -1113,21 +1112,17 @@ namespace ralvebexs3service
 
                     char[] buffer = new char[maxCount];
 
-                    long totalpos = 0;
-
                     int size = maxCount;
 
                     string title = GetDocumentTitle(status);
                     string tempDir = Environment.ExpandEnvironmentVariables(APP_TEMP_DIR);
                     string timestamp = System.DateTime.Now.ToString().Replace(":", "").Replace("/", "");   // no path separators of a date format
 
-                    string trgtFilePath = tempDir + title + "_" + timestamp + ".txt~";
                     string partFileBase = tempDir + System.Guid.NewGuid().ToString() + "_" + timestamp;
 
                     string piece;
 
                     List<string> tempFiles = new List<string>();
-                    trgtFileInfo = new FileInfo(documentPath);
                     string lastServerError = "";
                     StreamReader sr = new StreamReader(documentPath);
                     try
@@ -1147,8 +1142,6 @@ namespace ralvebexs3service
                             size = sr.Read(buffer, 0, maxCount);
 
                             sb.Append(buffer, 0, size);
-
-                            totalpos += size;
 
                             piece = sb.ToString();
 
@@ -1257,7 +1250,6 @@ namespace ralvebexs3service
             string status = "";
             string documentPath = Path.GetTempFileName();
             result = RESULT_OKAY;
-            FileInfo trgtFileInfo = null;
             string bucketName = "";
             string keyName = "";
             try
@@ -1319,12 +1311,9 @@ namespace ralvebexs3service
                     StringBuilder sb = new StringBuilder();
                     char[] buffer = new char[1800];
 
-                    long totalpos = 0;
-
                     int size = 1800;
 
                     List<string> tempFiles = new List<string>();
-                    trgtFileInfo = new FileInfo(documentPath);
 
                     string lastServerError = "";
                     using (StreamReader reader = new StreamReader(docFilePath))
@@ -1345,8 +1334,6 @@ namespace ralvebexs3service
                             size = reader.Read(buffer, 0, 1800);
 
                             sb.Append(buffer, 0, size);
-
-                            totalpos += size;
 
                             string piece = sb.ToString();
                             if (piece.StartsWith("\0", StringComparison.Ordinal))

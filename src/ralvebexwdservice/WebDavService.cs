@@ -876,13 +876,11 @@ namespace ralvebexwdservice{
                 {
                     StringBuilder buffer = new StringBuilder();
                     char[] charData = new char[4000];
-                    Int64 totalCount = 0;
                     int charCount = 4000;
 
                     string fileName = GetDocumentTitle(status);
                     string tempPath = Environment.ExpandEnvironmentVariables(APP_TEMP_DIR);
                     string idstr = DateTime.Now.ToString().Replace(":", "").Replace("/", "");
-                    string filename = tempPath+fileName + "_" + idstr + ".txt~";
                     string translationFile = tempPath + Guid.NewGuid().ToString() + "_" + idstr;
                     string sourceText;
 
@@ -904,7 +902,6 @@ namespace ralvebexwdservice{
                         {
                             charCount = reader.Read(charData, 0, 4000);
                             buffer.Append(charData, 0, charCount);
-                            totalCount += charCount;
 
                             sourceText = buffer.ToString();
 
@@ -1086,7 +1083,6 @@ namespace ralvebexwdservice{
  
                     StringBuilder buffer = new StringBuilder();
                     char[] charData = new char[1800];
-                    Int64 totalCount = 0;
                     int charCount = 1800;
 
                     List<string> tmpTranslationFiles = new List<string>();
@@ -1110,7 +1106,6 @@ namespace ralvebexwdservice{
                         {
                             charCount = reader.Read(charData, 0, 1800);
                             buffer.Append(charData, 0, charCount);
-                            totalCount += charCount;
 
                             sourceText = buffer.ToString();
 
